@@ -1,0 +1,8 @@
+namespace Intel.PerfTune.DriverWrappers
+{
+    public enum MchBarOffset : uint
+    {
+        TurboGraphicsFrequency = 0,
+        RealTimeMaxTurboRatio = 1
+    }
+}

@@ -1,0 +1,6 @@
+using Intel.PerfTune.RemotingBoundary2;
+
+namespace Intel.PerfTune.Knobs
+{
+    public delegate void Orderer(ref State state);
+}

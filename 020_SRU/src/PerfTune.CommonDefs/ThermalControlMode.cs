@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+
+namespace Intel.PerfTune.CommonDefs
+{
+    public enum ThermalControlMode : byte
+    {
+        [XmlEnum(Name = "DutyCycle")]
+        DutyCycle = 0,                    //DC Mode
+        [XmlEnum(Name = "HecetaTemperature")]
+        HecetaTemperature = 1    //HCTA Mode
+    }
+}

@@ -1,0 +1,12 @@
+using Intel.PerfTune.UniSystemWrapper;
+
+
+namespace Intel.PerfTune.ServerUtilities
+{
+    public interface IPlatformDetails
+    {
+        PCIFrequencySource PCISource { get; }
+        float PCIRatio { get; }
+        ChipsetType Chipset { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Intel.PerfTune.CommonDefs
+{
+    public enum SettingModes
+    {
+        Discrete,
+        Continuous,
+        Monitor,
+        None
+    }
+}

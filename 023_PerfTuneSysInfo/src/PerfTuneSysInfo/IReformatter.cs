@@ -1,0 +1,7 @@
+namespace Intel.PerfTune.SysInfo
+{
+	interface IReformatter
+	{
+		string Reformat(string input);
+	}
+}

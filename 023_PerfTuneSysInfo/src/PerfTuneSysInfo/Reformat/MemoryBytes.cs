@@ -1,0 +1,10 @@
+namespace Intel.PerfTune.SysInfo.Reformat
+{
+	class MemoryBytes : ByteHandlerBase, IReformatter
+	{
+		string IReformatter.Reformat(string input)
+		{
+			return ByteHandlerBase.Reformat(input, 1024, 0);
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Intel.PlatformDetection {
+	public enum Platform {
+		Nehalem,
+		Sandybridge,
+		Unknown
+	}
+}

@@ -1,0 +1,11 @@
+namespace Intel.PlatformDetection {
+    public enum ProcessorType {
+        Sandybridge,
+        Bloomfield,
+        LynnfieldClarkfield,
+        Gulftown,
+        Clarkdale,
+        Other,
+        Unknown
+    }
+}
