@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Intel.Utilities
@@ -52,12 +53,12 @@ namespace Intel.Utilities
             Instance().RegisterType<TFrom, TTo>();
         }
 
-        public static void RegisterType<T>(LifetimeManager lifetimeManager)
+        public static void RegisterType<T>(ITypeLifetimeManager lifetimeManager)
         {
             Instance().RegisterType<T>(lifetimeManager);
         }
 
-        public static void RegisterType<TFrom, TTo>(LifetimeManager lifetimeManager)
+        public static void RegisterType<TFrom, TTo>(ITypeLifetimeManager lifetimeManager)
             where TTo : TFrom
         {
             Instance().RegisterType<TFrom, TTo>(lifetimeManager);
@@ -69,19 +70,19 @@ namespace Intel.Utilities
             Instance().RegisterType<TFrom, TTo>(name);
         }
 
-        public static void RegisterType<T>(string name, LifetimeManager lifetimeManager)
+        public static void RegisterType<T>(string name, ITypeLifetimeManager lifetimeManager)
         {
             Instance().RegisterType<T>(name, lifetimeManager);
         }
 
         public static void RegisterType<TFrom, TTo>(string name,
-            LifetimeManager lifetimeManager)
+            ITypeLifetimeManager lifetimeManager)
             where TTo : TFrom
         {
             Instance().RegisterType<TFrom, TTo>(name, lifetimeManager);
         }
 
-        public static void RegisterType(Type t, LifetimeManager lifetimeManager)
+        public static void RegisterType(Type t, ITypeLifetimeManager lifetimeManager)
         {
             Instance().RegisterType(t, lifetimeManager);
         }
@@ -91,7 +92,7 @@ namespace Intel.Utilities
             Instance().RegisterType(interfaceType, classType);
         }
 
-        public static void RegisterType(Type from, Type to, LifetimeManager lifetimeManager)
+        public static void RegisterType(Type from, Type to, ITypeLifetimeManager lifetimeManager)
         {
             Instance().RegisterType(from, to, lifetimeManager);
 
@@ -103,7 +104,7 @@ namespace Intel.Utilities
         }
 
         public static void RegisterType(Type from, Type to, string name,
-            LifetimeManager lifetimeManager)
+            ITypeLifetimeManager lifetimeManager)
         {
             Instance().RegisterType(from, to, name, lifetimeManager);
         }
@@ -151,18 +152,18 @@ namespace Intel.Utilities
             Instance().RegisterInstance<TInterface>(name, instance);
         }
 
-        public static void RegisterInstance<TInterface>(TInterface instance, LifetimeManager lifetimeManager)
+        public static void RegisterInstance<TInterface>(TInterface instance, IInstanceLifetimeManager lifetimeManager)
         {
             Instance().RegisterInstance<TInterface>(instance, lifetimeManager);
         }
 
         public static void RegisterInstance<TInterface>(string name, TInterface instance,
-            LifetimeManager lifetimeManager)
+            IInstanceLifetimeManager lifetimeManager)
         {
             Instance().RegisterInstance<TInterface>(name, instance, lifetimeManager);
         }
 
-        public static void RegisterInstance(Type t, object instance, LifetimeManager lifetimeManager)
+        public static void RegisterInstance(Type t, object instance, IInstanceLifetimeManager lifetimeManager)
         {
             Instance().RegisterInstance(t, instance, lifetimeManager);
         }
@@ -172,7 +173,7 @@ namespace Intel.Utilities
             Instance().RegisterInstance(t, name, instance);
         }
 
-        public static void RegisterInstance(Type t, string name, object instance, LifetimeManager lifetime)
+        public static void RegisterInstance(Type t, string name, object instance, IInstanceLifetimeManager lifetime)
         {
             Instance().RegisterInstance(t, name, instance, lifetime);
         }

@@ -74,10 +74,4 @@ public struct MemoryTypeDetail
     public bool NonVolatile;
 };
 
-public interface ISmbiosTypeData
-{
-    byte /*SMBIOSType*/ Type { get; }
-    ushort Handle { get; }
-}
-
 }
