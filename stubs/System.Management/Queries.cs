@@ -1,0 +1,38 @@
+// Stand-in for System.Management (WMI): WQL data and event queries.
+namespace System.Management
+{
+    public abstract class ManagementQuery
+    {
+        protected ManagementQuery(string query)
+        {
+            QueryString = query;
+        }
+
+        public virtual string QueryString { get; private set; }
+    }
+
+    public class ObjectQuery : ManagementQuery
+    {
+        public ObjectQuery(string query) : base(query)
+        {
+        }
+    }
+
+    public class EventQuery : ManagementQuery
+    {
+        public EventQuery(string query) : base(query)
+        {
+        }
+    }
+
+    public class WqlEventQuery : EventQuery
+    {
+        /// <summary>Takes a whole WQL event query ("SELECT * FROM class [WHERE ...]") or only the event class name.</summary>
+        public WqlEventQuery(string queryOrEventClassName)
+            : base(queryOrEventClassName.TrimStart().StartsWith("select", StringComparison.OrdinalIgnoreCase)
+                ? queryOrEventClassName
+                : "SELECT * FROM " + queryOrEventClassName)
+        {
+        }
+    }
+}

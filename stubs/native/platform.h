@@ -1,0 +1,21 @@
+/* Shared by the native stand-ins: reads the simulated machine from platform.xml, which the build copies
+   beside these libraries (or from the file PERFTUNE_PLATFORM names, as the managed stand-ins do). A small scanner for the flat <section><item attr="value" .../></section> form
+   the native sections use; XML comments are ignored. */
+#ifndef PLATFORM_H
+#define PLATFORM_H
+
+#include <stddef.h>
+
+/* Loads the file named by the PERFTUNE_PLATFORM environment variable, else platform.xml from the directory of
+   the library holding `self` (comments blanked); NULL on failure.
+   The caller frees the buffer. */
+char *platform_load(const void *self);
+
+/* Finds the next start tag <tag ...> at or after *cursor inside <section>...</section> of xml.
+   On success returns the tag's text and sets *tag_end to its '>' and *cursor past it. */
+const char *platform_next(const char *xml, const char *section, const char *tag, const char **cursor, const char **tag_end);
+
+/* Reads attribute `name` of the tag [tag, tag_end) as an unsigned number (decimal or 0x hex); `fallback` if absent. */
+unsigned long long platform_attr(const char *tag, const char *tag_end, const char *name, unsigned long long fallback);
+
+#endif
