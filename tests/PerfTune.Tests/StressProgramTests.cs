@@ -27,6 +27,13 @@ namespace PerfTune.Tests
             Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 10);
         }
 
+        [Fact]
+        public void Memory_Program_Finds_No_Errors_On_Good_Memory()
+        {
+            // 1 MiB buffers: Mono maps them lazily, so filling the available memory stays quick
+            Assert.Equal(0, RunMemoryProgram("MEM", "2", "1048576"));
+        }
+
         [Theory]
         [InlineData(-2)]
         [InlineData(-2, "TST")]
