@@ -25,6 +25,9 @@ namespace Intel.PerfTune.Watchdog
         Running = 0x02,
         TimeoutOccurred = 0x04,
         EnabledForNextBoot = 0x08,
+        WasReset = TimeoutOccurred,
+        Timeout = TimeoutOccurred,
+        TimerOnReset = Initialized,     // the timer is present and can reset a hung system
 
         NotSupported = 0x80
     }

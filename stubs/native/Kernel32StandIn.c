@@ -4,6 +4,8 @@
      a write replaces the value the next read returns. Any other path is not found.
    - GetSystemTimes (021 MonitoringModel's CPU utilisation): idle, kernel (idle included, as on Windows) and user
      time since boot, from /proc/stat, in 100 ns units.
+   - SetThreadExecutionState (018 SleepInterface, keeping the system awake while the server initializes or
+     auto-tunes): keeps each thread's execution state and returns the previous one; this machine never sleeps.
    Failures return FALSE / INVALID_HANDLE_VALUE with the Windows error code in errno, which Mono hands to
    Marshal.GetLastWin32Error. */
 #include <errno.h>
@@ -173,4 +175,18 @@ int GetSystemTimes(uint64_t *idleTime, uint64_t *kernelTime, uint64_t *userTime)
     if (userTime != NULL)
         *userTime = (user + nice) * unit;
     return 1;
+}
+
+#define ES_CONTINUOUS 0x80000000u
+
+/* A state set with ES_CONTINUOUS stays until the thread's next ES_CONTINUOUS call; others last for the call. */
+static __thread uint32_t executionState = ES_CONTINUOUS;
+
+uint32_t SetThreadExecutionState(uint32_t flags)
+{
+    uint32_t previous = executionState;
+
+    if (flags & ES_CONTINUOUS)
+        executionState = flags;
+    return previous;
 }

@@ -75,13 +75,13 @@ namespace Intel.PerfTune.DriverWrappers
         /// <summary>
         /// Wraps the ChipsetAccessLib's enabled monitors property.
         /// </summary>
-        public ChipsetAccessLib.CpuMonEnum EnabledMonitors
+        public CpuMonEnum EnabledMonitors
         {
             get {
                 CpuMonEnum monitor;
                 lock (this.synchLock)
                 {
-                    monitor = this.cpuPerfMonitor.EnabledMonitors;
+                    monitor = (CpuMonEnum)this.cpuPerfMonitor.EnabledMonitors;
                 }
                 return monitor; 
             }
@@ -154,11 +154,11 @@ namespace Intel.PerfTune.DriverWrappers
         /// Wraps the ChipsetAccessLib's StartMonitor method.
         /// </summary>
         /// <param name="cpuMonType"></param>
-        public void StartMonitor(ChipsetAccessLib.CpuMonEnum cpuMonType)
+        public void StartMonitor(CpuMonEnum cpuMonType)
         {
             lock (this.synchLock)
             {
-                this.cpuPerfMonitor.StartMonitor(cpuMonType);
+                this.cpuPerfMonitor.StartMonitor((ChipsetAccessLib.CpuMonEnum)cpuMonType);
             }
         }
 

@@ -192,6 +192,17 @@ namespace Intel.Utilities
 
             lock (TheLock)
             {
+                using (Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(String.Format("{0}\\{1}", "SOFTWARE\\Intel\\XTUservice", StartProgress)))
+                {
+                    if (task != null)
+                        rk.SetValue(InitTask, task);
+                    else
+                        rk.DeleteValue(InitTask, false);
+                    rk.SetValue(MinProgress, min_progress.ToString());
+                    rk.SetValue(MaxProgress, max_progress.ToString());
+                    rk.SetValue(IncrementInterval, inc_interval.ToString());
+                    rk.SetValue(TimeStamp, DateTime.Now.Ticks.ToString());
+                }
             }
         }
     };

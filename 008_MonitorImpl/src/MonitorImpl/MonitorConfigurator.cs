@@ -17,7 +17,7 @@ namespace Intel.PerfTune.Monitoring
         {
         }
 
-        [Microsoft.Practices.Unity.InjectionMethod]
+        [Unity.InjectionMethod]
         public void Initialize()
         {
             try

@@ -1,7 +1,6 @@
 using IccAccess;
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.HardwareAbstraction;
-using IntelPerformanceToolsConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -13,19 +13,6 @@ using Intel.Utilities;
 
 namespace Intel.PerfTune.HardwareAbstraction
 {
-    internal interface IDiskStoreDevice
-    {
-        string DiskStoreFileName { get;}
-
-        void SetAutoPersist(bool autoPersistBool);
-
-        void StoreDefaultValues(ItemId itemId, IComparable value);
-        void StoreCurrentValue(ItemId itemId, IComparable value);
-        IComparable ReadDefaultValue(ItemId itemId);
-        IComparable ReadValueAtBoot(ItemId itemId);
-        IComparable ReadCurrentValue(ItemId itemId);
-    }
-
     public class DiskStoreDevice : IDiskStoreDevice
     {
         DiskStorage currentData;

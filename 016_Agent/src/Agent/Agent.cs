@@ -61,6 +61,7 @@ namespace Intel.PerfTune.Profiles
             else
             {
                 Logger.TraceWarn("Removing Applied Profile");
+                AppliedProfile = null;
             }
         }
 

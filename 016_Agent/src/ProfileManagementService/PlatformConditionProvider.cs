@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Intel.PerfTune.Instrumentation;
 using Intel.PerfTune.Instrumentation.Core;
 using Intel.PerfTune.RemotingBoundary2;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Intel.PerfTune.Profiles
 {

@@ -129,7 +129,7 @@ namespace Intel.PerfTune.Profiles
 
             doc.Validate(xsd, (senders, args) =>
             {
-                Logger.TraceError("PerfTuneProfileManager Schema {0}: \"{1}\", Exception: {2}", args.Severity.ToString(), args.Message, args.Exception.ExceptionDump());
+                Logger.TraceError("PerfTuneProfileManager Schema {0}: \"{1}\", Exception: {2}", args.Severity.ToString(), args.Message, LogTools.ExceptionDump(args.Exception));
             });
         }
         #endregion
@@ -303,6 +303,11 @@ namespace Intel.PerfTune.Profiles
             GC.SuppressFinalize(this);
         }
         #endregion
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         #region ToString()
         public override string ToString()
         {

@@ -338,7 +338,7 @@ namespace Intel.PerfTune.Server
             }
 
             ExceptionHandling.Log(System.Diagnostics.EventLogEntryType.Information,
-                                  "Service Initialization completed.", null, null, ExceptionHandling.DefaultFileName);
+                                  "Service Initialization completed.", (Exception)null, null, ExceptionHandling.DefaultFileName);
         }
 
         /// <summary>

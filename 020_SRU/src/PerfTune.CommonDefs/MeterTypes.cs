@@ -125,6 +125,11 @@ namespace Intel.PerfTune.CommonDefs
 
         //////////////// start at VOLTAGE_END
         // Custom
-        Custom = 103
+        Custom = 103,
+
+        Temp_CPU_DTS_Worst = Reserved_Temp_LAST,
+        Fan_Rear_3 = Reserved_Fan_LAST,
+        Voltage_CPU_Package = Voltage_UNKNOWN_OTHER,
+        Voltage_CPU_IA_Cores = Reserved_Voltage_LAST
     }
 }

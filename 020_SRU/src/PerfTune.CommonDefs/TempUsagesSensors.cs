@@ -42,6 +42,35 @@ namespace Intel.PerfTune.CommonDefs
         Temp_SYS_AMBIENT3 = 33,
         Temp_SYS_AMBIENT4 = 34,
 
-        Reserved_Temp_LAST = 50
+        Reserved_Temp_LAST = 50,
+
+        // Thermal sensor usages of the configuration file. They get values of their own:
+        // ManualTuneConfig keeps one entry per value of this enum.
+        Core = 35,
+        Cpu = 36,
+        Hjt = 37,
+        DimmG = 38,
+        DimmM = 39,
+        PCH = 40,
+        PCIe = 41,
+        SA = 42,
+        Board = 43,
+        System = 44,
+        DIODE = 45,
+        Monitor = 46,
+        Sink = 47,
+        Internal = 48,
+        Battery = 49,
+        Ambient = 51,
+        Skin = 52,
+        Eir = 53,
+        BoardAmbient = 54,
+        Chipset = 55,
+        SKINSENSOR1 = 56,
+        Max = 57,
+
+        Gpu = Temp_GPU,
+        Unknown_Accelerometer = Temp_UNKNOWN_OTHER,
+        MaximumValue = Reserved_Temp_QST_LAST
     }
 }

@@ -7,6 +7,11 @@ namespace Intel.PerfTune.CommonDefs
         [XmlEnum(Name = "DutyCycle")]
         DutyCycle = 0,                    //DC Mode
         [XmlEnum(Name = "HecetaTemperature")]
-        HecetaTemperature = 1    //HCTA Mode
+        HecetaTemperature = 1,    //HCTA Mode
+
+        Manual = DutyCycle,
+        ModeNormal = DutyCycle,
+        Auto = HecetaTemperature,
+        ModeAutomatic = HecetaTemperature
     }
 }

@@ -91,6 +91,9 @@ using PTLOG = PerfTuneCommon.Logging;
                                                "{0}\\Common Files\\Intel\\Intel Extreme Tuning Utility\\GraphicsStressTest.exe",
                                                ProgramFilesx86());
                 if (!System.IO.File.Exists(exePath)) {
+                    exePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(GraphicsStressTest).Assembly.Location), "GraphicsStressTest.exe");
+                }
+                if (!System.IO.File.Exists(exePath)) {
                     PTLOG.LogError("Path to graphics stress test not found at: " + exePath);
                     return;
                 }

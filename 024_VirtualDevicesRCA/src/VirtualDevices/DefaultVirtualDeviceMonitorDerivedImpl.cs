@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.HardwareAbstraction;
-using Intel.PerfTune.Log;
-using Intel.PerfTune.ConfigLoader;
 using System.Collections;
 using Intel.Utilities;
 using System.Threading;

@@ -330,7 +330,7 @@ namespace Intel.PerfTune.VirtualDevices
                 }
 
                 Utilities.ExceptionHandling.Log(EventLogEntryType.Information,
-                    derivedEstimateStringBuilder.ToString(), null, null, ExceptionHandling.DefaultFileName);
+                    derivedEstimateStringBuilder.ToString(), (Exception)null, null, ExceptionHandling.DefaultFileName);
             }
             catch (Exception ex)
             {

@@ -9,11 +9,9 @@ using Intel.PerfTune.Instrumentation.Core;
 using Intel.PerfTune.RemotingBoundary2;
 using Intel.PlatformDetection;
 using Intel.GenericParameters;
-using Intel.GenericParameters.Output;
 using Intel.GenericParameters.Input;
 using Intel.PerfTune.Metadata;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.Value;
 
 namespace Intel.PerfTune.AutoTune
 {

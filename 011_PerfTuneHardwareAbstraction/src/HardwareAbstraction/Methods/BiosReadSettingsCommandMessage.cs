@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Intel.PerfTune.HardwareAbstraction
 {
-    public class BiosReadSettingsCommandMessage : BaseBiosCommandMessage, IHardwareCommandMessage
+    public class BiosReadSettingsCommandMessage : BaseBiosCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         void IHardwareCommandProcessor.ProcessHardwareCommand()
         {
@@ -59,7 +59,7 @@ namespace Intel.PerfTune.HardwareAbstraction
         }
     }
 
-    public class BiosWriteAutomaticCommandMessage :  BaseBiosCommandMessage, IHardwareCommandMessage
+    public class BiosWriteAutomaticCommandMessage :  BaseBiosCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         void IHardwareCommandProcessor.ProcessHardwareCommand()
         {
@@ -89,7 +89,7 @@ namespace Intel.PerfTune.HardwareAbstraction
         }
     }
 
-    public class BiosWriteSettingsCommandMessage : BaseBiosCommandMessage, IHardwareCommandMessage
+    public class BiosWriteSettingsCommandMessage : BaseBiosCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
 
         protected ushort? m_BiosSettingValue = null;
@@ -147,7 +147,7 @@ namespace Intel.PerfTune.HardwareAbstraction
                                                                 m_BiosImplementationType.Value, 
                                                                 m_BiosSettingValue.Value,
                                                                 readConfirmResult);
-                                        ExceptionHandling.Log(EventLogEntryType.Information, readConfirmContext.ToString(), null, null, ExceptionHandling.DefaultFileName);
+                                        ExceptionHandling.Log(EventLogEntryType.Information, readConfirmContext.ToString(), (Exception)null, null, ExceptionHandling.DefaultFileName);
 
                                     }
                                 }

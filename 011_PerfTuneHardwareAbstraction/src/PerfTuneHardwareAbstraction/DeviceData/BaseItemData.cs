@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Intel.GenericParameters.ReadOnly;
 using Intel.Utilities;
-using Intel.PerfTune.Log;
 using Intel.PerfTune.HardwareAbstraction;
 
 namespace Intel.PerfTune.DeviceData

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.PlatformDetection.ManufacturingData;
-using Intel.PerfTune.PlatformDetection.ConfigurationData;
-using Intel.PerfTune.PlatformDetection;
 using Intel.PerfTune.HardwareAbstraction;
 
 namespace Intel.PerfTune.DeviceData

@@ -1,8 +1,6 @@
 using System;
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.HardwareAbstraction;
-using Intel.PerfTune.PlatformDetection.ManufacturingData;
-using Intel.PerfTune.PlatformDetection;
 
 namespace Intel.PerfTune.DeviceData
 {

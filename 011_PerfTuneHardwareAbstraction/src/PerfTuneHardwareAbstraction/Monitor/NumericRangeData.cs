@@ -3,9 +3,6 @@ using Intel.GenericParameters.ReadOnly;
 using Intel.GenericParameters.Input;
 using Intel.PerfTune.CommonDefs;
 using Intel.Utilities;
-using Intel.PerfTune.PlatformDetection.ManufacturingData;
-using Intel.PerfTune.PlatformDetection;
-using Intel.PerfTune.PlatformDetection.ConfigurationData;
 using Intel.PerfTune.HardwareAbstraction;
 using Intel.PerfTune.DeviceData;
 

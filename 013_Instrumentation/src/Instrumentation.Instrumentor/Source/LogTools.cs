@@ -39,11 +39,11 @@ namespace Intel.PerfTune.Instrumentation
         }
 
         /// <summary>
-        /// The method that called, <paramref name="skipFrames"/> frames up from this one, as "Type.Method".
+        /// The method <paramref name="skipFrames"/> frames up from the one that calls this, as "Type.Method".
         /// </summary>
         public static string GetSourceLine(int skipFrames)
         {
-            var frame = new StackFrame(skipFrames, true);
+            var frame = new StackFrame(skipFrames + 1, true);
             var method = frame.GetMethod();
             if (method == null)
             {

@@ -66,7 +66,25 @@ namespace Intel.PerfTune.ServerUtilities.XMP
       [XmlEnum("tWTR")]
       tWTR,
       [XmlEnum("MemoryControllerVoltage")]
-      MemoryControllerVoltage
+      MemoryControllerVoltage,
+
+      // names of the XMP knob bindings
+      MemoryClock = MemoryMultiplier,
+      Voltages = MemoryVoltage,
+      Extension3 = MemoryControllerVoltage,
+      Cas = tCL,
+      CasWriteLatency = tCWL,
+      RasToCas = tRCD,
+      RowPrecharge = tRP,
+      ActiveToPrecharge = tRASmin,
+      WriteRecovery = tWR,
+      AutoRefreshCycle = tRFC,
+      RasToRas = tRRD,
+      WriteToRead = tWTR,
+      ReadToPrecharge = tRTP,
+      FourBankActToAct = tFAW,
+      RowCycle = tRC,
+      RefreshRateMultiplier = tREFI
    }
 
    public enum XmpReadWriteOptimizations : byte

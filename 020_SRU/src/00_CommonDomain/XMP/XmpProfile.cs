@@ -1,5 +1,4 @@
 using System;
-using Intel.PerfTune.Logging;
 using System.Xml.Serialization;
 
 namespace Intel.PerfTune.ServerUtilities.XMP
@@ -11,7 +10,9 @@ namespace Intel.PerfTune.ServerUtilities.XMP
       [XmlEnum("Profile1")]
       Profile1,
       [XmlEnum("Profile2")]
-      Profile2
+      Profile2,
+
+      Off = ProfileNone
    }
 
    [Flags]
@@ -45,6 +46,21 @@ namespace Intel.PerfTune.ServerUtilities.XMP
       UnsupportedProfilesFound   = 0x0010,
       Profile1                   = 0x0020,
       Profile2                   = 0x0040,
-      XmpInitializationFailure   = 0x0080
+      XmpInitializationFailure   = 0x0080,
+
+      XmpPresent                 = XmpMemoryFound,
+      EnumerationSucceeded       = XmpMemoryFound,
+      XmpNotRegDIMM              = NonDDR3MemoryFound,
+      NonDDR3Memory              = NonDDR3MemoryFound,
+      XmpNotPresent              = NonXmpEnabledMemoryFound,
+      NonXmpMemory               = NonXmpEnabledMemoryFound,
+      XmpNotMatching             = NonMatchingProfilesFound,
+      NonMatchingProfiles        = NonMatchingProfilesFound,
+      XmpUnsupportedProfileFound = UnsupportedProfilesFound,
+      XmpAvailableProfile1       = Profile1,
+      Profile1Available          = Profile1,
+      XmpAvailableProfile2       = Profile2,
+      Profile2Available          = Profile2,
+      InitializationFailed       = XmpInitializationFailure
    }
 }

@@ -1,6 +1,5 @@
 using System;
 using Intel.PerfTune.DriverWrappers;
-using Intel.PerfTune.Logging;
 using System.Xml.Serialization;
 
 namespace Intel.PerfTune.ServerUtilities

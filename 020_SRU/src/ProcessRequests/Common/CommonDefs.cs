@@ -20,7 +20,19 @@ namespace Intel.PerfTune.CommonDefs
         PCH,
         TURBO_MAX,
         CPU_PLL,
-        CPU_IO
+        CPU_IO,
+
+        CpuVoltage = CPU,
+        CpuVoltageOffset = DYNAMIC_CPU_VOLTAGE_OFFSET,
+        OffsetVccIA = DYNAMIC_CPU_VOLTAGE_OFFSET,
+        MemoryFrequencyVoltageOffset = Memory,
+        GraphicsTurbo = MCH,            // graphics voltage of the (G)MCH
+        UncoreVoltage = UNCORE,
+        UncoreVoltageOffset = UNCORE,
+        VCCIN = QPI,
+        Central = TURBO_MAX,            // PCU max core voltage
+        LoadLineCorrectedVoltage = TURBO_MAX,
+        ContextTurbo = CPU_IO
     };
 
     /// <summary>
@@ -44,6 +56,9 @@ namespace Intel.PerfTune.CommonDefs
         Fan_AUX = 13,
         Reserved_Fan_QST_LAST = 13, // Reserved
         Reserved_Fan_LAST = 25,
+
+        Unknown = Fan_UNKNOWN_OTHER,
+        MaximumValue = Reserved_Fan_QST_LAST,
     };
 
     [Flags]
@@ -52,7 +67,45 @@ namespace Intel.PerfTune.CommonDefs
         NoError            = 0x00,
         ErrorSending       = 0x01,
         ErrorResponse      = 0x02,
-        ErrorUnexpected    = 0x04
+        ErrorUnexpected    = 0x04,
+        HardwareException  = 0x08,  // the hardware access call failed
+        NotReady           = 0x10,  // the device was not ready for the command
+        RegisterConfirmFailed = 0x20,  // the hardware returned data that does not match
+        ErrorTypeValueTypeIsNull = 0x40,
+        ErrorTypeValueFalse = 0x80,
+
+        // no error
+        NO_ERROR = NoError,
+        NONE = NoError,
+        None = NoError,
+        OK = NoError,
+        Success = NoError,
+        ERROR_NONE = NoError,
+        NoException = NoError,
+
+        UnexpectedError = ErrorUnexpected,
+        ERROR_TYPE_UNEXPECTED = ErrorUnexpected,
+        GeneralException = ErrorUnexpected,
+        General_Exception = ErrorUnexpected,
+        HardwareSoftware = ErrorUnexpected,
+        HwOtherError = ErrorUnexpected,
+        Exception = ErrorUnexpected,
+        Error = ErrorUnexpected,
+        UNSPECIFIED_IMPLEMENTATION_ERROR = ErrorUnexpected,
+
+        UnableToExecute = HardwareException,
+        HardwareBadIo = HardwareException,
+        ERROR_TYPE_RESOURCE_NOT_AVAILABLE = HardwareException,
+
+        DeviceNotReady = NotReady,
+        HwDeviceNotReady = NotReady,
+        ERROR_TYPE_DEVICE_NOT_READY = NotReady,
+        DeviceBusy = NotReady,
+        HardwareBadParam = NotReady,
+
+        HardwareLogic = RegisterConfirmFailed,
+
+        BadValueToDeviceMessage = ErrorResponse
     }
 
     public delegate void ExceptionHandler(Exception e, object vdCmd);

@@ -401,7 +401,7 @@ namespace Intel.PerfTune.VirtualDevices
                         catch (Exception e)
                         {
                             LoggerBase<Logger>.TraceError(e.ToString());
-                            _OnItemNotSupported(message.IdOfItem);
+                            _OnItemNotSupported?.Invoke(message.IdOfItem);
                         }
                     }
 

@@ -1,11 +1,8 @@
 using Microsoft.Win32;
 using System.Diagnostics.CodeAnalysis;
 
-using Intel.PerfTune.DataGenerated;
 using Intel.PerfTune.HardwareAbstraction;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.ConfigRead;
-using Intel.PerfTune.Log;
 
 namespace Intel.PerfTune.VirtualDevices
 {
@@ -91,7 +88,7 @@ namespace Intel.PerfTune.VirtualDevices
             m_Overrides.Add(ItemId.InternalTdpSetting, myHandlers);
 
 
-            _DefaultInit(firstTime: true, postRead: true);
+            _DefaultInit(true, true, false);
 
         }
 

@@ -154,14 +154,14 @@ namespace Intel.PerfTune.VirtualDevices
     public sealed class VirtualDeviceReadCommand : BaseVirtualDeviceCommandMessage, IVirtualDeviceCommandMessage
     {
         public VirtualDeviceReadCommand(ItemId item, VirtualDeviceResponse responseMethod)
-            : base(item, VirtualDeviceCommandType.READ, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
+            : base(item, VirtualDeviceCommandType.READ_ITEM, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
 
     }
 
     public sealed class VirtualDeviceReadDerivedDependencyCommand : BaseVirtualDeviceCommandMessage, IVirtualDeviceCommandMessage
     {
         public VirtualDeviceReadDerivedDependencyCommand(ItemId item, VirtualDeviceResponse responseMethod)
-            : base(item, VirtualDeviceCommandType.READ_DERIVED_DEPENDENCIES, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
+            : base(item, VirtualDeviceCommandType.READ_DERIVED_DEPENDENCY, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
 
     }
     /// <summary>
@@ -170,7 +170,7 @@ namespace Intel.PerfTune.VirtualDevices
     public sealed class VirtualDeviceApplyCommand : BaseVirtualDeviceCommandMessage, IVirtualDeviceCommandMessage
     {
         public VirtualDeviceApplyCommand(ItemId item, VirtualDeviceResponse responseMethod, IComparable appliedSetting)
-            : base(item, VirtualDeviceCommandType.APPLY, ItemPrioritization.Prioritization.GetPriority(item), responseMethod)
+            : base(item, VirtualDeviceCommandType.APPLY_ITEM, ItemPrioritization.Prioritization.GetPriority(item), responseMethod)
         {
             m_ParameterList = new Dictionary<ItemId, IComparable>();
             m_ParameterList.Add(item, appliedSetting);
@@ -181,7 +181,7 @@ namespace Intel.PerfTune.VirtualDevices
     public sealed class VirtualDeviceCommitCommand : BaseVirtualDeviceCommandMessage, IVirtualDeviceCommandMessage
     {
         public VirtualDeviceCommitCommand(ItemId item, VirtualDeviceResponse responseMethod, IComparable commitSetting)
-            : base(item, VirtualDeviceCommandType.COMMIT, ItemPrioritization.Prioritization.GetPriority(item), responseMethod)
+            : base(item, VirtualDeviceCommandType.COMMIT_ITEM, ItemPrioritization.Prioritization.GetPriority(item), responseMethod)
         {
             m_ParameterList = new Dictionary<ItemId, IComparable>();
             m_ParameterList.Add(item, commitSetting);
@@ -195,7 +195,7 @@ namespace Intel.PerfTune.VirtualDevices
     public sealed class VirtualDeviceInitCommand : BaseVirtualDeviceCommandMessage, IVirtualDeviceCommandMessage
     {
         public VirtualDeviceInitCommand(ItemId item, VirtualDeviceResponse responseMethod)
-            : base(item, VirtualDeviceCommandType.INIT, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
+            : base(item, VirtualDeviceCommandType.INITIALIZE_ITEM, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
     }
 
     /// <summary>
@@ -204,7 +204,7 @@ namespace Intel.PerfTune.VirtualDevices
     public sealed class VirtualDeviceReadDefaultCommand : BaseVirtualDeviceCommandMessage, IVirtualDeviceCommandMessage
     {
         public VirtualDeviceReadDefaultCommand(ItemId item, VirtualDeviceResponse responseMethod)
-            : base(item, VirtualDeviceCommandType.READ_DEFAULT, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
+            : base(item, VirtualDeviceCommandType.READ_ITEM_DEFAULT, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
     }
 
     /// <summary>
@@ -213,7 +213,7 @@ namespace Intel.PerfTune.VirtualDevices
     public sealed class VirtualDeviceReadBootValueCommand : BaseVirtualDeviceCommandMessage, IVirtualDeviceCommandMessage
     {
         public VirtualDeviceReadBootValueCommand(ItemId item, VirtualDeviceResponse responseMethod)
-            : base(item, VirtualDeviceCommandType.READ_BOOT, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
+            : base(item, VirtualDeviceCommandType.READ_ITEM_VALUE_AT_BOOT, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) { m_MessageReady = true; }
     }
 
     /// <summary>
@@ -224,7 +224,7 @@ namespace Intel.PerfTune.VirtualDevices
         public VirtualDeviceCalculateDerivedValueCommand(ItemId item, 
             VirtualDeviceResponse responseMethod, 
             IDictionary<ItemId, IComparable> dependencyValues)
-            : base(item, VirtualDeviceCommandType.CALC_DERIVED, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) 
+            : base(item, VirtualDeviceCommandType.CALCULATE_DERIVED_VALUE, ItemPrioritization.Prioritization.GetPriority(item), responseMethod) 
         {
             if (ItemIdUtil.GetItemType(item) != ItemType.DerivedItem)
                 { throw new VirtualDeviceException("Attempting to create a VirtualDeviceCalculateDerivedValueCommand for an ItemId that isn't derived!"); }

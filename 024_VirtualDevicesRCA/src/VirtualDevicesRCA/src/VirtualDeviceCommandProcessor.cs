@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.ItemPrioritization;
-using Intel.PerfTune.Log;
-using Intel.Utilities.Logger;
 
 namespace Intel.PerfTune.VirtualDevices
 {

@@ -1,10 +1,7 @@
 using Microsoft.Win32;
 
-using Intel.PerfTune.DataGenerated;
 using Intel.PerfTune.HardwareAbstraction;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.ConfigRead;
-using Intel.PerfTune.Log;
 
 using Intel.PerfTune.ServerUtilities;
 using Intel.Utilities;
@@ -58,7 +55,7 @@ namespace Intel.PerfTune.VirtualDevices
                 }
             }
 
-            _DefaultInit(firstTime: true);
+            _DefaultInit(true, false, false);
         }
         #endregion
 

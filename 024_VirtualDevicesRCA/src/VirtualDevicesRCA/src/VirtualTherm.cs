@@ -1,10 +1,7 @@
 using Microsoft.Win32;
 
-using Intel.PerfTune.DataGenerated;
 using Intel.PerfTune.HardwareAbstraction;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.ConfigRead;
-using Intel.PerfTune.Log;
 
 namespace Intel.PerfTune.VirtualDevices
 {
@@ -46,7 +43,7 @@ namespace Intel.PerfTune.VirtualDevices
             }
 
 
-            _DefaultInit(firstTime: true);
+            _DefaultInit(true, false, false);
         }
 
    

@@ -2,11 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.Serialization;
-
-using Intel.PerfTune.PlatformDetection;
-using Intel.PerfTune.PerfTuneLog;
-
-using Intel.PerfTune.AutoTune.Detection;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Intel.PerfTune.AutoTune

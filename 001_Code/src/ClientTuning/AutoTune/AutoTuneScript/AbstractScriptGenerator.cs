@@ -104,7 +104,7 @@ namespace Intel.PerfTune.AutoTune
         /// <summary>
         /// Creates a stage that sets a setting from the value of another setting.
         /// </summary>
-        protected IList<IAutoTuneStage> CreateSetToItemIdStep(ItemId setting, ItemId valueSource, IComparable lowerBounds, IComparable upperBounds)
+        protected IList<IAutoTuneStage> CreateSetToItemIdStep(ItemId setting, ItemId valueSource, IComparable lowerBounds, IComparable upperBounds = null)
         {
             if (!TuningFunctions.GetSupportedItemIds().Contains(setting))
             {

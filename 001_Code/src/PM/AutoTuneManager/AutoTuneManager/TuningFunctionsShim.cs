@@ -273,7 +273,7 @@ namespace Intel.PerfTune.AutoTune
                     if (proposeErrors.Knobs.Count > 0)
                     {
                         changeList = proposeErrors.Knobs.Where(q => (knobMappings.ContainsKey(q.Key) && q.Value.Values.Proposed != null))
-                                                        .ToDictionary(r => knobMappings[r.Key], s => s.Value.Values.Proposed.Operand);
+                                                        .ToDictionary(r => knobMappings[r.Key], s => (IComparable)s.Value.Values.Proposed.Operand);
                         this.tuningInterface.Activate(overrideRTApply);
                     }
                     else
@@ -361,7 +361,7 @@ namespace Intel.PerfTune.AutoTune
                         if (proposeErrors.Knobs.Count > 0)
                         {
                             changeList = proposeErrors.Knobs.Where(q => (knobMappings.ContainsKey(q.Key) && q.Value.Values.Proposed != null))
-                                                            .ToDictionary(r => knobMappings[r.Key], s => s.Value.Values.Proposed.Operand);
+                                                            .ToDictionary(r => knobMappings[r.Key], s => (IComparable)s.Value.Values.Proposed.Operand);
                             this.tuningInterface.Activate(!apply);
                         }
                         else

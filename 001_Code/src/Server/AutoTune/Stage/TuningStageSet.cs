@@ -195,6 +195,24 @@ namespace Intel.PerfTune.AutoTune
         }
 
         /// <summary>
+        /// Create an optional tuning parameter stage that will attempt to change the setting by the specified operation,
+        /// without a stress test stage or stress testing margin.
+        /// </summary>
+        /// <param name="update_lsv">If true and the setting succeeds, the last stable value is updated with this value.</param>
+        /// <param name="is_critical">If true and the setting fails, auto tuning is immediately aborted.</param>
+        /// <param name="task_times">The normative time it takes to perform tasks like reboots.</param>
+        /// <param name="item_id">The setting that the stage is attempting to change.</param>
+        /// <param name="tuning_functions">The interface that does the hardware manipulation.</param>
+        /// <param name="operation">the operation to use (eg, AbsoluteByIndex, RelativeValues,...)</param>
+        /// <param name="offset">he offset into the parameter values where the requested value is located.</param>
+        /// <param name="SetMode">If true, the stage never sets a value smaller than oldSettingval.</param>
+        /// <param name="oldSettingval">The value of the setting before tuning (a supported value).</param>
+        public TuningStageSet(bool update_lsv, bool is_critical, NormativeTaskTimes task_times, ItemId item_id, ITuningFunctions tuning_functions, SetOperations operation, int? offset, bool SetMode = false, IComparable oldSettingval = null)
+            : this(update_lsv, is_critical, task_times, item_id, tuning_functions, operation, offset, null, null, null, true, false, SetMode ? oldSettingval : null, null)
+        {
+        }
+
+        /// <summary>
         /// Create a tuning parameter stage that will attempt to change by the specified operation
         /// (e.g. offset, absolute).  Currently, only deals with
         /// discretized values for the given ItemId.

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Threading;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Globalization;
+using Microsoft.Win32;
 using Intel.PerfTune.Instrumentation;
 using Intel.PerfTune.Instrumentation.Core;
 
@@ -15,6 +17,8 @@ namespace Intel.Utilities
     public class RegistryMonitor : IDisposable
     {
         #region Default Values
+
+        const int PollInterval = 1000;
 
         const RegistryChanges DEFAULT_FILTER = RegistryChanges.ChangeKey |
                                                RegistryChanges.ChangeAttribute |
@@ -130,6 +134,13 @@ namespace Intel.Utilities
                 startupEvent.Set();
             }
 
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                // No RegNotifyChangeKeyValue here (Mono off Windows): poll the key instead
+                PollMonitor(hKey == Native.HKEY_CURRENT_USER ? Registry.CurrentUser : Registry.LocalMachine, subKeyPath);
+                return;
+            }
+
             int retVal = Native.RegOpenKeyEx(hKey,
                                              subKeyPath,
                                              0,
@@ -175,6 +186,33 @@ namespace Intel.Utilities
             {
                 if (notifyHandle != IntPtr.Zero)
                     Native.RegCloseKey(notifyHandle);
+            }
+        }
+
+        void PollMonitor(RegistryKey root, string subKeyPath)
+        {
+            string lastState = ReadKeyState(root, subKeyPath);
+            while (!shutdownEvent.WaitOne(PollInterval))
+            {
+                string state = ReadKeyState(root, subKeyPath);
+                if (state != lastState)
+                {
+                    lastState = state;
+                    OnChanged();
+                }
+            }
+        }
+
+        static string ReadKeyState(RegistryKey root, string subKeyPath)
+        {
+            // Opened afresh each time: Mono then reloads the key, seeing changes made by other processes
+            using (RegistryKey key = root.OpenSubKey(subKeyPath))
+            {
+                if (key == null)
+                    return null;
+
+                return String.Join(";", key.GetValueNames().Select(name => name + "=" + Convert.ToString(key.GetValue(name), CultureInfo.InvariantCulture)).ToArray())
+                    + "{" + String.Join(";", key.GetSubKeyNames()) + "}";
             }
         }
 

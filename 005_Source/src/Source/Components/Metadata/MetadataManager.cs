@@ -10,7 +10,7 @@ namespace Intel.PerfTune.Metadata
   using System.Xml.Schema;
   using Intel.PerfTune.Instrumentation;
   using Intel.PerfTune.RemotingBoundary2;
-  using Microsoft.Practices.Unity;
+  using Unity;
   using System.Diagnostics.CodeAnalysis;
 
   [CLSCompliant(false)]

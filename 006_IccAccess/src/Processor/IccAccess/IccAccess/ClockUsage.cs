@@ -53,6 +53,11 @@ namespace IccAccess
         /// <summary>
         /// 27 MHz clock.
         /// </summary>
-        Mhz27 = 10
+        Mhz27 = 10,
+
+        /// <summary>
+        /// The CPU clock (the base clock).
+        /// </summary>
+        CPU = Bclk
     }
 }

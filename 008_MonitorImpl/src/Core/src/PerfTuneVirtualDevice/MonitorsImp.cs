@@ -8,6 +8,7 @@ namespace Intel.PerfTune.Monitoring
     using Intel.PerfTune.Instrumentation;
     using Intel.PerfTune.Instrumentation.Core;
     using Intel.PerfTune.RemotingBoundary2;
+    using IMonitor = Intel.PerfTune.RemotingBoundary2.IMonitor;
     using Intel.PerfTune.ServerUtilities;
     using Intel.PerfTune.VirtualDevices;
     using Intel.Utilities;

@@ -32,8 +32,11 @@ namespace Intel.PerfTune.Config
             Thermals_TempMonitor_QstAbsolute_RangeMax,
 
             Thermals_TempInputRelativeHecetaRangeMax,
-            Thermals_TempInputAbsoluteHecetaRangeMax
+            Thermals_TempInputAbsoluteHecetaRangeMax,
 
+            // limits of a fan controller's duty cycle (ManualTuneConfig.FanControllerLimits)
+            LowerLimit = Thermals_FanController_DutyCycle_Min,
+            UpperLimit = Thermals_FanController_DutyCycle_Max
         }
     }
 }

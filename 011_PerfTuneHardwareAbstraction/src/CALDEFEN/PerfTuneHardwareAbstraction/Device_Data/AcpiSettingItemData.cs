@@ -45,10 +45,19 @@ namespace Intel.PerfTune.DeviceData
         /// <param name="rebootRequired">true if a reboot request is pending for the setting item, false otherwise.</param>
         public AcpiSettingItemData(ItemId itemId, Intel.PerfTune.HardwareAbstraction.DeviceType devType, byte implType,
             bool valueWritable, bool rebootRequired) : 
-            base(itemId, valueWritable, rebootRequired)
+            base(itemId, valueWritable, rebootRequired, SettingModes.Discrete)
         {
             ImplementationType = implType;
             DeviceType = devType;
+        }
+
+        /// <summary>
+        /// Make an AcpiSettingItemData clone.
+        /// </summary>
+        /// <returns>copy of item data</returns>
+        public override object Clone()
+        {
+            return new AcpiSettingItemData(IdOfItem, DeviceType, ImplementationType, IsValueWritable, IsRebootRequired);
         }
 
         /// <summary>

@@ -16,6 +16,11 @@ namespace Intel.PerfTune.DeviceData
         {
         }
 
+        public override object Clone()
+        {
+            return new RealTimeTurboItemData(IdOfItem);
+        }
+
         #region Comparison, Hardware interaction
         /// <summary>
         /// See GetValueFromData

@@ -6,7 +6,7 @@ using Intel.PerfTune.DriverWrappers;
 
 namespace Intel.PerfTune.HardwareAbstraction
 {
-    public class SmbusBlockReadCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage
+    public class SmbusBlockReadCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         /// <summary>
         /// C'tor

@@ -6,7 +6,7 @@ using Intel.PerfTune.DriverWrappers;
 
 namespace Intel.PerfTune.HardwareAbstraction
 {
-    public class SmbusByteReadCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage
+    public class SmbusByteReadCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         /// <summary>
         /// C'tor

@@ -6,7 +6,7 @@ using Intel.PerfTune.DriverWrappers;
 
 namespace Intel.PerfTune.HardwareAbstraction
 {
-    public class SmbusByteReadModifyWriteCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage
+    public class SmbusByteReadModifyWriteCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         /// <summary>
         /// C'tor

@@ -6,7 +6,7 @@ using Intel.PerfTune.DriverWrappers;
 
 namespace Intel.PerfTune.HardwareAbstraction
 {
-    public class SmbusWordReadCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage
+    public class SmbusWordReadCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         /// <summary>
         /// C'tor

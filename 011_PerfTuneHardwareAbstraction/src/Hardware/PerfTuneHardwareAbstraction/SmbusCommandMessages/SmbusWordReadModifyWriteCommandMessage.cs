@@ -6,7 +6,7 @@ using Intel.PerfTune.DriverWrappers;
 
 namespace Intel.PerfTune.HardwareAbstraction
 {
-    public class SmbusWordReadModifyWriteCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage
+    public class SmbusWordReadModifyWriteCommandMessage : BaseSmbusCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         /// <summary>
         /// C'tor

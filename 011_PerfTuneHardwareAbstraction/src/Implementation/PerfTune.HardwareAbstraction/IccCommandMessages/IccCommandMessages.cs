@@ -87,7 +87,7 @@ namespace Intel.PerfTune.HardwareAbstraction
     /// <summary>
     /// Command message used to write ICC hardware values (frequency).
     /// </summary>
-    public class IccWriteCommandMessage : BaseIccCommandMessage, IHardwareCommandMessage
+    public class IccWriteCommandMessage : BaseIccCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         /// <summary>
         /// Clock setting to send to ICC.
@@ -187,7 +187,7 @@ namespace Intel.PerfTune.HardwareAbstraction
     /// <summary>
     /// Command message used to read ICC hardware values (frequency).
     /// </summary>
-    public class IccReadCommandMessage : BaseIccCommandMessage, IHardwareCommandMessage
+    public class IccReadCommandMessage : BaseIccCommandMessage, IHardwareCommandMessage, IHardwareCommandProcessor
     {
         #region constructors
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.HardwareAbstraction;
-using Intel.PerfTune.Logging;
 using Intel.PerfTune.DeviceData.Thermals;
 using Intel.Utilities;
 

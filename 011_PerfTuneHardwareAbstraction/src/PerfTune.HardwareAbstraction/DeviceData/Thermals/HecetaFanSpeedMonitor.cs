@@ -2,7 +2,6 @@ using System;
 
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.HardwareAbstraction;
-using Intel.PerfTune.Logging;
 
 namespace Intel.PerfTune.DeviceData
 {

@@ -1,6 +1,5 @@
 using System;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.Utilities;
 using IccAccess;
 using Intel.GenericParameters;
 

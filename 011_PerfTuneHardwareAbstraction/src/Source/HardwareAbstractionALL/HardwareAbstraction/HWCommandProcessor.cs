@@ -1,6 +1,4 @@
-using Intel.PerfTune.Utilities;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.Log;
 
 namespace Intel.PerfTune.HardwareAbstraction
 {

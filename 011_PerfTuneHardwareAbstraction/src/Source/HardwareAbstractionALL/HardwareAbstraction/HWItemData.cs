@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.Log;
-using Intel.PerfTune.Utilities;
 using Intel.PerfTune.DeviceData;
 using Intel.GenericParameters;
 using Intel.GenericParameters.Input;

@@ -1,8 +1,6 @@
 using IccAccess;
-using Intel.PerfTune.Utilities;
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.DeviceData;
-using Intel.PerfTune.Log;
 using Intel.GenericParameters;
 using Intel.GenericParameters.Input;
 using Intel.GenericParameters.ReadOnly;
@@ -23,5 +21,19 @@ namespace Intel.PerfTune.HardwareAbstraction
         PCH,
         CPU_PLL,
         CPU_IO,
+
+        // names used by device detection (the voltage items of the ItemId each one is keyed by)
+        pcVccVolt = CPU,
+        pcVsaVolt = MCH,
+        pcEdramVolt = FSB,
+        pcCcmVolt = ICH,
+        pcCmVolt = MEMORY,
+        pcDimmVolt = IOH,
+        pcVccPCoreVolt = QPI,
+        pcVccPGtVolt = UNCORE,
+        pcVccPLlcVolt = CPU_VOLTAGE_OFFSET,
+        pcVccPMemVolt = PCH,
+        pcVccPSaVolt = CPU_PLL,
+        pcCcmExtVolt = CPU_IO,
     }
 }

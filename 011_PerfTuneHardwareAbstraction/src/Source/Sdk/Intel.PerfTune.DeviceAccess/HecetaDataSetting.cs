@@ -148,7 +148,7 @@ namespace Intel.PerfTune.DeviceData
         /// Values supported by this setting.
         /// </summary>
         public ReadOnlyCollection<T> SupportedValues { get { return m_SupportedValues.AsReadOnly(); } }
-        ReadOnlyCollection<IComparable> IInitializedDiscreteSetting.SupportedValues { get { return SupportedValues.CopyCollection<IComparable, T>().AsReadOnly(); } }
+        ReadOnlyCollection<IComparable> IInitializedDiscreteSetting.SupportedValues { get { return TypeHelperFunctions.CopyCollection<IComparable, T>(SupportedValues).AsReadOnly(); } }
 
         void IInitializedDiscreteSetting.UnionSupportedValues(ReadOnlyCollection<IComparable> values) { throw new Exception("This function is not supported by this implementation."); }
 

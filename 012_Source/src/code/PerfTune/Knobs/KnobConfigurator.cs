@@ -9,7 +9,7 @@ using Intel.PerfTune.Metadata;
 using Intel.PerfTune.RemotingBoundary2;
 using Intel.PerfTune.ServerUtilities;
 using Intel.Utilities;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Intel.PerfTune.Knobs
 {

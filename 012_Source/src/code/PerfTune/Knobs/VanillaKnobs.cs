@@ -5,6 +5,7 @@ using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.Instrumentation;
 using Intel.PerfTune.Instrumentation.Core;
 using Intel.PerfTune.RemotingBoundary2;
+using IMonitor = Intel.PerfTune.RemotingBoundary2.IMonitor;
 using Intel.PerfTune.ServerUtilities;
 using Intel.Utilities;
 using System.Diagnostics;

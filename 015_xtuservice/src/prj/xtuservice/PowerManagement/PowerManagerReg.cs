@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using Intel.PerfTune.RemotingBoundary2;
 using Microsoft.Win32;
 using Intel.PerfTune.Instrumentation;
+using Intel.PerfTune.Instrumentation.Core;
 using Intel.Utilities;
 
 namespace Intel.PerfTune.Power
@@ -48,8 +49,9 @@ namespace Intel.PerfTune.Power
         {
             if (registryKey != null)
             {
-                PowerMode = (PowerModeInfo)registryKey.GetValue(VAL_NAME_POWERMODE, 0);
-                BatteryState = (BatteryStateInfo)registryKey.GetValue(VAL_NAME_BATTERYSTATE, 0);
+                // Read by name: under Mono, closing any handle on the key also invalidates registryKey
+                PowerMode = (PowerModeInfo)Registry.GetValue(registryKey.Name, VAL_NAME_POWERMODE, 0);
+                BatteryState = (BatteryStateInfo)Registry.GetValue(registryKey.Name, VAL_NAME_BATTERYSTATE, 0);
             }
         }
 

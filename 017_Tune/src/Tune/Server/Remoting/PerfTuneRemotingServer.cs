@@ -47,7 +47,7 @@ namespace Intel.PerfTune.RemotingServer
 			catch (Exception ex)
 			{
 				success = false;
-				throw new ApplicationException("Remoting Server failed to create/register remoting channels", ex);
+				Logger.TraceError("Remoting Server failed to create/register remoting channels: {0}", ex);
 			}
 			finally
 			{
@@ -223,8 +223,11 @@ namespace Intel.PerfTune.RemotingServer
 				channelProperties[PerfTuneChannelConfig.typeFilterLevel] = PerfTuneChannelConfig.typeFilterLevelValue;
 				channelProperties["exclusiveAddressUse"] = false;
 
-				BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider(channelProperties, null);
-				BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider(channelProperties, null);
+				// the formatters get only their own property: Mono refuses properties a formatter does not know
+				ListDictionary formatterProperties = new ListDictionary();
+				formatterProperties[PerfTuneChannelConfig.typeFilterLevel] = PerfTuneChannelConfig.typeFilterLevelValue;
+				BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
+				BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider(formatterProperties, null);
 				IpcChannel channel = new IpcChannel(channelProperties, clientProvider, serverProvider);
 				ChannelServices.RegisterChannel(channel, Boolean.Parse(PerfTuneChannelConfig.SecureValue));
 				m_Channels.Add(channel);
@@ -593,6 +596,7 @@ namespace Intel.PerfTune.RemotingServer
 
 		void IPerfTuneInitializer.CompleteInitialization()
 		{
+			Logger.Trace("PerfTuneRemotingServer->CompleteInitialization: Initialization complete.");
 			// clear the initProgress list if we're all done; we won't need it any more
 			lock (this.initProgress)
 			{
@@ -640,6 +644,7 @@ namespace Intel.PerfTune.RemotingServer
 
 		void IPerfTuneInitializer.UpdateProgress(string progress)
 		{
+			Logger.Trace("PerfTuneRemotingServer->UpdateProgress: {0}", progress);
 			// add the information
 			lock (this.initProgress)
 			{
@@ -684,6 +689,7 @@ namespace Intel.PerfTune.RemotingServer
 
 		void IPerfTuneInitializer.UpdateError(string error)
 		{
+			Logger.TraceError("PerfTuneRemotingServer->UpdateError: {0}", error);
 			// add the information
 			lock (this.initErrors)
 			{

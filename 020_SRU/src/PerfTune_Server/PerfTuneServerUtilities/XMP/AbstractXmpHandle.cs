@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Intel.PerfTune.DriverWrappers;
-using Intel.PerfTune.Logging;
 using Intel.PerfTune.ServerUtilities.XMP;
 
 namespace Intel.PerfTune.ServerUtilities.XMP

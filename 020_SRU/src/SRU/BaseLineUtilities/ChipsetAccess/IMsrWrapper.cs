@@ -1,6 +1,5 @@
 using System;
 
-using Intel.PerfTune.UniSystemWrapper;
 
 
 namespace Intel.PerfTune.ServerUtilities

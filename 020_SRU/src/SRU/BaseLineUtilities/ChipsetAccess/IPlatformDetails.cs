@@ -1,4 +1,3 @@
-using Intel.PerfTune.UniSystemWrapper;
 
 
 namespace Intel.PerfTune.ServerUtilities

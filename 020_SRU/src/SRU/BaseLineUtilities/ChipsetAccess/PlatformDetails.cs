@@ -1,4 +1,3 @@
-using Intel.PerfTune.UniSystemWrapper;
 
 
 namespace Intel.PerfTune.ServerUtilities
@@ -8,7 +7,10 @@ namespace Intel.PerfTune.ServerUtilities
         UNDEFINED = 0,
         PCI,
         HostClockFrequency, // 2
-        PCIe     // 3
+        PCIe,    // 3
+
+        HCF = HostClockFrequency,
+        PCIE = PCIe
     }
 
     public enum ChipsetType : uint
@@ -17,7 +19,12 @@ namespace Intel.PerfTune.ServerUtilities
         TYLERSBURG = 1, // = 1
         X58 = TYLERSBURG,
         IBEX_PEAK,  // = 2
-        COUGAR_POINT   // = 3
+        COUGAR_POINT,   // = 3
+
+        IOH = TYLERSBURG,
+        Five_Series = IBEX_PEAK,
+        Six_Series = COUGAR_POINT,
+        PCH = COUGAR_POINT
     }
 
     // MSRs that we may want to read or manipulate directly and are 64-bit. See the processor's EDS for
@@ -86,6 +93,29 @@ namespace Intel.PerfTune.ServerUtilities
         GfxCoreEnergyCount,// MSR == 0x00000640 ReadMsr(msr, &ulMSR)
 
         PowerLimitEnable,//     MSR == 0x00000065F AND  = 0xFFFFFFFFFFFEFFFF, OR   = (ulong)(bPowerLimitEnable ? 0x1L << 16 : 0x0)
-        TurboPowerLimit //      MSR == 0x00000065F AND   = 0xFFFFFFFEFFFF0000, OR    = (ulong)(bTurboPowerLimit & 0xFFFF)
+        TurboPowerLimit, //      MSR == 0x00000065F AND   = 0xFFFFFFFEFFFF0000, OR    = (ulong)(bTurboPowerLimit & 0xFFFF)
+
+        // MSR names of the processor item detection
+        MISC_ENABLE_MSR = TurboModeEnable,
+        TURBO_RATIO_LIMIT_MSR = TurboMode1CoreRatioLimit,
+        TURBO_RATIO_LIMIT_2_MSR = TurboMode2CoreRatioLimit,
+        TURBO_RATIO_LIMIT_3_MSR = TurboMode3CoreRatioLimit,
+        TURBO_RATIO_LIMIT_4_MSR = TurboMode4CoreRatioLimit,
+        TURBO_RATIO_LIMIT_5_MSR = TurboMode5CoreRatioLimit,
+        TURBO_RATIO_LIMIT_6_MSR = TurboMode6CoreRatioLimit,
+        HWP_REQUEST_MSR = TurboModeCurrentMaxValue,
+        HWP_REQUEST_PERFORMANCE_MSR = TurboModePowerMaxValue,
+        HWP_CAPABILITIES_MSR = MaxNonTurboRatio,
+        MSR_RAPL_POWER_UNIT = PkgExtWinTdpLimit,
+        MSR_DRAM_POWER_LIMIT = PkgShortWinTdpLimit,
+        MSR_PACKAGE_POWER_LIMIT = PkgShortWinTdpEnable,
+        MSR_DRAM_POWER_LIMIT_LOCK = PkgExtWinTdpEnable,
+        MSR_POWER_CTL = PkgTurboPowerLimitLock,
+        MSR_PP0_POWER_LIMIT = IACoreTurboPowerLimitMax,
+        MSR_PP0_TIME_WINDOW = IACorePowerLimitTime,
+        MSR_PP0_POWER_LIMIT_LOCK = IACoreTurboPowerLimitLock,
+        MSR_PP1_POWER_LIMIT = GfxCoreTurboPowerLimitMax,
+        MSR_PP1_TIME_WINDOW = GfxCorePowerLimitTime,
+        MSR_PACKAGE_POWER_LIMIT_UNIT = GfxCoreTurboPowerLimitLock
     };
 }

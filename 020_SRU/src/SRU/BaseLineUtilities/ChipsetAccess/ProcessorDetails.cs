@@ -66,7 +66,11 @@ namespace Intel.PerfTune.ServerUtilities
         None = 0x00,
         Nehalem = 0x01,
         Sandybridge = 0x02,
-        IvyBridge = 0x03 // AKA Arclight...
+        IvyBridge = 0x03, // AKA Arclight...
+        Haswell = 0x04,
+        IntelXeonE5Family = 0x05,
+
+        WESTMERE = Nehalem
     }
 
     public enum ProcessorDataType
@@ -116,6 +120,29 @@ namespace Intel.PerfTune.ServerUtilities
         PROCESSOR_IACORE_CURRENT_LOCKED = 0x2b,
         PROCESSOR_GFXCORE_CURRENT_LIMIT = 0x2c,
         PROCESSOR_GFXCORE_CURRENT_LOCKED = 0x2d,
-        PROCESSOR_OVERCLOCKING_BINS = 0x2e
+        PROCESSOR_OVERCLOCKING_BINS = 0x2e,
+
+        // data type names of the processor item detection
+        ProcessorModeActivate = PROCESSOR_TURBO_MODE_ENABLE,
+        ProcessorModeMaxRatio1 = PROCESSOR_TURBO_MODE_ONE_CORE_MAX_RATIO,
+        ProcessorModeMaxRatio2 = PROCESSOR_TURBO_MODE_TWO_CORE_MAX_RATIO,
+        ProcessorModeMaxRatio3 = PROCESSOR_TURBO_MODE_THREE_CORE_MAX_RATIO,
+        ProcessorModeMaxRatio4 = PROCESSOR_TURBO_MODE_FOUR_CORE_MAX_RATIO,
+        ProcessorModeMaxRatio5 = PROCESSOR_TURBO_MODE_FIVE_CORE_MAX_RATIO,
+        ProcessorModeMaxRatio6 = PROCESSOR_TURBO_MODE_SIX_CORE_MAX_RATIO,
+        PreferredEnhancedProcessorMode = PROCESSOR_TURBO_MODE_CURRENT_MAX,
+        PreferredProcessorPerformance = PROCESSOR_TURBO_MODE_POWER_MAX,
+        ProcessorModeRangePreference = PROCESSOR_MAX_NON_TURBO_RATIO,
+        PkgPowerLimit = PROCESSOR_PACKAGE_EXT_POWER_LIMIT,
+        DramDomainPowerLimit = PROCESSOR_PACKAGE_SHORT_POWER_LIMIT,
+        PkgTdpLocked = PROCESSOR_PACKAGE_SHORT_POWER_ENABLED,
+        DramDomainPowerLimitLocked = PROCESSOR_PACKAGE_EXT_POWER_ENABLED,
+        PkgPowerLimitLocked = PROCESSOR_PACKAGE_LOCK,
+        CoreVoltageModeLimit = PROCESSOR_IACORE_POWER_LIMIT,
+        CoreVoltageTimeWindow = PROCESSOR_IACORE_TIME_WINDOW,
+        CoreVoltagePowerLimitDomainLocked = PROCESSOR_IACORE_LOCKED,
+        GfxSubsystemPowerLimit = PROCESSOR_GFXCORE_POWER_LIMIT,
+        GfxTimeWindow = PROCESSOR_GFXCORE_TIME_WINDOW,
+        GfxPowerLimitDomainLocked = PROCESSOR_GFXCORE_LOCKED
     }
 }

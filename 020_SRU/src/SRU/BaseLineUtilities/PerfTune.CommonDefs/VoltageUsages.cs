@@ -32,6 +32,25 @@ namespace Intel.PerfTune.CommonDefs
         Voltage_IOH_VCC = 23,   // Server Processor (Nehalem-EP) Power Supplies
         Voltage_PCH_VCC = 24,   // Desktop Ivy Bridge Power Supplies, visible currently in EFI only
 
-        Reserved_Voltage_LAST = 25
+        Reserved_Voltage_LAST = 25,
+
+        // the power supply lines, as listed above
+        PowerDefaultLine1 = Voltage_12,
+        PowerDefaultLine2 = Voltage_NEG_12,
+        PowerDefaultLine3 = Voltage_5,
+        PowerDefaultLine4 = Voltage_5_BACKUP,
+        PowerDefaultLine5 = Voltage_NEG_5,
+        PowerDefaultLine6 = Voltage_3P3,
+        PowerDefaultLine7 = Voltage_2P5,
+        PowerDefaultLine8 = Voltage_1P5,
+        PowerDefaultLine9 = Voltage_CPU1_VCCP,
+        PowerDefaultLine10 = Voltage_CPU2_VCCP,
+        PowerDefaultLine11 = Voltage_CPU3_VCCP,
+        PowerDefaultLine12 = Voltage_CPU4_VCCP,
+        Vcc = Voltage_3P3,
+        Vccp = Voltage_CPU1_VCCP,
+        Vccsa = Voltage_UNCORE,
+        Vsus = Voltage_3P3_STANDBY,
+        Max = Reserved_Voltage_LAST
     }
 }

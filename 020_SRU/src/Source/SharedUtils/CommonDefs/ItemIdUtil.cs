@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Properties = Intel.PerfTune.ServerUtilities.Properties;
 using Intel.Utilities;
@@ -14,17 +15,12 @@ namespace Intel.PerfTune.CommonDefs
     {
         public static string GetNonReservedName(ItemId item_id)
         {
-            if (item_id.ToString().StartsWith("RESERVED"))
-            {
-                var names = Enum.GetNames(typeof(ItemId)).ToList();
-                var result = names.Where((n, i) => Enum.GetValues(typeof(ItemId)).GetValue(i).Equals(item_id))
-                    .FirstOrDefault(n => !n.StartsWith("RESERVED"));
-                return result ?? Enum.GetName(typeof(ItemId), item_id);
-            }
-            else
-            {
-                return Enum.GetName(typeof(ItemId), item_id);
-            }
+            // An item has several names (RESERVED_ range bounds, names other parts use); its own name
+            // is the first declared one that is not RESERVED_.
+            var names = typeof(ItemId).GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Where(f => item_id.Equals(f.GetValue(null))).Select(f => f.Name).ToList();
+            var result = names.FirstOrDefault(n => !n.StartsWith("RESERVED"));
+            return result ?? names.FirstOrDefault() ?? Enum.GetName(typeof(ItemId), item_id);
         }
 
         public static string GetLocalizedItemIdString(ItemId item_id)
@@ -693,7 +689,7 @@ namespace Intel.PerfTune.CommonDefs
                     item_name.AppendFormat(Properties.Resources.ItemId_xx_VOLTAGE_MONITOR, Properties.Resources.Component_PCH);
                     break;
                 default:
-                    item_name.Append(item_id.ToString());
+                    item_name.Append(GetNonReservedName(item_id));
 
                     if (log_errors)
                     {
@@ -748,6 +744,7 @@ namespace Intel.PerfTune.CommonDefs
                 case (ItemId.TURBO_MODE_FIVE_CORE_MAX_RATIO):
                 case (ItemId.TURBO_MODE_SIX_CORE_MAX_RATIO):
                 case (ItemId.TURBO_MODE_PACKAGE_SHORT_POWER_MAX):
+                case (ItemId.TURBO_MODE_PACKAGE_SHORT_TIME_WINDOW):
                 case (ItemId.TURBO_MODE_PACKAGE_EXTENDED_POWER_MAX):
                 case (ItemId.TURBO_MODE_IACORE_POWER_MAX):
                 case (ItemId.TURBO_MODE_IACORE_TIME_WINDOW):
@@ -776,6 +773,7 @@ namespace Intel.PerfTune.CommonDefs
                 case (ItemId.CPU_IO_VOLTAGE):
                 case (ItemId.RESERVED_DERIVED_START):
                 case (ItemId.SYSTEM_BUS_SPEED_MONITOR):
+                case (ItemId.NON_TURBO_SPEED_MONITOR):
                 case (ItemId.MAX_TURBO_SPEED_MONITOR):
                 case (ItemId.MEMORY_FREQUENCY_MONITOR):
                 case (ItemId.QPI_FREQUENCY_MONITOR):

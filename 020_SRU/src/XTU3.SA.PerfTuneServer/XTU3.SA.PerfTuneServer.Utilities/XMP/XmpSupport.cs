@@ -195,6 +195,7 @@ namespace Intel.PerfTune.ServerUtilities.XMP
                 case Platform.HASWELL:
                     MCLK = 100.00f;
                     break;
+                case Platform.Sandybridge:
                 case Platform.IVYBRIDGE:
                     MCLK = 133.33f;
                     break;

@@ -12,7 +12,6 @@ using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.HardwareAbstraction;
 using Intel.Utilities;
 using Intel.PerfTune.Instrumentation.Core;
-using Intel.PerfTune.CommonDefs.EventData;
 using Intel.PerfTune.Instrumentation;
 
 namespace Intel.PerfTune.VirtualDevices

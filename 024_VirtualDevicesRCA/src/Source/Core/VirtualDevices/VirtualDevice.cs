@@ -1,12 +1,8 @@
 using Intel.PerfTune.HardwareAbstraction;
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.DeviceData;
-using Utilities;
 using System.Collections.Generic;
-using Intel.PerfTune.UIServer;
 using System;
-using Intel.PerfTune.Logging;
-using Intel.PerfTune.Json;
 
 namespace Intel.PerfTune.VirtualDevices
 {

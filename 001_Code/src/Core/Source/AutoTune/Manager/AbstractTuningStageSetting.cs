@@ -1,14 +1,8 @@
 using System;
 using Intel.Utilities;
-using Intel.Watchdog;
-using Intel.PerfTune.BuildSupport;
 using Intel.PerfTune.CommonDefs;
-using Intel.PerfTune.Debugging;
-using Intel.PerfTune.Remoting;
 using Intel.GenericParameters.Input;
-using Intel.PerfTune.GenericPlugins;
 using Intel.GenericParameters.ReadOnly;
-using Intel.GenericParameters.Input.ObservableSetting;
 
 namespace Intel.PerfTune.AutoTune
 {

@@ -223,7 +223,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                 throw new DeviceNotPresentException("SMBus(Heceta) is not available");
 
             if (config == null)
-                m_Config = new ManualTuneConfig(isConfigFileRequired: false);
+                m_Config = new ManualTuneConfig(false);
             else
                 m_Config = config;
 
@@ -689,7 +689,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                         {
                             string errorString = string.Format("Error determining valid temperature range values for zone {0} - {1}", i.ToString(), messageString);
                             Exception exception = new Exception(messageString);
-                            ExceptionHandling.Log(EventLogEntryType.Error, errorString, exception);
+                            ExceptionHandling.Log(EventLogEntryType.Error, errorString, exception, ExceptionHandling.DefaultAppName, ExceptionHandling.DefaultFileName);
                         }
                     }
 

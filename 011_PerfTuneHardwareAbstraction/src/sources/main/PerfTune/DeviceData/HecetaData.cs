@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.Instrumentation.Core;
-using Intel.PerfTune.Instrumentation.CacheModeling;
 using Intel.GenericParameters.ReadOnly;
 using Intel.GenericParameters.Input;
 using Intel.PerfTune.HardwareAbstraction;

@@ -8,7 +8,7 @@ namespace Intel.PerfTune.Power
         [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
         public static IPowerManager CreateInstance()
         {
-            return new PowerManagerOS();
+            return PowerManagerReg.IsEnabled ? (IPowerManager)new PowerManagerReg() : new PowerManagerOS();
         }
     }
 }

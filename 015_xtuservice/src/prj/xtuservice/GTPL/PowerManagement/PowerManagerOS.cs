@@ -1,4 +1,6 @@
+using System;
 using Intel.PerfTune.Instrumentation;
+using Intel.PerfTune.Instrumentation.Core;
 using Intel.PerfTune.RemotingBoundary2;
 using WF = System.Windows.Forms;
 
@@ -13,8 +15,17 @@ namespace Intel.PerfTune.Power
 
         protected void Update()
         {
-            WF.PowerLineStatus powerLineStatus = WF.SystemInformation.PowerStatus.PowerLineStatus;
-            WF.BatteryChargeStatus batteryStatus = WF.SystemInformation.PowerStatus.BatteryChargeStatus;
+            WF.PowerLineStatus powerLineStatus = WF.PowerLineStatus.Unknown;
+            WF.BatteryChargeStatus batteryStatus = WF.BatteryChargeStatus.Unknown;
+            try
+            {
+                powerLineStatus = WF.SystemInformation.PowerStatus.PowerLineStatus;
+                batteryStatus = WF.SystemInformation.PowerStatus.BatteryChargeStatus;
+            }
+            catch (Exception ex) // Mono's Windows Forms has no power status (and needs a display)
+            {
+                Logger.TraceError("Cannot read the power status: {0}", ex.Message);
+            }
 
             switch (powerLineStatus)
             {

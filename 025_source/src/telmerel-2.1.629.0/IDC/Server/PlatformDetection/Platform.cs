@@ -2,6 +2,10 @@ namespace Intel.PlatformDetection {
 	public enum Platform {
 		Nehalem,
 		Sandybridge,
-		Unknown
+		Unknown,
+		IVYBRIDGE,
+		HASWELL,
+		N450,
+		Server
 	}
 }

@@ -9,7 +9,6 @@ using Intel.Utilities;
 using Intel.PerfTune.Instrumentation;
 using Intel.PerfTune.Instrumentation.Core;
 using Intel.PerfTune.DriverWrappers;
-using Intel.PerfTune.Common;
 
 namespace Intel.PerfTune.DeviceData.Thermals
 {
@@ -638,8 +637,8 @@ namespace Intel.PerfTune.DeviceData.Thermals
                 }
                 catch (Exception ex)
                 {
-                    CommonLogger.TraceError("Issues detected during ACPI thermal initialization");
-                    CommonLogger.TraceError(ex.ToString());
+                    LoggerBase<Logger>.TraceError("Issues detected during ACPI thermal initialization");
+                    LoggerBase<Logger>.TraceError(ex.ToString());
                     TheAcpiThermalInfo = null;
                 }
             }

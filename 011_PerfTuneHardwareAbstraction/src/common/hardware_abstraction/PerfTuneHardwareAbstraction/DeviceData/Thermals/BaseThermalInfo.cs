@@ -4,7 +4,6 @@ using System.Linq;
 
 using Intel.PerfTune.CommonDefs;
 using Intel.PerfTune.Config;
-using Intel.Utilities.EventLogWrapper;
 
 namespace Intel.PerfTune.DeviceData.Thermals
 {

@@ -1165,7 +1165,7 @@ namespace Intel.PerfTune.DeviceData
             for (uint i = 0; i < m_SmbusVoltageDevices[voltageType].SettingsEntryCount; ++i)
             {
                 settingsData = new SmbusSettingsInitData<ushort>();
-                m_SmbusVoltageDevices[voltageType].GetByteSettingEntryEx(i, out setting, out cmdWord, out baseIndexMask, out indexNotmask, out indexSetting);
+                m_SmbusVoltageDevices[voltageType].GetWordSettingEntryEx(i, out setting, out cmdWord, out baseIndexMask, out indexNotmask, out indexSetting);
                 byte[] cmdWordC = new byte[cmdWord.Length];
                 ushort[] baseIndexMaskC = new ushort[baseIndexMask.Length];
                 ushort[] indexNotmaskC = new ushort[indexNotmask.Length];
@@ -1205,7 +1205,7 @@ namespace Intel.PerfTune.DeviceData
             // Hw Controlled Mode entry only if needed.
             if (m_SmbusVoltageDevices[voltageType].SupportsHardwareControlledMode != 0)
             {
-                m_SmbusVoltageDevices[voltageType].GetWordHwControlledModeEntry(out setting, out cmdWord, out baseIndexMask, out indexNotmask, out indexSetting);
+                m_SmbusVoltageDevices[voltageType].GetByteHwControlledModeEntry(out setting, out cmdWord, out baseIndexMask, out indexNotmask, out indexSetting);
                 settingsData = new SmbusSettingsInitData<byte>();
                 byte[] cmdWordC = new byte[cmdWord.Length];
                 byte[] baseIndexMaskC = new byte[baseIndexMask.Length];

@@ -1,0 +1,7 @@
+namespace PerfTuneCommon.DataClasses
+{
+    /// <summary>
+    /// Handles a change of monitor data
+    /// </summary>
+    public delegate void MonitorDataChangedHandler(object sender, MonitorDataEventArgs e);
+}

@@ -1,0 +1,11 @@
+namespace Intel.XTU.Common.Watchdog
+{
+    /// <summary>
+    /// Whether the watchdog timer is counting down.
+    /// </summary>
+    public enum StateEnum
+    {
+        Stopped,
+        Running
+    }
+}
