@@ -48,7 +48,7 @@ namespace PerfTune.Tests
         [Fact]
         public void Graphics_Program_Loads_The_Processor_For_The_Time_Asked()
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GraphicsStressTest.exe");
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(StressProgramTests).Assembly.Location), "GraphicsStressTest.exe");
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" time 2") { UseShellExecute = false };
             var watch = Stopwatch.StartNew();
             using (var process = Process.Start(start))

@@ -11,6 +11,7 @@ namespace PerfTune.Tests
 
     public class Thing : IThing { }
 
+    [Collection("Alone")]
     public class UtilitiesTests
     {
         [Fact]

@@ -13,6 +13,7 @@ namespace Intel.PerfTune.Profiles
     /// </summary>
     public class ProfileRule : MarshalByRefObject, IRule, IDisposable
     {
+        private static readonly object conditionTypesLock = new object();
         private static Dictionary<string, Type> conditionTypes;
 
         private readonly Dictionary<string, string> conditions = new Dictionary<string, string>();
@@ -149,7 +150,7 @@ namespace Intel.PerfTune.Profiles
         /// </summary>
         private static ICondition CreateCondition(string name)
         {
-            lock (typeof(ProfileRule))
+            lock (conditionTypesLock)
             {
                 if (conditionTypes == null)
                 {

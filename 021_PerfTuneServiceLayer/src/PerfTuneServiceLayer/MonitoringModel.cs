@@ -260,6 +260,7 @@ namespace PerfTuneServiceLayer
             }
             this.isThreadRunning = false;
             this.pollingThread.Join();
+            this.pollingThread = null;
         }
 
         private void AttemptRestorePerfmon()

@@ -5,13 +5,13 @@ namespace Intel.PerfTune.Instrumentation
     using System.IO;
 
     /// <summary>
-    /// Creates the log of a trace provider: a text file named after the provider, beside the program.
+    /// Creates the log of a trace provider: a text file named after the provider, beside this library.
     /// </summary>
     public static class LoggerFactory
     {
         public static ILog CreateLogger(ILoggerInfo info)
         {
-            return new FileLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, info.ProviderName + ".log"));
+            return new FileLog(Path.Combine(Path.GetDirectoryName(typeof(LoggerFactory).Assembly.Location), info.ProviderName + ".log"));
         }
 
         private class FileLog : ILog

@@ -17,9 +17,9 @@ namespace Intel.PerfTune.Testing
     internal abstract class ProgramTestOperation : ITestOperation
     {
         /// <summary>
-        /// The folder the stress programs are found in: the service's own.
+        /// The folder the stress programs are found in: the service's own, where its library is.
         /// </summary>
-        private static readonly string ProgramDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string ProgramDirectory = Path.GetDirectoryName(typeof(ProgramTestOperation).Assembly.Location);
 
         /// <summary>
         /// The test parameter holding the lowest processor speed the test accepts.
