@@ -109,9 +109,10 @@ namespace PerfTuneExample
             Console.WriteLine("{0} ({1}, {2}): active {3}, proposed {4}, default {5}{6}{7}", control.Id, control.Name, control.Category,
                 control.ActiveValue.Display, control.ProposedValue.Display, control.DefaultValue.Display,
                 control.IsSettable ? ", settable" : string.Empty, control.IsRebootRequired ? ", reboot required" : string.Empty);
-            if (control.PossibleValues.Count > 0)
+            List<string> values = control.PossibleValues.Select(v => v.RawValue.ToString(CultureInfo.InvariantCulture) + "=" + v.Display).ToList();
+            if (values.Count > 0)
             {
-                Console.WriteLine("    values: " + string.Join(" ", control.PossibleValues.Select(v => v.RawValue.ToString(CultureInfo.InvariantCulture) + "=" + v.Display)));
+                Console.WriteLine("    values: " + (values.Count <= 6 ? string.Join(" ", values) : values.First() + " .. " + values.Last() + " (" + values.Count + " values)"));
             }
             XmpTuningControl xmp = control as XmpTuningControl;
             if (xmp != null)
@@ -185,12 +186,12 @@ namespace PerfTuneExample
             model.Start();
             for (int second = 1; second <= seconds; second++)
             {
-                Thread.Sleep(1000);
+                Thread.Sleep(second == 1 ? 1500 : 1000); // the model reads the service once a second
                 Console.WriteLine("After {0} s:", second);
                 foreach (BasicMonitor monitor in monitors)
                 {
                     Console.WriteLine("  {0} ({1}): {2}{3}  [{4}..{5}]", monitor.DisplayName, monitor.Id,
-                        monitor.Value, monitor.Units, monitor.Minimum, monitor.Maximum);
+                        monitor.Value.ToString("0.###", CultureInfo.InvariantCulture), monitor.Units, monitor.Minimum, monitor.Maximum);
                 }
             }
             model.Stop();
@@ -216,8 +217,8 @@ namespace PerfTuneExample
                 case "list":
                     foreach (SavedProfile profile in model.GetProfiles())
                     {
-                        Console.WriteLine("{0} \"{1}\": {2} values{3}, modified {4}", profile.Id, profile.Name,
-                            profile.TuningProfile.ProposedValues.Count, profile.IsReadOnly ? ", read only" : string.Empty, profile.ModifiedDate);
+                        Console.WriteLine("{0} \"{1}\": {2} values{3}{4}, modified {5}", profile.Id, profile.Name, profile.TuningProfile.ProposedValues.Count,
+                            profile.IsReadOnly ? ", read only" : string.Empty, profile.IsUserVisible ? string.Empty : ", hidden", profile.ModifiedDate);
                     }
                     Console.WriteLine("AC/DC switching enabled: " + model.IsPowerSwitchingEnabled());
                     return true;
@@ -238,9 +239,12 @@ namespace PerfTuneExample
                     return applied;
                 case "rename":
                     model.RenameProfile(FindProfile(model, args[2]).Id, args[3]);
+                    Console.WriteLine("Renamed to \"{0}\"", FindProfile(model, args[3]).Name);
                     return true;
                 case "delete":
-                    return model.DeleteProfile(FindProfile(model, args[2]).Id);
+                    bool deleted = model.DeleteProfile(FindProfile(model, args[2]).Id);
+                    Console.WriteLine("Deleted: " + deleted);
+                    return deleted;
                 case "acdc":
                     bool set = model.SetAcDcProfiles(FindProfile(model, args[2]).Id, FindProfile(model, args[3]).Id);
                     Console.WriteLine("AC/DC switching enabled: " + model.IsPowerSwitchingEnabled());

@@ -2,6 +2,7 @@ using System;
 using Intel.PerfTune.RemotingBoundary2;
 using Intel.PerfTune.ServerConsole;
 using Intel.Utilities;
+using Microsoft.Win32;
 using Xunit;
 
 namespace PerfTune.Tests
@@ -13,8 +14,13 @@ namespace PerfTune.Tests
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
+        // the registry power manager (015 PowerManagerReg), chosen at start: the simulated machine is on AC power
+        private const string PowerKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Intel\XTUservice";
+
         public ServerFixture()
         {
+            Registry.SetValue(PowerKey, "DebugPowerEnabled", 1);
+            Registry.SetValue(PowerKey, "DebugPowerMode", 1);
             PerfTuneServerConsole.Main(new string[0]);
             Service = IoC.Resolve<IService>();
             Assert.True(Service.Initialized, "the server completed its initialization");
@@ -25,6 +31,11 @@ namespace PerfTune.Tests
         public void Dispose()
         {
             PerfTuneServerConsole.ServerConsoleStop();
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Intel\XTUservice", true))
+            {
+                key.DeleteValue("DebugPowerEnabled");
+                key.DeleteValue("DebugPowerMode");
+            }
         }
     }
 

@@ -231,13 +231,14 @@ namespace Intel.PerfTune.Plugins
                 }
                 else
                 {
-                    Logger.TraceWarn("{0} failed to initialize: status {1}, {2} errors.", IdOfItem, status, ErrorInfo == null ? 0 : ErrorInfo.Count);
+                    string error = (ErrorInfo != null && ErrorInfo.Count > 0) ? ErrorInfo[0].Message : LogTools.Format("Initialization failed (status 0x{0:X})", (int)status);
+                    Logger.TraceWarn("{0} failed to initialize: {1}", IdOfItem, error);
                     m_ItemInitList[IdOfItem] = InitStatus.NOT_SUPPORTED;
 
                     KnobID knobId;
                     if (KnobItemIds.TryGetValue(IdOfItem, out knobId))
                     {
-                        m_InitErrors[knobId] = status.ToString();
+                        m_InitErrors[knobId] = error;
                     }
                 }
                 m_TotalInitMsgCompleted++;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Intel.PerfTune.Instrumentation;
 using Intel.PerfTune.Instrumentation.Core;
 using Intel.Utilities;
@@ -105,6 +106,8 @@ namespace Intel.PerfTune.ServerUtilities
         public static void InvokeLockAcquisitionCallback()
         {
             LoggerBase<Logger>.TraceError("The application mutex was not acquired; the server process ends.");
+            // the refused client gets its exception before the process ends
+            Thread.Sleep(1000);
             Environment.Exit(1);
         }
 

@@ -8,7 +8,8 @@ namespace Intel.PerfTune.CommonDefs
     [Serializable]
     public class HardwareControlledModeSetting : IComparable
     {
-        private readonly IComparable m_Value;
+        // Kept as object: Mono's BinaryFormatter cannot read a boxed primitive back from an interface-typed field.
+        private readonly object m_Value;
 
         public HardwareControlledModeSetting()
             : this(null)
@@ -26,7 +27,7 @@ namespace Intel.PerfTune.CommonDefs
         /// </summary>
         public IComparable Value
         {
-            get { return m_Value; }
+            get { return (IComparable)m_Value; }
         }
 
         public int CompareTo(object obj)
@@ -38,7 +39,7 @@ namespace Intel.PerfTune.CommonDefs
                 return otherValue == null ? 0 : -1;
             if (otherValue == null)
                 return 1;
-            return m_Value.CompareTo(otherValue);
+            return Value.CompareTo(otherValue);
         }
 
         public override string ToString()

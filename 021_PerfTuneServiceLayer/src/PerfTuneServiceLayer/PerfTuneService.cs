@@ -170,6 +170,8 @@ namespace PerfTuneServiceLayer
             serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
             IpcChannel channel = new IpcChannel(properties, new BinaryClientFormatterSinkProvider(), serverProvider);
             ChannelServices.RegisterChannel(channel, false);
+            // the channel's port (a socket file under Mono) goes with the process
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => ChannelServices.UnregisterChannel(channel);
         }
 
         private void OnInitializationStatus(object sender, InitializationStatusEventArgs e)

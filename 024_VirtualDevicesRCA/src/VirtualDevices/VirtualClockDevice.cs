@@ -248,8 +248,11 @@ namespace Intel.PerfTune.VirtualDevices
                         ringRatio = Math.Max((float)inputList[ItemId.RATIO_REGISTER_11], (float)inputList[ItemId.RATIO_REGISTER_12]);
                         ringRatio = Math.Max(ringRatio, (float)inputList[ItemId.RATIO_REGISTER_13]);
                         ringRatio = Math.Max(ringRatio, (float)inputList[ItemId.RATIO_REGISTER_14]);
-                        ringRatio = Math.Max(ringRatio, (float)inputList[ItemId.RATIO_REGISTER_15]);
-                        ringRatio = Math.Max(ringRatio, (float)inputList[ItemId.RATIO_REGISTER_16]);
+                        if (inputList.ContainsKey(ItemId.RATIO_REGISTER_15) && inputList.ContainsKey(ItemId.RATIO_REGISTER_16))
+                        {
+                            ringRatio = Math.Max(ringRatio, (float)inputList[ItemId.RATIO_REGISTER_15]);
+                            ringRatio = Math.Max(ringRatio, (float)inputList[ItemId.RATIO_REGISTER_16]);
+                        }
 
                         clockFreq = (float)inputList[ItemId.HOST_CLOCK_FREQUENCY];
 

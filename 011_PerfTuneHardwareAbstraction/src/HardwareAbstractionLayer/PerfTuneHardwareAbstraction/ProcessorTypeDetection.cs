@@ -214,11 +214,16 @@ namespace Intel.PerfTune.DeviceData
 
 			var msrWrapper = IoC.Resolve<IMsrWrapper>();
 
+			if (!msrWrapper.ReadMsr(msrAddressCodeEnum, out msrOutputValue))
+			{
+				// the processor lacks this MSR: the item is not offered
+				msrItemData = null;
+				return;
+			}
+
 			if (isWritable == false)
 			{
 				// READ Mode
-				msrWrapper.ReadMsr(msrAddressCodeEnum, out msrOutputValue);
-
 				currentBiosValue = ProcessorDataCompare.GetCurrentValue(msrOutputValue, processorDataType,
 												andMask);
 

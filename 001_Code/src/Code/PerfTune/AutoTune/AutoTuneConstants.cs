@@ -28,7 +28,7 @@ namespace Intel.PerfTune.AutoTune
             get
             {
                 string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string state_path = Path.Combine(common, AutoTuneStatePath);
+                string state_path = Path.Combine(common, AutoTuneStatePath.Replace('\\', Path.DirectorySeparatorChar));
 
                 //Make sure directoy exists...
                 if (!Directory.Exists(state_path))
@@ -45,7 +45,7 @@ namespace Intel.PerfTune.AutoTune
             get
             {
                 string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                return Path.Combine(common, AutoTuneLogPath);
+                return Path.Combine(common, AutoTuneLogPath.Replace('\\', Path.DirectorySeparatorChar));
             }
         }
 

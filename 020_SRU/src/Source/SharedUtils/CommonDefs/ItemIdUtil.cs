@@ -499,7 +499,7 @@ namespace Intel.PerfTune.CommonDefs
                     break;
                 case (ItemId.CPU_CORE4_TEMPERATURE_MONITOR):
                     item_name.AppendFormat(Properties.Resources.ItemId_xx_TEMPERATURE_MONITOR,
-                        Properties.Resources.Component_CPU_CORE);
+                        Properties.Resources.Component_CPU_CORE4);
                     break;
                 case (ItemId.CPU_DIE_TEMPERATURE_MONITOR):
                     item_name.AppendFormat(Properties.Resources.ItemId_xx_TEMPERATURE_MONITOR,

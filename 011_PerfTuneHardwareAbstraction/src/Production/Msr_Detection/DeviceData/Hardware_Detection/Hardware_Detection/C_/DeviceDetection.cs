@@ -276,6 +276,7 @@ namespace Intel.PerfTune.DeviceData
             {
                 smbusDevice = m_BiosTables.GetSmbusClockDevice((byte)clockType);
                 acpiDevice = m_BiosTables.GetAcpiClockDevice((byte)clockType);
+                iccDevice = null;
 
                 if (iccPresent && IccClockUsageMapping.ClockUsageAvailable(clockType))
                 {
@@ -817,7 +818,7 @@ namespace Intel.PerfTune.DeviceData
             // we don't have a BIOS device for this implementation
             if (!hasBiosDevice)
             {
-                LoggerBase<Logger>.TraceWarn("A BIOS device associated with the ICC clock {0} could not be found.");
+                LoggerBase<Logger>.TraceWarn("A BIOS device associated with the ICC clock {0} could not be found.", id);
 
                 float[] iccSupportedFrequencies = clockControl.GetSupportedFrequencies();
 

@@ -1,0 +1,290 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using Intel.PerfTune.RemotingBoundary2;
+using Intel.PerfTune.ServerUtilities;
+using Intel.Utilities;
+using Xunit;
+
+namespace PerfTune.Tests
+{
+    /// <summary>
+    /// The server program as its user runs it (PerfTuneServerConsole.exe under Mono, stopped by Enter), with this test
+    /// process as its remoting client over the IPC channel.
+    /// </summary>
+    [Collection("Alone")]
+    public class ServerProgramTests : IDisposable
+    {
+        private const string Url = "ipc://PerfTuneServicePort:0/Intel.PerfTune.RemotingBoundary2.IService";
+
+        private static readonly string Folder = Path.GetDirectoryName(typeof(ServerProgramTests).Assembly.Location);
+
+        private static readonly string LogFile = Path.Combine(Folder, "XTU-Core.log");
+
+        /// <summary>The initialization progress _Init reports, in its order.</summary>
+        private static readonly string[] InitSteps =
+        {
+            "Platform Support Verified", "Watchdog Initialized", "Metadata Manager Initialized",
+            "Platform Information Initialized", "Platform Details Initialized", "Power Manager Initialized",
+            "XMP Support Initialized", "Virtual Device Command Processor Initialized", "Plug-in Manager Initialized",
+            "Profile Store Initialized", "Transaction Manager Initialized", "Profile Manager Initialized",
+            "Hardware Monitoring Initialized", "Test Manager Initialized", "Auto-Tune Initialized",
+        };
+
+        private readonly IpcClientChannel m_channel = new IpcClientChannel();
+
+        public ServerProgramTests()
+        {
+            ChannelServices.RegisterChannel(m_channel, false);
+        }
+
+        public void Dispose()
+        {
+            ChannelServices.UnregisterChannel(m_channel);
+        }
+
+        private static IService Connect()
+        {
+            return (IService)Activator.GetObject(typeof(IService), Url);
+        }
+
+        [Fact]
+        public void Server_Program_Initializes_Serves_A_Client_Stops_On_Enter_And_Starts_Again()
+        {
+            string firstInstance = null;
+            for (int start = 0; start < 2; start++)
+            {
+                using (var server = new ServerProgram())
+                {
+                    server.WaitUntilStarted();
+                    string log = server.LogSinceStart();
+                    Assert.Equal(InitSteps, Progress(log));
+                    Assert.Contains("CompleteInitialization", log);
+                    Assert.DoesNotContain("UpdateError", log);
+
+                    IService service = Connect();
+                    Assert.True(service.Initialized);
+                    Assert.Empty(service.InitializationErrors);
+                    Assert.False(string.IsNullOrEmpty(service.Metadata["Version"]));
+                    Assert.NotEqual(firstInstance, service.Metadata["Instance"]);
+                    firstInstance = service.Metadata["Instance"];
+
+                    Assert.Equal(0, server.Stop());
+                    Assert.Contains("XTU Server stopped.", server.Output);
+                    Assert.ThrowsAny<Exception>(() => Connect().Initialized);
+                }
+            }
+        }
+
+        [Fact]
+        public void A_Second_Server_Does_Not_Initialize_While_A_Client_Holds_The_First()
+        {
+            using (var first = new ServerProgram())
+            {
+                first.WaitUntilStarted();
+                Connect().RegisterProcess(Process.GetCurrentProcess().Id);
+
+                using (var second = new ServerProgram())
+                {
+                    second.WaitUntilStarted();
+                    string log = second.LogSinceStart();
+                    Assert.Equal(InitSteps.Take(1), Progress(log));
+                    Assert.Contains("UpdateError: AppMutexNotAcquired", log);
+                    Assert.DoesNotContain("CompleteInitialization", log);
+                    Assert.Equal(0, second.Stop());
+                }
+
+                Assert.True(Connect().Initialized);
+                Assert.Equal(0, first.Stop());
+            }
+        }
+
+        [Fact]
+        public void A_Server_Without_The_Mutex_Refuses_Its_Client_And_Ends()
+        {
+            Assert.True(PerfTuneAppMutex.AcquireLock(), "this process holds the application mutex");
+            try
+            {
+                using (var server = new ServerProgram())
+                {
+                    server.WaitUntilStarted();
+                    IService service = Connect();
+                    Assert.False(service.Initialized);
+                    Assert.Equal(new[] { "AppMutexNotAcquired" }, service.InitializationErrors);
+                    Assert.Throws<PerfTuneAppMutexNotAcquiredException>(() => service.RegisterProcess(Process.GetCurrentProcess().Id));
+                    Assert.Equal(1, server.WaitForExit());
+                }
+            }
+            finally
+            {
+                PerfTuneAppMutex.ReleaseLock();
+            }
+        }
+
+        [Fact]
+        public void Live_Changes_Are_Committed_At_Stop_And_Checked_Against_The_Boot_Values_After_A_Reboot()
+        {
+            var knob = new KnobID("MaxTurboRatio1Core");
+            string profiles = Path.Combine(DirectoryLookup.ApplicationDirectory(), "Profiles");
+            string committedFile = Path.Combine(profiles, "CommittedState.profile");
+            var saved = Directory.GetFiles(profiles).ToDictionary(f => f, File.ReadAllBytes);
+            File.Delete(committedFile);
+            try
+            {
+                using (var server = new ServerProgram())
+                {
+                    server.WaitUntilStarted();
+                    ITuning tuning = Connect().Tuning;
+                    IState result;
+                    Assert.True(tuning.Propose(new Dictionary<KnobID, ValueID> { { knob, new ValueID(39m) } }, out result));
+                    tuning.Activate();
+                    Assert.Equal(39m, tuning.CurrentState.Knobs[knob].Values.Active.ID.Normalized);
+                    Assert.Equal(0, server.Stop());
+                }
+
+                // the same boot: the committed values stand until the machine has rebooted
+                using (var server = new ServerProgram())
+                {
+                    server.WaitUntilStarted();
+                    IService service = Connect();
+                    Assert.Equal(38m, service.Tuning.CurrentState.Knobs[knob].Values.Boot.ID.Normalized);
+                    Assert.Empty(service.Tuning.BootErrors);
+                    Assert.Equal(39m, service.ProfileStore.Profiles[new ProfileID("CommittedState")].Values[knob].Normalized);
+                    Assert.Equal(38m, service.ProfileStore.Profiles[new ProfileID("LastKnownGoodProfile")].Values[knob].Normalized);
+                    Assert.Equal(0, server.Stop());
+                }
+
+                // a reboot since the commit, after which the simulated machine came up with its own value
+                var formatter = new BinaryFormatter();
+                IProfile committed;
+                using (var stream = File.OpenRead(committedFile))
+                {
+                    committed = (IProfile)formatter.Deserialize(stream);
+                }
+                committed.Modified = DateTime.Now - TimeSpan.FromMilliseconds(Environment.TickCount) - TimeSpan.FromMinutes(1);
+                using (var stream = File.Create(committedFile))
+                {
+                    formatter.Serialize(stream, committed);
+                }
+
+                using (var server = new ServerProgram())
+                {
+                    server.WaitUntilStarted();
+                    IService service = Connect();
+                    Assert.Equal("CommittedValueMismatch", service.Tuning.BootErrors[knob]);
+                    Assert.Empty(service.ProfileStore.Profiles[new ProfileID("CommittedState")].Values);
+                    Assert.Equal(0, server.Stop());
+                }
+            }
+            finally
+            {
+                File.Delete(committedFile);
+                foreach (var file in saved)
+                {
+                    File.WriteAllBytes(file.Key, file.Value);
+                }
+            }
+        }
+
+        private static IEnumerable<string> Progress(string log)
+        {
+            const string marker = "->UpdateProgress: ";
+            return log.Split('\n').Where(l => l.Contains(marker))
+                .Select(l => l.Substring(l.IndexOf(marker, StringComparison.Ordinal) + marker.Length).TrimEnd('\r'));
+        }
+
+        /// <summary>PerfTuneServerConsole.exe under Mono, its output collected; killed if still running at the end.</summary>
+        private sealed class ServerProgram : IDisposable
+        {
+            private readonly Process m_process;
+            private readonly List<string> m_output = new List<string>();
+            private readonly long m_logStart;
+            private long m_logStarted;
+
+            public ServerProgram()
+            {
+                m_logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Folder, "PerfTuneServerConsole.exe") + "\"")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                };
+                m_process = Process.Start(start);
+                m_process.OutputDataReceived += (sender, e) =>
+                {
+                    lock (m_output)
+                    {
+                        if (e.Data != null)
+                        {
+                            m_output.Add(e.Data);
+                        }
+                        Monitor.PulseAll(m_output);
+                    }
+                };
+                m_process.BeginOutputReadLine();
+            }
+
+            public string Output
+            {
+                get { lock (m_output) { return string.Join("\n", m_output); } }
+            }
+
+            public void WaitUntilStarted()
+            {
+                lock (m_output)
+                {
+                    DateTime deadline = DateTime.Now.AddSeconds(60);
+                    while (!m_output.Contains("XTU Server started."))
+                    {
+                        Assert.False(m_process.HasExited, "the server ended: " + string.Join("\n", m_output));
+                        Assert.True(DateTime.Now < deadline, "the server did not start: " + string.Join("\n", m_output));
+                        Monitor.Wait(m_output, 200);
+                    }
+                }
+                m_logStarted = new FileInfo(LogFile).Length;
+            }
+
+            /// <summary>What the log gained from the program's start until it said it started.</summary>
+            public string LogSinceStart()
+            {
+                using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    stream.Position = m_logStart;
+                    var bytes = new byte[m_logStarted - m_logStart];
+                    stream.Read(bytes, 0, bytes.Length);
+                    return System.Text.Encoding.UTF8.GetString(bytes);
+                }
+            }
+
+            /// <summary>Presses Enter; returns the exit code.</summary>
+            public int Stop()
+            {
+                m_process.StandardInput.WriteLine();
+                return WaitForExit();
+            }
+
+            public int WaitForExit()
+            {
+                Assert.True(m_process.WaitForExit(30000), "the server ends");
+                m_process.WaitForExit();
+                return m_process.ExitCode;
+            }
+
+            public void Dispose()
+            {
+                if (!m_process.HasExited)
+                {
+                    m_process.Kill();
+                }
+                m_process.Dispose();
+            }
+        }
+    }
+}
