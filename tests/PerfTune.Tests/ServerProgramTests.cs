@@ -57,7 +57,7 @@ namespace PerfTune.Tests
         [Fact]
         public void Server_Program_Initializes_Serves_A_Client_Stops_On_Enter_And_Starts_Again()
         {
-            string firstInstance = null;
+            string lastInstance = null;
             for (int start = 0; start < 2; start++)
             {
                 using (var server = new ServerProgram())
@@ -72,8 +72,8 @@ namespace PerfTune.Tests
                     Assert.True(service.Initialized);
                     Assert.Empty(service.InitializationErrors);
                     Assert.False(string.IsNullOrEmpty(service.Metadata["Version"]));
-                    Assert.NotEqual(firstInstance, service.Metadata["Instance"]);
-                    firstInstance = service.Metadata["Instance"];
+                    Assert.NotEqual(lastInstance, service.Metadata["Instance"]);
+                    lastInstance = service.Metadata["Instance"];
 
                     Assert.Equal(0, server.Stop());
                     Assert.Contains("XTU Server stopped.", server.Output);
@@ -103,6 +103,8 @@ namespace PerfTune.Tests
                 Assert.True(Connect().Initialized);
                 Assert.Equal(0, first.Stop());
             }
+            Assert.True(PerfTuneAppMutex.AcquireLock(), "the stopped server released the application mutex");
+            PerfTuneAppMutex.ReleaseLock();
         }
 
         [Fact]
@@ -133,8 +135,10 @@ namespace PerfTune.Tests
             var knob = new KnobID("MaxTurboRatio1Core");
             string profiles = Path.Combine(DirectoryLookup.ApplicationDirectory(), "Profiles");
             string committedFile = Path.Combine(profiles, "CommittedState.profile");
+            string lastKnownGoodFile = Path.Combine(profiles, "LastKnownGoodProfile.profile");
             var saved = Directory.GetFiles(profiles).ToDictionary(f => f, File.ReadAllBytes);
             File.Delete(committedFile);
+            File.Delete(lastKnownGoodFile);
             try
             {
                 using (var server = new ServerProgram())
@@ -167,7 +171,7 @@ namespace PerfTune.Tests
                 {
                     committed = (IProfile)formatter.Deserialize(stream);
                 }
-                committed.Modified = DateTime.Now - TimeSpan.FromMilliseconds(Environment.TickCount) - TimeSpan.FromMinutes(1);
+                committed.Modified = DateTime.Now - TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue) - TimeSpan.FromMinutes(1);
                 using (var stream = File.Create(committedFile))
                 {
                     formatter.Serialize(stream, committed);
@@ -185,6 +189,7 @@ namespace PerfTune.Tests
             finally
             {
                 File.Delete(committedFile);
+                File.Delete(lastKnownGoodFile);
                 foreach (var file in saved)
                 {
                     File.WriteAllBytes(file.Key, file.Value);

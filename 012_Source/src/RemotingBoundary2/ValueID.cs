@@ -28,11 +28,24 @@ namespace Intel.PerfTune.RemotingBoundary2
         }
 
         /// <summary>
-        /// The value as a decimal; 0 for a value that is not numeric.
+        /// The value as a decimal; 0 for a value that is not numeric. A number beyond decimal's range (such as a
+        /// float.MaxValue bound) is held at decimal's bound.
         /// </summary>
         public decimal Normalized
         {
-            get { return IsNumeric ? Convert.ToDecimal(m_Value, CultureInfo.InvariantCulture) : 0m; }
+            get
+            {
+                if (!IsNumeric)
+                {
+                    return 0m;
+                }
+                double number = Convert.ToDouble(m_Value, CultureInfo.InvariantCulture);
+                if (Math.Abs(number) < (double)decimal.MaxValue)
+                {
+                    return Convert.ToDecimal(m_Value, CultureInfo.InvariantCulture);
+                }
+                return number > 0 ? decimal.MaxValue : decimal.MinValue;
+            }
         }
 
         internal bool IsNumeric
