@@ -21,6 +21,11 @@ namespace Intel.PerfTune.HardwareAbstraction
             public int ItemId;
             public ValueProperty DataType;
             public object Value;
+
+            /// <summary>
+            /// The value an automatic-mode setting runs at: XmlSerializer does not see it inside the setting.
+            /// </summary>
+            public object AutoValue;
         }
 
         public string CpuInfo;
@@ -46,6 +51,10 @@ namespace Intel.PerfTune.HardwareAbstraction
         public IComparable GetValue(StorageData data)
         {
             Entry entry = _Find(data);
+            if (entry != null && entry.Value is HardwareControlledModeSetting)
+            {
+                return new HardwareControlledModeSetting((IComparable)entry.AutoValue);
+            }
             return entry == null ? null : (IComparable)entry.Value;
         }
 
@@ -63,6 +72,8 @@ namespace Intel.PerfTune.HardwareAbstraction
                 Values.Add(entry);
             }
             entry.Value = value;
+            HardwareControlledModeSetting auto = value as HardwareControlledModeSetting;
+            entry.AutoValue = auto == null ? null : auto.Value;
         }
 
         private Entry _Find(StorageData data)
