@@ -7,13 +7,11 @@ namespace System.Management
     {
         internal WmiClass m_Class;
         internal IDictionary<string, object> m_Values;
-        internal ICollection<string> m_Selected;
 
-        internal ManagementBaseObject(WmiClass wmiClass, IDictionary<string, object> values, ICollection<string> selected)
+        internal ManagementBaseObject(WmiClass wmiClass, IDictionary<string, object> values)
         {
             m_Class = wmiClass;
             m_Values = values;
-            m_Selected = selected;
         }
 
         internal virtual void Bind()
@@ -41,8 +39,8 @@ namespace System.Management
 
     public class ManagementObject : ManagementBaseObject
     {
-        internal ManagementObject(WmiClass wmiClass, IDictionary<string, object> values, ICollection<string> selected)
-            : base(wmiClass, values, selected)
+        internal ManagementObject(WmiClass wmiClass, IDictionary<string, object> values)
+            : base(wmiClass, values)
         {
         }
     }
@@ -54,7 +52,7 @@ namespace System.Management
         private readonly string m_ClassName;
 
         /// <summary>Path "Class", "namespace:Class" or "\\server\namespace:Class"; the class is looked up on first use.</summary>
-        public ManagementClass(string path) : base(null, new Dictionary<string, object>(), null)
+        public ManagementClass(string path) : base(null, new Dictionary<string, object>())
         {
             int colon = path.LastIndexOf(':');
             m_Namespace = colon < 0 ? ManagementScope.DefaultNamespace : ManagementScope.Normalize(path.Substring(0, colon));

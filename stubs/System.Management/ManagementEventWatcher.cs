@@ -31,7 +31,6 @@ namespace System.Management
         private static Dictionary<string, string> s_AcOnline;
 
         private readonly EventQuery m_Query;
-        private WqlQuery m_Wql;
         private WmiClass m_EventClass;
 
         public ManagementEventWatcher(EventQuery query)
@@ -43,8 +42,7 @@ namespace System.Management
 
         public void Start()
         {
-            m_Wql = new WqlQuery(m_Query.QueryString);
-            m_EventClass = WmiRepository.GetClass(ManagementScope.DefaultNamespace, m_Wql.ClassName);
+            m_EventClass = WmiRepository.GetClass(ManagementScope.DefaultNamespace, new WqlQuery(m_Query.QueryString).ClassName);
             if (!string.Equals(m_EventClass.Name, PowerEventClass, StringComparison.OrdinalIgnoreCase))
             {
                 throw new ManagementException("Invalid class");
@@ -103,9 +101,9 @@ namespace System.Management
                     { "TIME_CREATED", (ulong)DateTime.UtcNow.ToFileTimeUtc() }
                 };
                 EventArrivedEventHandler handler = watcher.EventArrived;
-                if (handler != null && watcher.m_Wql.Matches(watcher.m_EventClass, values))
+                if (handler != null)
                 {
-                    handler(watcher, new EventArrivedEventArgs(new ManagementBaseObject(watcher.m_EventClass, values, null)));
+                    handler(watcher, new EventArrivedEventArgs(new ManagementBaseObject(watcher.m_EventClass, values)));
                 }
             }
         }

@@ -36,13 +36,13 @@ namespace System.Management
             m_Owner = owner;
         }
 
-        /// <summary>A property the class lacks, or the query did not select, is "Not found", as in WMI.</summary>
+        /// <summary>A property the class lacks is "Not found", as in WMI.</summary>
         public virtual PropertyData this[string propertyName]
         {
             get
             {
                 WmiPropertyDef def = m_Owner.m_Class.Find(propertyName);
-                if (def == null || (m_Owner.m_Selected != null && !m_Owner.m_Selected.Contains(def.Name)))
+                if (def == null)
                 {
                     throw new ManagementException("Not found");
                 }

@@ -27,11 +27,9 @@ namespace System.Management
 
     public class WqlEventQuery : EventQuery
     {
-        /// <summary>Takes a whole WQL event query ("SELECT * FROM class [WHERE ...]") or only the event class name.</summary>
-        public WqlEventQuery(string queryOrEventClassName)
-            : base(queryOrEventClassName.TrimStart().StartsWith("select", StringComparison.OrdinalIgnoreCase)
-                ? queryOrEventClassName
-                : "SELECT * FROM " + queryOrEventClassName)
+        /// <summary>The events of a class.</summary>
+        public WqlEventQuery(string eventClassName)
+            : base("SELECT * FROM " + eventClassName)
         {
         }
     }

@@ -83,7 +83,7 @@ namespace PerfTune.Tests
         }
 
         [Fact]
-        public void A_Second_Server_Does_Not_Initialize_While_A_Client_Holds_The_First()
+        public void A_Second_Server_Does_Not_Initialize_While_The_First_Holds_The_Channel()
         {
             using (var first = new ServerProgram())
             {
@@ -94,8 +94,8 @@ namespace PerfTune.Tests
                 {
                     second.WaitUntilStarted();
                     string log = second.LogSinceStart();
-                    Assert.Equal(InitSteps.Take(1), Progress(log));
-                    Assert.Contains("UpdateError: AppMutexNotAcquired", log);
+                    Assert.Contains("Remoting Server failed to create/register remoting channels", log);
+                    Assert.Empty(Progress(log));
                     Assert.DoesNotContain("CompleteInitialization", log);
                     Assert.Equal(0, second.Stop());
                 }

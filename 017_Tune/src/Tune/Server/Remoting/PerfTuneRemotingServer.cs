@@ -47,7 +47,7 @@ namespace Intel.PerfTune.RemotingServer
 			catch (Exception ex)
 			{
 				success = false;
-				Logger.TraceError("Remoting Server failed to create/register remoting channels: {0}", ex);
+				throw new ApplicationException("Remoting Server failed to create/register remoting channels", ex);
 			}
 			finally
 			{
