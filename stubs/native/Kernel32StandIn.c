@@ -1,7 +1,9 @@
 /* Stand-in for the few kernel32.dll calls the project makes, for Mono on Linux (a dllmap sends kernel32.dll here):
    - CreateFileW / DeviceIoControl on the ACPI device \\.\ICTDev that 007's DriverAccess opens: the device keeps
      the value of each ACPI device (deviceType, implementationType) from the <acpiDevices> section of platform.xml;
-     a write replaces the value the next read returns. Any other path is not found.
+     a write replaces the value the next read returns. Any other path is not found. The driver answers only while
+     the process token (the advapi32 stand-in) has SeAuditPrivilege enabled, as 007's AcpiDriver elevates it.
+   - CloseHandle: that device's handle and the process token's.
    - GetSystemTimes (021 MonitoringModel's CPU utilisation): idle, kernel (idle included, as on Windows) and user
      time since boot, from /proc/stat, in 100 ns units.
    - SetThreadExecutionState (018 SleepInterface, keeping the system awake while the server initializes or
@@ -20,6 +22,8 @@
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
+#define ERROR_PRIVILEGE_NOT_HELD 1314
+#define SE_AUDIT_PRIVILEGE 21u
 
 #define IOCTL_GET_SAMPLING_PERIOD 0x222000u   /* CTL_CODE(0x22, 0x800, 0, 0) */
 #define IOCTL_CONTROL_DEVICE_READ 0x222034u   /* CTL_CODE(0x22, 0x80D, 0, 0) */
@@ -42,6 +46,10 @@ static struct {
     AcpiDevice devices[MAX_DEVICES];
 } ictDev;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+
+/* The advapi32 stand-in's process token. */
+int StandInIsToken(void *handle);
+int StandInPrivilegeEnabled(uint32_t luid);
 
 /* Compares a UTF-16 path with an ASCII name, ignoring case as Windows does for device names. */
 static int path_is(const uint16_t *path, const char *name)
@@ -109,6 +117,10 @@ int DeviceIoControl(void *device, uint32_t ioControlCode, void *inBuffer, uint32
         errno = ERROR_INVALID_HANDLE;
         return 0;
     }
+    if (!StandInPrivilegeEnabled(SE_AUDIT_PRIVILEGE)) {
+        errno = ERROR_PRIVILEGE_NOT_HELD;
+        return 0;
+    }
     pthread_mutex_lock(&lock);
     switch (ioControlCode) {
     case IOCTL_GET_SAMPLING_PERIOD:
@@ -149,6 +161,15 @@ int DeviceIoControl(void *device, uint32_t ioControlCode, void *inBuffer, uint32
         *bytesReturned = returned;
     if (error != 0) {
         errno = error;
+        return 0;
+    }
+    return 1;
+}
+
+int CloseHandle(void *handle)
+{
+    if (handle != &ictDev && !StandInIsToken(handle)) {
+        errno = ERROR_INVALID_HANDLE;
         return 0;
     }
     return 1;

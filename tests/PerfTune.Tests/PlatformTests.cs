@@ -1,11 +1,14 @@
 using System.Linq;
 using Intel.PlatformDetection;
+using Intel.XTU.Common.AcpiDriverAccess;
+using Intel.XTU.Common.DriverAccess;
 using Xunit;
 
 namespace PerfTune.Tests
 {
     /// <summary>
-    /// Platform detection and SMBIOS parsing on the simulated machine (stubs/platform.xml) through the WMI stand-in.
+    /// Platform detection and SMBIOS parsing on the simulated machine (stubs/platform.xml) through the WMI stand-in,
+    /// and the ACPI driver's privilege.
     /// </summary>
     public class PlatformTests
     {
@@ -32,6 +35,19 @@ namespace PerfTune.Tests
             var memory = new Intel.PlatformDetection.SmbiosData().GetStructureList(17);
             Assert.Equal(2, memory.Count);
             Assert.All(memory, m => Assert.Equal(4096, (int)((SmbiosType17)m).Size));
+        }
+
+        [Fact]
+        public void The_Acpi_Driver_Answers_Only_While_Its_Privilege_Is_Held()
+        {
+            IAcpiDriver driver = DriverFactory.GetDriver();
+            Assert.True(driver.IsEnabled);
+            Assert.Equal(1000u, driver.GetSamplingPeriod());
+
+            // the same request without the privilege: the scope above put the token back as it was
+            uint period;
+            var device = new AccessDriver(@"\\.\ICTDev");
+            Assert.Throws<DriverAccessException>(() => device.DeviceIoControl(Constants.CTL_CODE(0x22, 0x800, 0, 0), out period));
         }
     }
 }

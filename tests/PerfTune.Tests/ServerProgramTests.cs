@@ -133,13 +133,7 @@ namespace PerfTune.Tests
         public void Live_Changes_Are_Committed_At_Stop_And_Checked_Against_The_Boot_Values_After_A_Reboot()
         {
             var knob = new KnobID("MaxTurboRatio1Core");
-            string profiles = Path.Combine(DirectoryLookup.ApplicationDirectory(), "Profiles");
-            string committedFile = Path.Combine(profiles, "CommittedState.profile");
-            string lastKnownGoodFile = Path.Combine(profiles, "LastKnownGoodProfile.profile");
-            var saved = Directory.GetFiles(profiles).ToDictionary(f => f, File.ReadAllBytes);
-            File.Delete(committedFile);
-            File.Delete(lastKnownGoodFile);
-            try
+            WithoutCommittedValues(() =>
             {
                 using (var server = new ServerProgram())
                 {
@@ -152,27 +146,29 @@ namespace PerfTune.Tests
                     Assert.Equal(0, server.Stop());
                 }
 
-                // the same boot: the committed values stand until the machine has rebooted
+                // the same boot of the operating system: the committed values stand; the board booted with them
                 using (var server = new ServerProgram())
                 {
                     server.WaitUntilStarted();
                     IService service = Connect();
-                    Assert.Equal(38m, service.Tuning.CurrentState.Knobs[knob].Values.Boot.ID.Normalized);
+                    Assert.Equal(39m, service.Tuning.CurrentState.Knobs[knob].Values.Boot.ID.Normalized);
                     Assert.Empty(service.Tuning.BootErrors);
                     Assert.Equal(39m, service.ProfileStore.Profiles[new ProfileID("CommittedState")].Values[knob].Normalized);
-                    Assert.Equal(38m, service.ProfileStore.Profiles[new ProfileID("LastKnownGoodProfile")].Values[knob].Normalized);
+                    Assert.Equal(39m, service.ProfileStore.Profiles[new ProfileID("LastKnownGoodProfile")].Values[knob].Normalized);
                     Assert.Equal(0, server.Stop());
                 }
 
-                // a reboot since the commit, after which the simulated machine came up with its own value
+                // a reboot since the commit, after which the simulated machine came up with its own value (its BIOS
+                // settings cleared)
+                File.Delete(NvramFile);
                 var formatter = new BinaryFormatter();
                 IProfile committed;
-                using (var stream = File.OpenRead(committedFile))
+                using (var stream = File.OpenRead(CommittedFile))
                 {
                     committed = (IProfile)formatter.Deserialize(stream);
                 }
                 committed.Modified = DateTime.Now - TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue) - TimeSpan.FromMinutes(1);
-                using (var stream = File.Create(committedFile))
+                using (var stream = File.Create(CommittedFile))
                 {
                     formatter.Serialize(stream, committed);
                 }
@@ -185,11 +181,64 @@ namespace PerfTune.Tests
                     Assert.Empty(service.ProfileStore.Profiles[new ProfileID("CommittedState")].Values);
                     Assert.Equal(0, server.Stop());
                 }
+            });
+        }
+
+        [Fact]
+        public void A_Reboot_Ends_The_Server_And_Its_Next_Start_Boots_With_The_Bios_Value_Applied_Before()
+        {
+            var knob = new KnobID("tCL");
+            WithoutCommittedValues(() =>
+            {
+                using (var server = new ServerProgram())
+                {
+                    server.WaitUntilStarted();
+                    ITuning tuning = Connect().Tuning;
+                    IState result;
+                    Assert.True(tuning.Propose(new Dictionary<KnobID, ValueID> { { knob, new ValueID(10m) } }, out result));
+                    Assert.True(result.RebootRequired);
+                    tuning.Activate();
+                    Assert.NotEqual(10m, tuning.CurrentState.Knobs[knob].Values.Active.ID.Normalized);
+                    tuning.Reboot();
+                    Assert.Equal(0, server.WaitForExit());
+                    Assert.Contains("The simulated machine restarts: the server process ends.", server.Output);
+                }
+
+                using (var server = new ServerProgram())
+                {
+                    server.WaitUntilStarted();
+                    Assert.Equal(10m, Connect().Tuning.CurrentState.Knobs[knob].Values.Active.ID.Normalized);
+                    Assert.Equal(0, server.Stop());
+                }
+            });
+        }
+
+        private static readonly string Profiles = Path.Combine(DirectoryLookup.ApplicationDirectory(), "Profiles");
+
+        private static readonly string CommittedFile = Path.Combine(Profiles, "CommittedState.profile");
+
+        /// <summary>The simulated board's non-volatile store of BIOS settings, beside platform.xml.</summary>
+        private static readonly string NvramFile = Path.Combine(Folder, "platform.nvram.xml");
+
+        /// <summary>
+        /// Runs a test from no committed values and no last-known-good profile; then puts the service's profiles and
+        /// the simulated board's BIOS settings back as they were.
+        /// </summary>
+        private static void WithoutCommittedValues(Action test)
+        {
+            string lastKnownGoodFile = Path.Combine(Profiles, "LastKnownGoodProfile.profile");
+            var saved = Directory.GetFiles(Profiles).Concat(new[] { NvramFile }.Where(File.Exists)).ToDictionary(f => f, File.ReadAllBytes);
+            File.Delete(CommittedFile);
+            File.Delete(lastKnownGoodFile);
+            try
+            {
+                test();
             }
             finally
             {
-                File.Delete(committedFile);
+                File.Delete(CommittedFile);
                 File.Delete(lastKnownGoodFile);
+                File.Delete(NvramFile);
                 foreach (var file in saved)
                 {
                     File.WriteAllBytes(file.Key, file.Value);

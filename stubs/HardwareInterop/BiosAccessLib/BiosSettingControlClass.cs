@@ -1,7 +1,8 @@
 // Stand-in for BiosAccessLib.BiosSettingControlClass (COM interop, Intel BIOS access library): reads and writes
 // the simulated board's BIOS settings (stubs/platform.xml, <bios><setting>). A setting is an entry index of its
 // table. A write is stored for the next boot: ReadSetting returns it, ReadSettingActiveAtBoot keeps returning
-// the entry this boot started with (the simulation does not reboot). Refused requests fault and are reported by
+// the entry this boot started with until the next start of the process, which boots with it (BiosState's
+// non-volatile store). Refused requests fault and are reported by
 // BiosGetLastError. The state is shared by the process like the one BIOS.
 using HardwareInterop;
 
@@ -69,6 +70,7 @@ namespace BiosAccessLib
                     throw bios.Refuse(BiosState.StatusInvalidSetting, BiosImplementationType, "Entry index out of range for BIOS setting type {0}");
                 setting.NextIndex = SettingIndex;
                 setting.NextAuto = false;
+                bios.StoreNextBoot();
                 bios.LastStatus = 0;
                 bios.LastType = 0;
             }
@@ -85,6 +87,7 @@ namespace BiosAccessLib
                     throw bios.Refuse(BiosState.StatusInvalidSetting, BiosImplementationType, "BIOS setting type {0} has no automatic mode");
                 setting.NextAuto = true;
                 setting.NextIndex = setting.DefaultIndex;
+                bios.StoreNextBoot();
                 bios.LastStatus = 0;
                 bios.LastType = 0;
             }

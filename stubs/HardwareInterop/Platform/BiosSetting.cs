@@ -1,5 +1,6 @@
 // Stand-in support: one BIOS setting of the simulated board (stubs/platform.xml, <bios><setting>):
-// its table entries and its state (the entry active at this boot, the entry requested for the next boot).
+// its table entries and its state (the entry active at this boot, the entry requested for the next boot). The
+// board boots with the entry its non-volatile store keeps for this setting, else with platform.xml's.
 using System.Collections.Generic;
 using System.Xml.Linq;
 
@@ -7,7 +8,7 @@ namespace HardwareInterop
 {
     internal sealed class BiosSetting
     {
-        public BiosSetting(XElement setting)
+        public BiosSetting(XElement setting, XElement stored = null)
         {
             Type = (byte)PlatformFile.Number(setting, "type", 0);
             Name = PlatformFile.Text(setting, "name") ?? string.Empty;
@@ -21,8 +22,8 @@ namespace HardwareInterop
                 Values.Add(PlatformFile.Real(entry, "value", 0));
                 DataTypes.Add((byte)PlatformFile.Number(entry, "dataType", 0));
             }
-            BootIndex = (ushort)PlatformFile.Number(setting, "boot", DefaultIndex);
-            BootAuto = SupportsAuto && PlatformFile.Number(setting, "bootAuto", 0) != 0;
+            BootIndex = (ushort)PlatformFile.Number(stored ?? setting, "boot", DefaultIndex);
+            BootAuto = SupportsAuto && PlatformFile.Number(stored ?? setting, "bootAuto", 0) != 0;
             NextIndex = BootIndex;
             NextAuto = BootAuto;
         }

@@ -1,7 +1,10 @@
 // Stand-in support: the simulated board's BIOS tables and BIOS setting interface state
-// (stubs/platform.xml, <bios>), shared by the whole process like the one BIOS.
+// (stubs/platform.xml, <bios>), shared by the whole process like the one BIOS. The entries written for the next
+// boot are kept in the board's non-volatile store, a file beside the description (platform.nvram.xml), and the
+// next start of the process boots with them; without that file the board boots with platform.xml's entries.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -16,14 +19,17 @@ namespace HardwareInterop
         private static readonly Lazy<BiosState> instance = new Lazy<BiosState>(() => new BiosState(PlatformFile.Section("bios")));
 
         private readonly Dictionary<byte, BiosSetting> settings = new Dictionary<byte, BiosSetting>();
+        private readonly string nvramPath = Path.ChangeExtension(PlatformFile.FilePath, ".nvram.xml");
         private XElement tables;
 
         private BiosState(XElement bios)
         {
             tables = bios;
+            XElement nvram = File.Exists(nvramPath) ? XElement.Load(nvramPath) : new XElement("nvram");
             foreach (XElement s in bios.Elements("setting"))
             {
-                var setting = new BiosSetting(s);
+                XElement stored = nvram.Elements("setting").FirstOrDefault(n => PlatformFile.Number(n, "type", 0) == PlatformFile.Number(s, "type", 0));
+                var setting = new BiosSetting(s, stored);
                 settings[setting.Type] = setting;
             }
         }
@@ -72,6 +78,13 @@ namespace HardwareInterop
             LastStatus = status;
             LastType = type;
             return PlatformFile.Fault(format, type);
+        }
+
+        /// <summary>Keeps the entries written for the next boot in the non-volatile store.</summary>
+        public void StoreNextBoot()
+        {
+            new XElement("nvram", settings.Values.Select(s => new XElement("setting", new XAttribute("type", s.Type),
+                new XAttribute("boot", s.NextIndex), new XAttribute("bootAuto", s.NextAuto ? 1 : 0)))).Save(nvramPath);
         }
 
         /// <summary>The real-time device table entry of a kind (acpiClock, smbusVoltage, ...) for an implementation type.</summary>

@@ -19,11 +19,18 @@ namespace HardwareInterop
         private const string FileName = "platform.xml";
         private const int E_FAIL = unchecked((int)0x80004005);
 
-        private static readonly Lazy<XElement> root = new Lazy<XElement>(Load);
+        private static readonly Lazy<string> filePath = new Lazy<string>(Find);
+        private static readonly Lazy<XElement> root = new Lazy<XElement>(() => XDocument.Load(filePath.Value).Root);
 
         public static XElement Root
         {
             get { return root.Value; }
+        }
+
+        /// <summary>The path of the description file in use.</summary>
+        public static string FilePath
+        {
+            get { return filePath.Value; }
         }
 
         /// <summary>A top-level section of the description; an empty element when it is missing.</summary>
@@ -32,7 +39,7 @@ namespace HardwareInterop
             return Root.Element(name) ?? new XElement(name);
         }
 
-        private static XElement Load()
+        private static string Find()
         {
             var candidates = new List<string>();
             string env = Environment.GetEnvironmentVariable("PERFTUNE_PLATFORM");
@@ -54,7 +61,7 @@ namespace HardwareInterop
             foreach (string path in candidates)
             {
                 if (File.Exists(path))
-                    return XDocument.Load(path).Root;
+                    return path;
             }
 
             throw new FileNotFoundException("The simulated platform description was not found: " + string.Join(", ", candidates), FileName);
