@@ -13,6 +13,7 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <unistd.h>
+#include "platform.h"
 
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
@@ -97,24 +98,11 @@ int StandInPrivilegeEnabled(uint32_t luid)
     return enabled;
 }
 
-/* Privilege names compare without regard to case, as on Windows. */
-static int name_is(const uint16_t *name, const char *ascii)
-{
-    for (; *ascii; name++, ascii++) {
-        uint16_t a = *name, b = (unsigned char)*ascii;
-        if (a >= 'a' && a <= 'z') a -= 32;
-        if (b >= 'a' && b <= 'z') b -= 32;
-        if (a != b)
-            return 0;
-    }
-    return *name == 0;
-}
-
 int LookupPrivilegeValueW(const uint16_t *systemName, const uint16_t *name, uint64_t *luid)
 {
     uint32_t i;
     for (i = 0; name != NULL && luid != NULL && i < COUNT; i++) {
-        if (name_is(name, names[i])) {
+        if (platform_name_is(name, names[i])) {
             *luid = i + FIRST_LUID;
             errno = 0;
             return 1;

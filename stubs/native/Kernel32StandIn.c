@@ -51,19 +51,6 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 int StandInIsToken(void *handle);
 int StandInPrivilegeEnabled(uint32_t luid);
 
-/* Compares a UTF-16 path with an ASCII name, ignoring case as Windows does for device names. */
-static int path_is(const uint16_t *path, const char *name)
-{
-    for (; *name; path++, name++) {
-        uint16_t a = *path, b = (unsigned char)*name;
-        if (a >= 'a' && a <= 'z') a -= 32;
-        if (b >= 'a' && b <= 'z') b -= 32;
-        if (a != b)
-            return 0;
-    }
-    return *path == 0;
-}
-
 static void open_device(void)
 {
     char *xml = platform_load((const void *)&open_device);
@@ -86,7 +73,7 @@ static void open_device(void)
 void *CreateFileW(const uint16_t *fileName, uint32_t desiredAccess, uint32_t shareMode, void *securityAttributes,
                   uint32_t creationDisposition, uint32_t flagsAndAttributes, void *templateFile)
 {
-    if (fileName == NULL || !path_is(fileName, "\\\\.\\ICTDev")) {
+    if (fileName == NULL || !platform_name_is(fileName, "\\\\.\\ICTDev")) {
         errno = ERROR_FILE_NOT_FOUND;
         return (void *)(intptr_t)-1;
     }

@@ -94,3 +94,15 @@ unsigned long long platform_attr(const char *tag, const char *tag_end, const cha
     }
     return fallback;
 }
+
+int platform_name_is(const uint16_t *name, const char *ascii)
+{
+    for (; *ascii; name++, ascii++) {
+        uint16_t a = *name, b = (unsigned char)*ascii;
+        if (a >= 'a' && a <= 'z') a -= 32;
+        if (b >= 'a' && b <= 'z') b -= 32;
+        if (a != b)
+            return 0;
+    }
+    return *name == 0;
+}

@@ -1,10 +1,11 @@
 /* Shared by the native stand-ins: reads the simulated machine from platform.xml, which the build copies
    beside these libraries (or from the file PERFTUNE_PLATFORM names, as the managed stand-ins do). A small scanner for the flat <section><item attr="value" .../></section> form
-   the native sections use; XML comments are ignored. */
+   the native sections use; XML comments are ignored. Also a name comparison the Windows stand-ins share. */
 #ifndef PLATFORM_H
 #define PLATFORM_H
 
 #include <stddef.h>
+#include <stdint.h>
 
 /* Loads the file named by the PERFTUNE_PLATFORM environment variable, else platform.xml from the directory of
    the library holding `self` (comments blanked); NULL on failure.
@@ -17,5 +18,8 @@ const char *platform_next(const char *xml, const char *section, const char *tag,
 
 /* Reads attribute `name` of the tag [tag, tag_end) as an unsigned number (decimal or 0x hex); `fallback` if absent. */
 unsigned long long platform_attr(const char *tag, const char *tag_end, const char *name, unsigned long long fallback);
+
+/* Compares a UTF-16 name with an ASCII one, ignoring case as Windows does for device and privilege names. */
+int platform_name_is(const uint16_t *name, const char *ascii);
 
 #endif
