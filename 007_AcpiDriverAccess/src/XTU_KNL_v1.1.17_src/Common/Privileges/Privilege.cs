@@ -85,6 +85,7 @@ namespace Intel.XTU.Common.Privileges
                 int size = CountSize + EntrySize * privileges.Count;
                 IntPtr newState = Marshal.AllocHGlobal(size);
                 m_PreviousState = Marshal.AllocHGlobal(size);
+                Marshal.WriteInt32(m_PreviousState, 0);
                 try
                 {
                     if (!OpenProcessToken(Process.GetCurrentProcess().Handle, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out m_Token))
