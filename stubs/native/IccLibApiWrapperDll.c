@@ -1,7 +1,8 @@
 /* Stand-in for IccLibApiWrapperDll.dll, Intel's ICC (integrated clock controller) library wrapper that 006
    IccAccess calls through the ME firmware. The clocks come from the <icc> section of platform.xml; each keeps
    its current setting (starting at its boot setting) and ownership for the life of the process: a set changes
-   what the next get returns, and needs ownership. Status codes are 006's IccLibStatus. */
+   what the next get returns, and needs ownership. At the process start (the boot) the BIOS sets a clock that names a
+   bootSetting to the value the board's non-volatile store keeps for it. Status codes are 006's IccLibStatus. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -47,14 +48,25 @@ static Clock clocks[MAX_CLOCKS];
 static int loaded;               /* 1 loaded, -1 platform.xml missing */
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
+/* A decimal number of MHz ("102.5") in Hz, read without the locale's decimal separator. */
+static uint64_t hertz(const char *mhz)
+{
+    uint64_t scale = 1000000, value = strtoull(mhz, (char **)&mhz, 10) * scale;
+    if (*mhz == '.')
+        for (mhz++; scale > 1 && *mhz >= '0' && *mhz <= '9'; mhz++)
+            value += (uint64_t)(*mhz - '0') * (scale /= 10);
+    return value;
+}
+
 /* Reads the clocks once; returns 0 when platform.xml could not be read (no ME reachable). */
 static int load(void)
 {
-    char *xml;
-    const char *cursor = NULL, *tag, *end;
+    char *xml, *nvram;
+    const char *cursor = NULL, *tag, *end, *stored, *setting, *setting_end, *value;
 
     if (loaded == 0) {
         xml = platform_load((const void *)&load);
+        nvram = platform_load_nvram((const void *)&load);
         loaded = xml == NULL ? -1 : 1;
         while (xml != NULL && (tag = platform_next(xml, "icc", "clock", &cursor, &end)) != NULL) {
             unsigned id = (unsigned)platform_attr(tag, end, "id", MAX_CLOCKS);
@@ -76,8 +88,13 @@ static int load(void)
             c->boot.Mode = (int32_t)platform_attr(tag, end, "sscMode", SscNone);
             c->boot.SscPercent = (uint8_t)platform_attr(tag, end, "sscPercent", 0);
             c->current = c->boot;
+            for (stored = NULL; nvram != NULL && (setting = platform_next(nvram, "nvram", "setting", &stored, &setting_end)) != NULL; )
+                if (platform_attr(setting, setting_end, "type", ~0ull) == platform_attr(tag, end, "bootSetting", ~0ull)
+                    && !platform_attr(setting, setting_end, "bootAuto", 0) && (value = platform_text(setting, setting_end, "value")) != NULL)
+                    c->current.Frequency = c->step == 0 ? hertz(value) : (hertz(value) + c->step / 2) / c->step * c->step;
         }
         free(xml);
+        free(nvram);
     }
     return loaded == 1;
 }

@@ -6,24 +6,39 @@
 #include <string.h>
 #include "platform.h"
 
-char *platform_load(const void *self)
+/* The path of the description in use, with `suffix` in place of its extension (NULL: as it is). */
+static int platform_path(const void *self, const char *suffix, char *path, size_t size)
 {
     Dl_info info;
+    const char *slash, *dot;
+
+    if (getenv("PERFTUNE_PLATFORM") != NULL && *getenv("PERFTUNE_PLATFORM") != '\0')
+        snprintf(path, size, "%s", getenv("PERFTUNE_PLATFORM"));
+    else if (!dladdr(self, &info) || info.dli_fname == NULL)
+        return 0;
+    else if ((slash = strrchr(info.dli_fname, '/')) == NULL)
+        snprintf(path, size, "platform.xml");
+    else
+        snprintf(path, size, "%.*s/platform.xml", (int)(slash - info.dli_fname), info.dli_fname);
+    if (suffix != NULL) {
+        slash = strrchr(path, '/');
+        dot = strrchr(path, '.');
+        if (dot != NULL && (slash == NULL || dot > slash))
+            path[dot - path] = '\0';
+        snprintf(path + strlen(path), size - strlen(path), "%s", suffix);
+    }
+    return 1;
+}
+
+static char *load_file(const void *self, const char *suffix)
+{
     char path[4096];
-    const char *slash;
     FILE *f;
     long size;
     char *xml, *c, *e;
 
-    if (getenv("PERFTUNE_PLATFORM") != NULL && *getenv("PERFTUNE_PLATFORM") != '\0')
-        snprintf(path, sizeof path, "%s", getenv("PERFTUNE_PLATFORM"));
-    else if (!dladdr(self, &info) || info.dli_fname == NULL)
+    if (!platform_path(self, suffix, path, sizeof path))
         return NULL;
-    else if ((slash = strrchr(info.dli_fname, '/')) == NULL)
-        snprintf(path, sizeof path, "platform.xml");
-    else
-        snprintf(path, sizeof path, "%.*s/platform.xml", (int)(slash - info.dli_fname), info.dli_fname);
-
     f = fopen(path, "rb");
     if (f == NULL)
         return NULL;
@@ -46,6 +61,16 @@ char *platform_load(const void *self)
         c = e;
     }
     return xml;
+}
+
+char *platform_load(const void *self)
+{
+    return load_file(self, NULL);
+}
+
+char *platform_load_nvram(const void *self)
+{
+    return load_file(self, ".nvram.xml");
 }
 
 /* Start of "<name" followed by a delimiter, at or after p; NULL if none. */
@@ -83,16 +108,22 @@ const char *platform_next(const char *xml, const char *section, const char *tag,
     return t;
 }
 
-unsigned long long platform_attr(const char *tag, const char *tag_end, const char *name, unsigned long long fallback)
+const char *platform_text(const char *tag, const char *tag_end, const char *name)
 {
     size_t n = strlen(name);
     const char *p = tag;
     while ((p = strstr(p, name)) != NULL && p < tag_end) {
         if ((p[-1] == ' ' || p[-1] == '\t' || p[-1] == '\n' || p[-1] == '\r') && p[n] == '=' && p[n + 1] == '"')
-            return strtoull(p + n + 2, NULL, 0);
+            return p + n + 2;
         p += n;
     }
-    return fallback;
+    return NULL;
+}
+
+unsigned long long platform_attr(const char *tag, const char *tag_end, const char *name, unsigned long long fallback)
+{
+    const char *text = platform_text(tag, tag_end, name);
+    return text == NULL ? fallback : strtoull(text, NULL, 0);
 }
 
 int platform_name_is(const uint16_t *name, const char *ascii)

@@ -188,6 +188,7 @@ namespace PerfTune.Tests
         public void A_Reboot_Ends_The_Server_And_Its_Next_Start_Boots_With_The_Bios_Value_Applied_Before()
         {
             var knob = new KnobID("tCL");
+            var live = new Dictionary<KnobID, ValueID> { { new KnobID("MaxTurboRatio1Core"), new ValueID(39m) }, { new KnobID("HostClockFrequency"), new ValueID(102.5m) } };
             WithoutCommittedValues(() =>
             {
                 using (var server = new ServerProgram())
@@ -195,7 +196,7 @@ namespace PerfTune.Tests
                     server.WaitUntilStarted();
                     ITuning tuning = Connect().Tuning;
                     IState result;
-                    Assert.True(tuning.Propose(new Dictionary<KnobID, ValueID> { { knob, new ValueID(10m) } }, out result));
+                    Assert.True(tuning.Propose(new Dictionary<KnobID, ValueID>(live) { { knob, new ValueID(10m) } }, out result));
                     Assert.True(result.RebootRequired);
                     tuning.Activate();
                     Assert.NotEqual(10m, tuning.CurrentState.Knobs[knob].Values.Active.ID.Normalized);
@@ -204,10 +205,13 @@ namespace PerfTune.Tests
                     Assert.Contains("The simulated machine restarts: the server process ends.", server.Output);
                 }
 
+                // the BIOS applied what was committed for this boot, to its settings and to the processor and clock
                 using (var server = new ServerProgram())
                 {
                     server.WaitUntilStarted();
-                    Assert.Equal(10m, Connect().Tuning.CurrentState.Knobs[knob].Values.Active.ID.Normalized);
+                    var knobs = Connect().Tuning.CurrentState.Knobs;
+                    Assert.Equal(10m, knobs[knob].Values.Active.ID.Normalized);
+                    Assert.All(live, v => Assert.Equal(v.Value.Normalized, knobs[v.Key].Values.Active.ID.Normalized));
                     Assert.Equal(0, server.Stop());
                 }
             });

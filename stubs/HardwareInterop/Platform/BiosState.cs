@@ -2,6 +2,7 @@
 // (stubs/platform.xml, <bios>), shared by the whole process like the one BIOS. The entries written for the next
 // boot are kept in the board's non-volatile store, a file beside the description (platform.nvram.xml), and the
 // next start of the process boots with them; without that file the board boots with platform.xml's entries.
+// The store keeps each entry's value too, for the ICC stand-in (IccLibApiWrapperDll.c), which boots its clock with it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -84,7 +85,8 @@ namespace HardwareInterop
         public void StoreNextBoot()
         {
             new XElement("nvram", settings.Values.Select(s => new XElement("setting", new XAttribute("type", s.Type),
-                new XAttribute("boot", s.NextIndex), new XAttribute("bootAuto", s.NextAuto ? 1 : 0)))).Save(nvramPath);
+                new XAttribute("boot", s.NextIndex), new XAttribute("bootAuto", s.NextAuto ? 1 : 0),
+                new XAttribute("value", s.Values[s.NextIndex])))).Save(nvramPath);
         }
 
         /// <summary>The real-time device table entry of a kind (acpiClock, smbusVoltage, ...) for an implementation type.</summary>

@@ -1,7 +1,9 @@
 // Stand-in support: the simulated processor's CPUID leaves and MSRs (stubs/platform.xml, <cpu>),
-// shared by every ChipsetAccessLib object of the process like the one real processor.
+// shared by every ChipsetAccessLib object of the process like the one real processor. At its power-on the BIOS
+// programs the register fields that its settings govern (<bios><setting msr=>) with the entries they boot with.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace HardwareInterop
@@ -29,6 +31,19 @@ namespace HardwareInterop
             {
                 var register = new MsrRegister(msr);
                 msrs[register.Address] = register;
+            }
+
+            // At power-on the BIOS writes the entry each setting boots with into the register field it governs.
+            foreach (XElement field in PlatformFile.Section("bios").Elements("setting").Where(s => s.Attribute("msr") != null))
+            {
+                BiosSetting setting = BiosState.Instance.Setting((byte)PlatformFile.Number(field, "type", 0));
+                if (setting.BootAuto)
+                    continue;
+                int bit = (int)PlatformFile.Number(field, "bit", 0);
+                ulong mask = ((1UL << (int)PlatformFile.Number(field, "width", 1)) - 1) << bit;
+                ulong count = (ulong)Math.Round(setting.Values[setting.BootIndex] / PlatformFile.Real(field, "unit", 1f));
+                MsrRegister register = Find((uint)PlatformFile.Number(field, "msr", 0));
+                register.Write((register.Stored & ~mask) | ((count << bit) & mask));
             }
         }
 
