@@ -20,10 +20,10 @@ char *platform_load_nvram(const void *self);
    On success returns the tag's text and sets *tag_end to its '>' and *cursor past it. */
 const char *platform_next(const char *xml, const char *section, const char *tag, const char **cursor, const char **tag_end);
 
-/* Reads attribute `name` of the tag [tag, tag_end) as an unsigned number (decimal or 0x hex); `fallback` if absent. */
 /* The text of attribute `name` of the tag [tag, tag_end), up to its closing quote; NULL if absent. */
 const char *platform_text(const char *tag, const char *tag_end, const char *name);
 
+/* Reads attribute `name` of the tag [tag, tag_end) as an unsigned number (decimal or 0x hex); `fallback` if absent. */
 unsigned long long platform_attr(const char *tag, const char *tag_end, const char *name, unsigned long long fallback);
 
 /* Compares a UTF-16 name with an ASCII one, ignoring case as Windows does for device and privilege names. */

@@ -1,6 +1,5 @@
 // Stand-in support: the simulated processor's CPUID leaves and MSRs (stubs/platform.xml, <cpu>),
-// shared by every ChipsetAccessLib object of the process like the one real processor. At its power-on the BIOS
-// programs the register fields that its settings govern (<bios><setting msr=>) with the entries they boot with.
+// shared by every ChipsetAccessLib object of the process like the one real processor.
 using System;
 using System.Collections.Generic;
 using System.Linq;
