@@ -530,7 +530,10 @@ namespace Intel.PerfTune.AutoTune
                 // One Core Ratio Limit
                 turboSteps.AddRange(this.CreateTurboModeSteppingStage(ItemId.OneCoreRatioLimit, testMargin, tuningTime, test, stressTestTime));
                 // Four Core Ratio Limit Override = One Core
-                turboSteps.AddRange(this.CreateSetToItemIdStepIfExists(ItemId.FourCoreRatioLimit, ItemId.OneCoreRatioLimit, fourCoreLimit.SystemDefaultValue, null));
+                if (fourCoreLimit != null)
+                {
+                    turboSteps.AddRange(this.CreateSetToItemIdStepIfExists(ItemId.FourCoreRatioLimit, ItemId.OneCoreRatioLimit, fourCoreLimit.SystemDefaultValue, null));
+                }
             }
 
             if (threeCoreLimit != null && threeCoreLimit.IsValueWritable)
