@@ -288,7 +288,7 @@ namespace Intel.PerfTune.AutoTune
                 IList<AutoTuneProgressChangedEventArgs> autoTuneProgress;
                 lock (SyncLock)
                 {
-                    autoTuneProgress = AutoTuneProgressUpdates.AsReadOnly();
+                    autoTuneProgress = new List<AutoTuneProgressChangedEventArgs>(AutoTuneProgressUpdates).AsReadOnly();
                 }
                 return autoTuneProgress;
             }
