@@ -611,14 +611,14 @@ namespace Intel.PerfTune.AutoTune
                 // TDC is first. TDP first could set the wrong offset if we perform consecutive same offset operations
                 if (tdcSetting != null && tdcSetting.IsValueWritable)
                 {
-                    double tdcDefault = Convert.ToDouble(tdcSetting.SystemDefaultValue.ToString(), CultureInfo.InvariantCulture);
+                    double tdcDefault = Convert.ToDouble(Convert.ToString(tdcSetting.SystemDefaultValue, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                     int tdcOffset = this.OffsetClosestToValueButNotExceeding(ItemId.IALoadlineAC, tdcDefault * multiplier);
                     stages.Add(new TuningStageSet(true, false, TaskTimes, ItemId.IALoadlineAC, TuningFunctions, SetOperations.Absolute, tdcOffset, null, null, null, true));
                 }
 
                 if (tdpSetting != null && tdpSetting.IsValueWritable)
                 {
-                    double tdpDefault = Convert.ToDouble(tdpSetting.SystemDefaultValue.ToString(), CultureInfo.InvariantCulture);
+                    double tdpDefault = Convert.ToDouble(Convert.ToString(tdpSetting.SystemDefaultValue, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                     int tdpOffset = this.OffsetClosestToValueButNotExceeding(ItemId.IALoadlineDC, tdpDefault * multiplier);
                     stages.Add(new TuningStageSet(true, false, TaskTimes, ItemId.IALoadlineDC, TuningFunctions, SetOperations.Absolute, tdpOffset, null, null, null, true));
                 }

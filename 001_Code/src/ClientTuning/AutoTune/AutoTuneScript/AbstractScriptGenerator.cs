@@ -186,7 +186,7 @@ namespace Intel.PerfTune.AutoTune
                 IInitializedDiscreteSetting knob = TuningFunctions.RetrieveParameter(itemId) as IInitializedDiscreteSetting;
                 double voltageMaximum = Constraints.GetVoltageMaximum(setting);
                 double factor = pctgIncrease + 1d;
-                double defaultValue = Convert.ToDouble(knob.SystemDefaultValue.ToString(), CultureInfo.InvariantCulture);
+                double defaultValue = Convert.ToDouble(Convert.ToString(knob.SystemDefaultValue, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                 IComparable targetValue = defaultValue * factor;
                 if (targetValue.CompareTo(voltageMaximum) > 0)
                 {

@@ -418,7 +418,7 @@ namespace Intel.PerfTune.AutoTune
             if (iaCoreCurrentProperties != null && iaCoreCurrentProperties.IsValueWritable)
             {
                 double iaCoreCurrentMaxDefaultValue =
-                    Convert.ToDouble(iaCoreCurrentProperties.SystemDefaultValue.ToString(), CultureInfo.InvariantCulture);
+                    Convert.ToDouble(Convert.ToString(iaCoreCurrentProperties.SystemDefaultValue, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
 
                 targetIA =
                     OffsetClosestToValueButNotExceeding(ItemId.IaCoreCurrentMax, iaCoreCurrentMaxDefaultValue * targetIaCoreCurrentAdjust);
@@ -426,7 +426,7 @@ namespace Intel.PerfTune.AutoTune
                 iaValue = iaCoreCurrentProperties as IInitializedDiscreteSetting;
                 if (iaValue != null && targetIA > 0 && targetIA < iaValue.SupportedValues.Count)
                 {
-                    iaCores = Convert.ToDouble(iaValue.SupportedValues[targetIA].ToString(), CultureInfo.InvariantCulture);
+                    iaCores = Convert.ToDouble(Convert.ToString(iaValue.SupportedValues[targetIA], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                 }
 
                 Logger.Trace("ATGEN: IA Core Current Max adjusting to {0}", iaCores);
@@ -438,7 +438,7 @@ namespace Intel.PerfTune.AutoTune
             if (tdpShortProperties != null && tdpShortProperties.IsValueWritable)
             {
                 double tdpDefaultValue =
-                    Convert.ToDouble(tdpShortProperties.SystemDefaultValue.ToString(), CultureInfo.InvariantCulture);
+                    Convert.ToDouble(Convert.ToString(tdpShortProperties.SystemDefaultValue, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
 
                 if (tdpDefaultValue < tdpFloor)
                 {
@@ -590,7 +590,7 @@ namespace Intel.PerfTune.AutoTune
                 IComparable targetIdxVal =
                     input.SupportedValues.Last((val) =>
                         {
-                            return (Convert.ToDouble(val.ToString(), CultureInfo.InvariantCulture) * mult + baseValue).CompareTo(targetValue) <= 0;
+                            return (Convert.ToDouble(Convert.ToString(val, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture) * mult + baseValue).CompareTo(targetValue) <= 0;
                         });
 
                 targetIdx = input.SupportedValues.IndexOf(targetIdxVal);
@@ -627,7 +627,7 @@ namespace Intel.PerfTune.AutoTune
 
             // Compute the cap on the voltage based on current settings
             double voltageCap = Convert.ToDouble(
-                this.Constraints.GetVoltageMaximum(ConfigurableVoltages.Central).ToString(), CultureInfo.InvariantCulture);
+                Convert.ToString(this.Constraints.GetVoltageMaximum(ConfigurableVoltages.Central), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
 
             double targetChangeOfVoltage = 0;
 
@@ -661,7 +661,7 @@ namespace Intel.PerfTune.AutoTune
                     // Adjust the target core voltage if we found a valid offset
                     if (targetVCCIndex > 0 && supportInfo != null && targetVCCIndex < supportInfo.SupportedValues.Count)
                     {
-                        double adjVal = Convert.ToDouble(supportInfo.SupportedValues[targetVCCIndex].ToString(), CultureInfo.InvariantCulture);
+                        double adjVal = Convert.ToDouble(Convert.ToString(supportInfo.SupportedValues[targetVCCIndex], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                         if (adjVal > 2)
                         {
                             Logger.Trace("ATGEN: cpu voltage offset value is greater than 2, assuming units of mV");
@@ -688,7 +688,7 @@ namespace Intel.PerfTune.AutoTune
                     // Adjust the target core voltage if we found a valid offset
                     if (targetTurboIndex > 0 && supportInfo != null && targetTurboIndex < supportInfo.SupportedValues.Count)
                     {
-                        double adjVal = Convert.ToDouble(supportInfo.SupportedValues[targetTurboIndex].ToString(), CultureInfo.InvariantCulture);
+                        double adjVal = Convert.ToDouble(Convert.ToString(supportInfo.SupportedValues[targetTurboIndex], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                         if (adjVal > 2)
                         {
                             Logger.Trace("ATGEN: Turbo voltage offset value is greater than 2, assuming units of mV");
@@ -710,7 +710,7 @@ namespace Intel.PerfTune.AutoTune
                 if (script.VoltageLimits.ContainsKey(ConfigurableVoltages.Central) && supportInfo != null &&
                     script.VoltageLimits[ConfigurableVoltages.Central] < supportInfo.SupportedValues.Count)
                 {
-                    cpuVoltage = Convert.ToDouble(supportInfo.SupportedValues[script.VoltageLimits[ConfigurableVoltages.Central]].ToString(), CultureInfo.InvariantCulture);
+                    cpuVoltage = Convert.ToDouble(Convert.ToString(supportInfo.SupportedValues[script.VoltageLimits[ConfigurableVoltages.Central]], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                     Logger.Trace("ATGEN: Using CPU Voltage Override. Assuming CPU voltage of {0}", cpuVoltage);
                 }
             }
