@@ -173,7 +173,7 @@ namespace Intel.PerfTune.AutoTune
                 //Set done/success flags, based on whether
                 //all tests ran successfully.
                 m_IsStageDone = true;
-                m_IsSuccessful = all_tests_passed;
+                m_IsSuccessful = all_tests_passed && (m_TaskIndex >= m_Tests.Count);
             }
             else
             {
