@@ -540,6 +540,8 @@ namespace Intel.PerfTune.AutoTune
                 {
                     Logger.TraceError("No errors reported, however the propose was still marked failed.");
                 }
+
+                throw new InvalidOperationException("Could not successfully propose the state at auto-tune start.");
             }
 
             return rebootRequired;
