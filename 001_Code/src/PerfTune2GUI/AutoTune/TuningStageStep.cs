@@ -571,7 +571,11 @@ namespace Intel.PerfTune.AutoTune
                     _FireOnTaskInfoUpdated(ID, true);
                 }  
                 
-                if( m_CurrentSetStage.IsStageDone )
+                if( m_CurrentSetStage == null )
+                {
+                    // No inner stage remains; nothing more to run.
+                }
+                else if( m_CurrentSetStage.IsStageDone )
                 {
                     state.AddLogEntry(m_ID, AutoTuneLogEntryTypes.Debug, String.Format("STEP: Stage is complete. (Predicted tasks remaining = {0}. Inner stage tasks completed = {1}.)",
 	                    m_InitialPredictionRemainingTasks,
