@@ -409,6 +409,8 @@ namespace Intel.PerfTune.AutoTune
             m_Started = true;
             m_StateWasAligned = false;
             m_Lock.ReleaseWriterLock();
+            try
+            {
 
             Logger.Trace("AbstractAutoTuneEngine->Start... Getting System State Snapshot");
             // get the current state before reboot
@@ -764,18 +766,21 @@ namespace Intel.PerfTune.AutoTune
             }
 
             ForceProgressUpdate(true);
-            m_Lock.AcquireWriterLock(int.MaxValue);
-            try
-            {
-                m_Started = false;
+            Logger.Trace("AbstractAutoTuneEngine->Start... EXIT");
+            return script_result;
             }
             finally
             {
-                m_Lock.ReleaseWriterLock();
+                m_Lock.AcquireWriterLock(int.MaxValue);
+                try
+                {
+                    m_Started = false;
+                }
+                finally
+                {
+                    m_Lock.ReleaseWriterLock();
+                }
             }
-            
-            Logger.Trace("AbstractAutoTuneEngine->Start... EXIT");
-            return script_result;
         }
 
         protected virtual void _RestoreStateAtStart()
