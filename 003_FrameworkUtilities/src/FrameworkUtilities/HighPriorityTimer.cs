@@ -38,7 +38,7 @@ namespace Intel.Utilities
                     }
                     else
                         if ( (value == true) &&
-                             (m_LoopState == null) )
+                             (m_LoopState == null || !m_LoopState.m_KeepRunning) )
                         {
                             m_LoopState = new _TimerLoopState();
                             m_LoopState.m_KeepRunning = true;
