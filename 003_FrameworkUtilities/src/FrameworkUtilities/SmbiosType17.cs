@@ -23,11 +23,11 @@ namespace Intel.Utilities.Smbios
             MEMORY_TYPE = 18,                   // byte - type of memory device
             TYPE_DETAIL = 19,                   // 16-bit - details of memory information
             SPEED = 21,                         // 16-bit MHz - maximum capable speed of device
-            MANUFACTURER = 22,                  // byte - manufacturer string number
-            SERIALNUMBER = 23,                  // byte - manufacturer specific string number
-            ASSET_TAG = 24,                     // byte - asset tag string number
-            PART_NUMBER = 25,                   // byte - manufacturer specific string number
-            ATTRIBUTES = 26,                    // byte - undefined except for bits 3:0 (rank) and 0xF0 which are reserved
+            MANUFACTURER = 23,                  // byte - manufacturer string number
+            SERIALNUMBER = 24,                  // byte - manufacturer specific string number
+            ASSET_TAG = 25,                     // byte - asset tag string number
+            PART_NUMBER = 26,                   // byte - manufacturer specific string number
+            ATTRIBUTES = 27,                    // byte - undefined except for bits 3:0 (rank) and 0xF0 which are reserved
         }
 
         private const byte NUMBER_OF_DIGITS_IN_WORD = 16;

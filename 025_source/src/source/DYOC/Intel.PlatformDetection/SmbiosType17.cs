@@ -111,7 +111,7 @@ namespace Intel.PlatformDetection
 		/// <summary>
 		/// DDR3
 		/// </summary>
-		DDR3			= 0x15
+		DDR3			= 0x18
 	}; //End of MemoryDeviceType enum
 
 	/// <summary>
