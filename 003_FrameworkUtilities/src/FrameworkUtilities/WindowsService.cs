@@ -35,6 +35,7 @@ namespace Intel.Utilities
                         service_controller.Start();
                         break;
                     case ServiceControllerStatus.StopPending:
+                        service_controller.WaitForStatus(ServiceControllerStatus.Stopped);
                         service_controller.Start();
                         break;
                 }
