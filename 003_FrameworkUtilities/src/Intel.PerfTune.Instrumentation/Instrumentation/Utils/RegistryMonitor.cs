@@ -83,7 +83,7 @@ namespace Intel.Utilities
                     shutdownEvent.Set();
 
                     // Wait For That Thread
-                    monitorThread.Join();
+                    myThread.Join();
                 }
             }
         }
