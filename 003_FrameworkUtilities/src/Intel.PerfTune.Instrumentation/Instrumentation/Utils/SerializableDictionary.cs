@@ -73,6 +73,8 @@ namespace Intel.Utilities
                 reader.ReadStartElement("Key.Type");
                 string kT = (string)typeNameSerializer.Deserialize(reader);
                 Type kType = Type.GetType(kT);
+                if (kType == null || !typeof(TKey).IsAssignableFrom(kType))
+                    throw new XmlException("Unexpected key type.");
                 reader.ReadEndElement();
                 XmlSerializer keySerializer = new XmlSerializer(kType);
 
@@ -80,13 +82,16 @@ namespace Intel.Utilities
                 TKey key = (TKey)keySerializer.Deserialize(reader);
                 reader.ReadEndElement();
 
+                bool vTypeWasEmpty = reader.IsEmptyElement;
                 reader.ReadStartElement("Value.Type");
-                if (reader.IsEmptyElement == false)
+                if (vTypeWasEmpty == false)
                 {
                     string vT = (string)typeNameSerializer.Deserialize(reader);
                     if (vT != null)
                     {
                         Type vType = Type.GetType(vT);
+                        if (vType == null || !typeof(TValue).IsAssignableFrom(vType))
+                            throw new XmlException("Unexpected value type.");
                         reader.ReadEndElement();
 
                         XmlSerializer valueSerializer = new XmlSerializer(vType);
