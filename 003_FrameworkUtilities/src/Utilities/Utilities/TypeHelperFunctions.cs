@@ -309,7 +309,11 @@ namespace Intel.Utilities
                 return value;
 
             if (vt.IsEnum)
-                vt = rt = Enum.GetUnderlyingType(vt);
+            {
+                vt = Enum.GetUnderlyingType(vt);
+                if (rt.IsEnum)
+                    rt = vt;
+            }
 
             if (vt == typeof(float))
                 return ConvertNumericIComparable(rt, (float)value);
