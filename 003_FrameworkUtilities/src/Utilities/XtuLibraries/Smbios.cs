@@ -54,7 +54,7 @@ public enum MemoryDeviceType : byte
     DDR = 0x12,
     DDR2 = 0x13,
     DDR2_FB_DIMM = 0x14,
-    DDR3 = 0x15
+    DDR3 = 0x18
 };
 
 public struct MemoryTypeDetail
