@@ -39,6 +39,17 @@ namespace Intel.XTU.Common.DriverAccess
         }
 
         /// <summary>
+        /// Closes the device when the instance is collected.
+        /// </summary>
+        ~AccessDriver()
+        {
+            if (this.device != IntPtr.Zero && this.device != INVALID_HANDLE_VALUE)
+            {
+                CloseHandle(this.device);
+            }
+        }
+
+        /// <summary>
         /// Gets a value indicating whether the driver's device is open for access.
         /// </summary>
         public bool CanAccess
@@ -106,11 +117,14 @@ namespace Intel.XTU.Common.DriverAccess
             }
 
             int bytesReturned;
-            if (!NativeDeviceIoControl(this.device, ioControlCode, inBuffer, inSize, outBuffer, outSize, out bytesReturned, IntPtr.Zero))
+            bool succeeded = NativeDeviceIoControl(this.device, ioControlCode, inBuffer, inSize, outBuffer, outSize, out bytesReturned, IntPtr.Zero);
+            int lastError = Marshal.GetLastWin32Error();
+            GC.KeepAlive(this);
+            if (!succeeded)
             {
                 throw new DriverAccessException(
                     string.Format("IOCTL 0x{0:X} to {1} failed.", ioControlCode, this.devicePath),
-                    new Win32Exception(Marshal.GetLastWin32Error()));
+                    new Win32Exception(lastError));
             }
         }
 
@@ -124,6 +138,10 @@ namespace Intel.XTU.Common.DriverAccess
         [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool NativeDeviceIoControl(IntPtr device, uint ioControlCode, IntPtr inBuffer, int inBufferSize,
             IntPtr outBuffer, int outBufferSize, out int bytesReturned, IntPtr overlapped);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool CloseHandle(IntPtr handle);
         #endregion
     }
 }
