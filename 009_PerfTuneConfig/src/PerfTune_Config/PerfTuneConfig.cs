@@ -32,7 +32,7 @@ namespace Intel.PerfTune.Config {
         public static void SaveConfiguration(string file_name, PerfTuneConfig ptc) {
 
             XmlSerializer s = new XmlSerializer(typeof(PerfTuneConfig));
-            using (FileStream fs = new FileStream(file_name, FileMode.CreateNew)) {
+            using (FileStream fs = new FileStream(file_name, FileMode.Create)) {
                 s.Serialize(fs, ptc);
             }
         }
