@@ -24,7 +24,9 @@ namespace PerfTuneDb
         /// </summary>
         public void Save ()
         {
-            SaveSettingsToDisk();
+            lock (this) {
+                SaveSettingsToDisk();
+            }
         }
 
         /// <summary>
