@@ -476,7 +476,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                         var valid = new List<byte>();
                         foreach (Byte fan_index in value)
                         {
-                            if (_IsFanPresent(MappingFanUsageToFanIndex[fan_index]))
+                            if (!MappingFanUsageToFanIndex.ContainsKey(fan_index) || _IsFanPresent(MappingFanUsageToFanIndex[fan_index]))
                             {
                                 valid.Add(fan_index);
                             }
@@ -858,7 +858,10 @@ namespace Intel.PerfTune.DeviceData.Thermals
             switch (i)
             {
                 case (byte)Constants.VoltageMonitorOffset_Vccp:
-                    item = ItemId.ThermalAutoThresholdHighVccp;
+                    if (HecetaInfo.TheBiosTables.GetBiosSettingDevice((byte)BiosSettingDeviceType.VccpVoltage) != null)
+                    {
+                        item = ItemId.ThermalAutoThresholdHighVccp;
+                    }
                     break;
                 case (byte)Constants.MaxHecetaPwmCount:
                     item = ItemId.ThermalAutoThresholdHighVccIO;
