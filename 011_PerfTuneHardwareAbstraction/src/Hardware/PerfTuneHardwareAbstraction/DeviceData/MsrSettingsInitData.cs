@@ -16,7 +16,7 @@ namespace Intel.PerfTune.DeviceData
         public MsrSettingsInitData(ICollection<MsrDataEntry> initSettings)
             :this()
         {
-            hwValueEntries = (List<MsrDataEntry>)initSettings;
+            hwValueEntries = new List<MsrDataEntry>(initSettings);
         }
         public MsrSettingsInitData(Array AddrLocation, Array AndMasks, Array OrMasks)
             :this()
@@ -74,7 +74,7 @@ namespace Intel.PerfTune.DeviceData
         #endregion Properties
         public override int GetHashCode()
         {
-            return hwValueEntries.GetHashCode();
+            return hwValueEntries.Count;
         }
         public override bool Equals(object obj)
         {
