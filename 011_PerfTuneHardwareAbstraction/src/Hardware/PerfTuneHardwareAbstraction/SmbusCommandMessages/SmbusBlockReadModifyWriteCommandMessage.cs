@@ -147,6 +147,7 @@ namespace Intel.PerfTune.HardwareAbstraction
             set
             {
                 m_SmbusBlockReadModifyWriteArray = value;
+                VerifyArray(ref m_SmbusBlockReadModifyWriteArray);
                 _CheckAndSetMemberInitialization();
             }
         }
