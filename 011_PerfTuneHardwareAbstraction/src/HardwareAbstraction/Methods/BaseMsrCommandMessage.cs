@@ -162,7 +162,7 @@ namespace Intel.PerfTune.HardwareAbstraction
         {
 	        m_MsrAddressEnum         = msrAddrLoc;
 	        m_MsrData                = msrDataValue;
-            m_DeviceReady = false;
+            m_DeviceReady = true;
         }
     }
 
