@@ -68,7 +68,15 @@ namespace Intel.PerfTune.HardwareAbstraction
 
             if (m_DeviceReady)
             {
-                m_Bios.WriteSettingAutomatic((byte)m_BiosImplementationType.Value);
+                try
+                {
+                    m_Bios.WriteSettingAutomatic((byte)m_BiosImplementationType.Value);
+                }
+                catch (Exception ex)
+                {
+                    errorType = ErrorTypes.HardwareException;
+                    exception = new HardwareException("Unable to perform the requested operation - BIOS Write Automatic", ex);
+                }
             }
             else //Not ready
             {
