@@ -113,7 +113,7 @@ namespace Intel.PerfTune.DeviceData
 					break;
 				case ItemId.PkgTDPPowerLimit:
 					_InitializeProcessorMode(itemId, ProcessorDetails.TdpSettingsInfo.IsTdpProgrammable && !ProcessorDetails.TdpSettingsInfo.IsTdpPackageLocked,
-							 ProcessorDataType.PkgPowerLimit, MsrAddressCodeEnum.MSR_RAPL_POWER_UNIT, true, ProcessorDetails.TdpSettingsInfo.PackagePowerMin,
+							 ProcessorDataType.PkgPowerLimit, MsrAddressCodeEnum.MSR_PACKAGE_POWER_LIMIT, true, ProcessorDetails.TdpSettingsInfo.PackagePowerMin,
 							 ProcessorDetails.TdpSettingsInfo.PackagePowerMax, (float)ProcessorDetails.TdpSettingsInfo.PowerUnitRatio, out processorItemData);
 					break;
 				case ItemId.DramDomainPowerLimit:
