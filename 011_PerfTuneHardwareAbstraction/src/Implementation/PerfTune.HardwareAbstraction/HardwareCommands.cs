@@ -210,6 +210,11 @@ namespace Intel.PerfTune.HardwareAbstraction
 		private static object responseQueueLock = new object();
 
 		/// <summary>
+		/// True while a thread-pool worker is processing the response queue (guarded by responseQueueLock).
+		/// </summary>
+		private static bool _ResponseQueueActive = false;
+
+		/// <summary>
 		/// Callback to _ContextSwitchAndRespond until _ResponseQueue is empty.
 		/// </summary>
 		/// <param name="ignored">Unused.</param>
@@ -227,6 +232,7 @@ namespace Intel.PerfTune.HardwareAbstraction
 						current = _ResponseQueue.Count;
 						if (current == 0)
 						{
+							_ResponseQueueActive = false;
 							break;
 						}
 						try
@@ -266,6 +272,10 @@ namespace Intel.PerfTune.HardwareAbstraction
 			}
 			catch (Exception e)
 			{
+				lock (responseQueueLock)
+				{
+					_ResponseQueueActive = false;
+				}
 				Instrumentation.LoggerBase<Instrumentation.Core.Logger>.TraceError("Unhandled Exception occurred in HW Abstraction response queue: " + e.ToString());
 			}
 		}
@@ -298,11 +308,12 @@ namespace Intel.PerfTune.HardwareAbstraction
 			bool needToStartQueue;
 			lock (responseQueueLock)
 			{
-				needToStartQueue = (_ResponseQueue.Count == 0);
+				needToStartQueue = !_ResponseQueueActive;
 				// Add new item (to the end of the queue, FIFO) - this is always safe, because it's already locked:
 				_ResponseQueue.Enqueue(new _RespondWithContextSwitch(callback, sender, Id, status, ReturnValue, ErrorInfo));
 				if (needToStartQueue)
 				{
+					_ResponseQueueActive = true;
 					// trigger response queue processing on a thread-pool thread
 					// (if queue processing already in progress when "respond with context switch"
 					// called, it will process this callback when it gets to it.)
