@@ -194,7 +194,7 @@ namespace Intel.PerfTune.DeviceData
           temp_16 = (UInt16)(((temp_lsb & (byte)0x1F) << 8) | temp_msb);
           temp_16 = (UInt16)(~temp_16 + 1);
           temp_16 = (UInt16)(temp_16 & 0x1FFF);
-          ret_val = (float)temp_16;
+          ret_val = -(float)temp_16;
           ret_val *= scaling;
         }
         else
