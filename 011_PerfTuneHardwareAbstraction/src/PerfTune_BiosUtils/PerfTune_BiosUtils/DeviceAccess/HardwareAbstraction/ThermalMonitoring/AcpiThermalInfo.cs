@@ -495,6 +495,8 @@ namespace Intel.PerfTune.DeviceData.Thermals
                 nmin = urd.NominalMin;
                 nmax = urd.NominalMax;
                 whigh = urd.HighWarningThreshold;
+                wlow = urd.RangeMin;
+                return;
             }
 
             if (target > 0)
