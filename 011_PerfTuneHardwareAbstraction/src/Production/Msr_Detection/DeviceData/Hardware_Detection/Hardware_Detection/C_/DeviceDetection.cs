@@ -408,9 +408,9 @@ namespace Intel.PerfTune.DeviceData
         {
             if (m_FloatClockItems.ContainsKey(item))
             {
-                if (m_AcpiClockDevices[m_FloatClockItems[item]] != null)
+                if (m_AcpiClockDevices.ContainsKey(m_FloatClockItems[item]) && m_AcpiClockDevices[m_FloatClockItems[item]] != null)
                     _InitializeAcpiClockData(item, out itemData);
-                else if (m_SmbusClockDevices[m_FloatClockItems[item]] != null)
+                else if (m_SmbusClockDevices.ContainsKey(m_FloatClockItems[item]) && m_SmbusClockDevices[m_FloatClockItems[item]] != null)
                 {
                     SmbusBlockItemData<float> clockItem;
                     if (m_SmbusClockDevices[m_FloatClockItems[item]].SettingsEntryCount == 1)
@@ -461,16 +461,16 @@ namespace Intel.PerfTune.DeviceData
             ratio = 0;
             precision = 0;
 
-            if (m_SmbusClockDevices[ClockImplementationType.FsbClock] == null) // Get FSB speed if it doesn't exist
+            if (!m_SmbusClockDevices.ContainsKey(ClockImplementationType.FsbClock) || m_SmbusClockDevices[ClockImplementationType.FsbClock] == null) // Get FSB speed if it doesn't exist
             {
-                if (m_SmbusClockDevices[ClockImplementationType.MemPciClock] != null && m_SmbusClockDevices[ClockImplementationType.MemPciClock].PciDerivedClock)
+                if (m_SmbusClockDevices.ContainsKey(ClockImplementationType.MemPciClock) && m_SmbusClockDevices[ClockImplementationType.MemPciClock] != null && m_SmbusClockDevices[ClockImplementationType.MemPciClock].PciDerivedClock)
                 {
                     derivingItem = ItemId.MEM_PCI_CLOCK;
                     ratio = m_SmbusClockDevices[ClockImplementationType.MemPciClock].PciClockRatio;
                     precision = 2;
                     result = true;
                 }
-                else if (m_SmbusClockDevices[ClockImplementationType.MemClock] != null && m_SmbusClockDevices[ClockImplementationType.MemClock].PciDerivedClock)
+                else if (m_SmbusClockDevices.ContainsKey(ClockImplementationType.MemClock) && m_SmbusClockDevices[ClockImplementationType.MemClock] != null && m_SmbusClockDevices[ClockImplementationType.MemClock].PciDerivedClock)
                 {
                     derivingItem = ItemId.MEM_CLOCK;
                     ratio = m_SmbusClockDevices[ClockImplementationType.MemClock].PciClockRatio;
