@@ -152,6 +152,7 @@ namespace Intel.PerfTune.Knobs
             }
 
             ActivationEvent.Reset();
+            ActivationError = null;
 
             // make sure we get the error messages from the DirectMmioNode
             virtualDeviceCommandProcessor.AddErrorInfo( message.IdOfEvent );
@@ -177,6 +178,7 @@ namespace Intel.PerfTune.Knobs
             else
             {
                 LoggerBase<Logger>.TraceError( "Failed to send activation command" );
+                throw new ApplicationException( "Failed to send activation command" );
             }
 
             // activation success
@@ -224,6 +226,10 @@ namespace Intel.PerfTune.Knobs
                         ActivationError = new VirtualDeviceException(LogTools.Format("Virtual Device Apply/Commit Response: ReturnValue is non-null with type={0}. Expection (bool?). for event_id={1} item_id={2}", ReturnValue.GetType().FullName, IdOfEvent, IdOfItem));
                     }
                 }
+            }
+            else
+            {
+                ActivationError = new VirtualDeviceException(LogTools.Format("Virtual Device Apply/Commit Response: status={0} for event_id={1} item_id={2}", status, IdOfEvent, IdOfItem));
             }
 
             ActivationEvent.Set(); // notify other thread
