@@ -425,7 +425,7 @@ namespace Intel.PerfTune.Plugins
             // Dependency resolver function for maximum turbo ratio limit knobs.
             try
             {
-                // Resolves the dependency for core 1 to core 6
+                // Resolves the dependency for core 1 to core 8
                 List<KnobID> turboRatioValues = new List<KnobID>
                 {
                     new KnobID("MaxTurboRatio1Core"),
@@ -433,7 +433,9 @@ namespace Intel.PerfTune.Plugins
                     new KnobID("MaxTurboRatio3Core"),
                     new KnobID("MaxTurboRatio4Core"),
                     new KnobID("MaxTurboRatio5Core"),
-                    new KnobID("MaxTurboRatio6Core")
+                    new KnobID("MaxTurboRatio6Core"),
+                    new KnobID("MaxTurboRatio7Core"),
+                    new KnobID("MaxTurboRatio8Core")
                 };
 
                 // Start with the largest value so the first ratio never counts as invalid
