@@ -223,6 +223,7 @@ namespace Intel.PerfTune.Profiles
             lock (theLock)
             {
                 DisposeRules();
+                CheckActiveProfile();
             }
         }
 
