@@ -197,7 +197,7 @@ namespace Intel.PerfTune.ServerUtilities
             this.AddToMap(MsrAddressCodeEnum.RatioLimitProgrammable, 0xce, true);
             this.AddToMap(MsrAddressCodeEnum.PerfGlobalControl, 0x38f, true);
             this.AddToMap(MsrAddressCodeEnum.FixedCtrControl, 0x38d, true);
-            this.AddToMap(MsrAddressCodeEnum.FixedCtr1, 0x30B, true);
+            this.AddToMap(MsrAddressCodeEnum.FixedCtr1, 0x30A, true);
             this.AddToMap(MsrAddressCodeEnum.FixedCtr2, 0x30B, true);
             this.AddToMap(MsrAddressCodeEnum.MaxNonTurboRatio, 0xce, true);
             this.AddToMap(MsrAddressCodeEnum.IA32ThermStatus, 0x19c, true);
