@@ -118,7 +118,7 @@ namespace Intel.PerfTune.ServerUtilities
                     inQueue = m_QueueNormal;
 
                     m_NormalCurrentCounter--;
-                    if(m_QueueLow.Count == 0 && m_NormalCurrentCounter == 0)
+                    if(m_QueueLow.Count == 0 && m_NormalCurrentCounter <= 0)
                     {
                         _ResetCounts();
                     }
@@ -128,7 +128,7 @@ namespace Intel.PerfTune.ServerUtilities
                     inQueue = m_QueueHigh;
 
                     m_HighCurrentCounter--;
-                    if (m_QueueLow.Count == 0 && m_QueueNormal.Count == 0 && m_HighCurrentCounter == 0)
+                    if (m_QueueLow.Count == 0 && m_QueueNormal.Count == 0 && m_HighCurrentCounter <= 0)
                     {
                         _ResetCounts();
                     }
