@@ -237,7 +237,7 @@ namespace PerfTuneServiceLayer
         {
             lock (this)
             {
-                if (this.pollingThread != null)
+                if (this.pollingThread != null && this.isThreadRunning)
                 {
                     return;
                 }
@@ -445,9 +445,9 @@ namespace PerfTuneServiceLayer
                     Logging.LogException(e, "Exception occurred polling monitors");
                     if (this.OnLostConnection != null)
                     {
+                        this.isThreadRunning = false;
                         System.Threading.Thread thread = new Thread(new ThreadStart(() => { OnLostConnection(); }));
                         thread.Start();
-                        this.isThreadRunning = false;
                         break;
                     }
                 }
