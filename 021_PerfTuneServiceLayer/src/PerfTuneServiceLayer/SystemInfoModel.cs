@@ -30,7 +30,7 @@ namespace PerfTuneServiceLayer
                     Error.Check(ci != null, "Current compontent in platform info was null");
 
                     ComponentInfo currentComponent = new ComponentInfo();
-                    if(ci.Metadata.ContainsKey("Name"))
+                    if(ci.Metadata != null && ci.Metadata.ContainsKey("Name"))
                     {
                         currentComponent.Name = ci.Metadata["Name"];
                     }
@@ -39,7 +39,7 @@ namespace PerfTuneServiceLayer
                         currentComponent.Name = ci.Name;
                     }
 
-                    if (ci.Metadata.ContainsKey("Instance"))
+                    if (ci.Metadata != null && ci.Metadata.ContainsKey("Instance"))
                     {
                         string instance = ci.Metadata["Instance"];
                         int tempInstance = 0;
@@ -48,7 +48,7 @@ namespace PerfTuneServiceLayer
                     }
 
                     currentComponent.Order = -1;
-                    if (ci.Metadata.ContainsKey("Order"))
+                    if (ci.Metadata != null && ci.Metadata.ContainsKey("Order"))
                     {
                         try
                         {
