@@ -112,6 +112,7 @@ namespace PerfTuneServiceLayer
             catch (Exception ex)
             {
                 PTLOG.LogException(ex, "Exception setting AcDc Profiles");
+                return false;
             }
             return true;
         }
@@ -172,6 +173,7 @@ namespace PerfTuneServiceLayer
             catch (Exception ex)
             {
                 PTLOG.LogException(ex, "Exception enabling power switching");
+                return false;
             }
             return true;
         }
