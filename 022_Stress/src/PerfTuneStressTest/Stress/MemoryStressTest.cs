@@ -203,7 +203,7 @@ namespace Intel.MemoryStressTestLogic
 					//start copying next pattern
 					dir_copy = true;
 					do
-						bl_idx = rand.Next(0, m_Blocks.Count-1);
+						bl_idx = rand.Next(0, m_Blocks.Count);
 					while(m_Copying.Contains(bl_idx) || m_Copied.Contains(bl_idx) || m_Comparing.Contains(bl_idx));
 
 					m_Copying.Add(bl_idx);
