@@ -6,6 +6,7 @@ namespace Intel.UnsafeUtilities
     {
 		    public unsafe static bool CompareByteArray(byte[] ba1, byte[] ba2)
         {
+	        if (ba1.Length != ba2.Length) return false;
 	        fixed (byte* p_ter_arr = ba1)
 	            fixed (byte* new_arr = ba2) {
 		            int* t1 = (int*) p_ter_arr;
@@ -17,6 +18,12 @@ namespace Intel.UnsafeUtilities
 			            }
 		            }
 		            
+		            for (int j = (ba1.Length/4)*4; j < ba1.Length; j++) {
+			            if (p_ter_arr[j] != new_arr[j]) {
+				            return false;
+			            }
+		            }
+
 		            return true;
 	            }
         }
