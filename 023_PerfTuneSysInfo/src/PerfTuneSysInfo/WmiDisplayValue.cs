@@ -77,7 +77,7 @@ namespace Intel.PerfTune.SysInfo
 						disp = new StringBuilder(GetSingleValue(singleValue));
 					}
 				}
-				return disp.ToString();
+				return disp != null ? disp.ToString() : String.Empty;
 			}
 			else
 			{
@@ -140,7 +140,7 @@ namespace Intel.PerfTune.SysInfo
 											where (comp(i) & valint) != (uint)0
 											select this.bitvals.GetValue(i).ToString();
 						disp = vals.Skip(1).Aggregate(
-							vals.First(),
+							vals.FirstOrDefault() ?? String.Empty,
 							(o, n) => string.Format(CultureInfo.CurrentCulture, "{0}, {1}", o, n));
 					}
 					else
