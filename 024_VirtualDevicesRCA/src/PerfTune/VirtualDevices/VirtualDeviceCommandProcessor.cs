@@ -395,7 +395,7 @@ namespace Intel.PerfTune.VirtualDevices
                             }
                             else
                             {
-                                throw;
+                                LoggerBase<Logger>.TraceError(ex.ToString());
                             }
                         }
                         catch (Exception e)
