@@ -157,6 +157,10 @@ namespace Intel.PerfTune.VirtualDevices
                 {
                     this._AddDerivedItemDependency(ItemId.MEMORY_CLOCK_SPEED, ItemId.MEMORY_FREQUENCY);
                 }
+                if (m_ItemPresenceDictionary[ItemId.BUS_LOCK_CLOCK_MULTIPLIER])
+                {
+                    this._AddDerivedItemDependency(ItemId.MEMORY_CLOCK_SPEED, ItemId.BUS_LOCK_CLOCK_MULTIPLIER);
+                }
             }
             else if (m_ItemPresenceDictionary[ItemId.BUS_LOCK_CLOCK_MULTIPLIER] &&
                 m_ItemPresenceDictionary[ItemId.HOST_CLOCK_FREQUENCY])
