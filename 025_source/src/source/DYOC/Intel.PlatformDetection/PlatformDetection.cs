@@ -430,6 +430,7 @@ namespace Intel.PlatformDetection
         {
             get
             {
+                CachePlatformDetection();
                 return (_Platform == Platform.Sandybridge && _PlatformType == PlatformType.Desktop) ? true : false;
             }
         }
@@ -438,6 +439,7 @@ namespace Intel.PlatformDetection
         {
             get
             {
+                CachePlatformDetection();
                 return (_Platform == Platform.Sandybridge && _PlatformType == PlatformType.Mobile) ? true : false;
             }
         }
