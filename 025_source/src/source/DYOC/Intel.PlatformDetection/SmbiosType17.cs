@@ -297,27 +297,27 @@ namespace Intel.PlatformDetection
 			/// <summary>
 			/// Manufacturer
 			/// </summary>
-			MANUFACTURER = 0x16,
+			MANUFACTURER = 0x17,
 
 			/// <summary>
 			/// Serial number
 			/// </summary>
-			SERIALNUMBER = 0x17,
+			SERIALNUMBER = 0x18,
 
 			/// <summary>
 			/// Asset tag
 			/// </summary>
-			ASSET_TAG = 0x18,
+			ASSET_TAG = 0x19,
 
 			/// <summary>
 			/// Part number
 			/// </summary>
-			PART_NUMBER = 0x19,
+			PART_NUMBER = 0x1A,
 
 			/// <summary>
 			/// Attributes
 			/// </summary>
-			ATTRIBUTES = 0x1A
+			ATTRIBUTES = 0x1B
 		}
 
 		/// <summary>
