@@ -167,6 +167,7 @@ namespace Intel.PerfTune.Watchdog
                         break;
 
                     case PowerManagementEvent.ResumeFromSuspend:
+                    case PowerManagementEvent.ResumeAutomatic:
                         if (startOnResume)
                         {
                             Start();
