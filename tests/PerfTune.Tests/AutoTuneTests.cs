@@ -99,15 +99,28 @@ namespace PerfTune.Tests
 
         /// <summary>
         /// The stages in order, the time estimate (the stages' times, -75 % to +75 %) and, above the specification, the
-        /// voltage limit: the largest Dynamic CPU Voltage Offset that keeps the assumed 1.1 V within 3.75 % or 7.5 %.
+        /// voltage limit: the largest Dynamic CPU Voltage Offset that keeps the assumed 1.1 V within 3.75 % or 7.5 %,
+        /// also where the culture writes a decimal comma.
         /// </summary>
         [Theory]
-        [InlineData("ShortAutoTuneRun", "NoVoltageAdjustment", null)]
-        [InlineData("MediumAutoTuneRun", "MediumVoltageAdjustment", "0.04")]
-        [InlineData("LongAutoTuneRun", "AggressivelyOverSpec", "0.08")]
-        public void Preview_Lists_The_Stages_With_A_Time_Estimate_And_The_Voltage_Limit(string tuningTime, string voltageSpec, string offset)
+        [InlineData("ShortAutoTuneRun", "NoVoltageAdjustment", null, null)]
+        [InlineData("MediumAutoTuneRun", "MediumVoltageAdjustment", "0.04", null)]
+        [InlineData("LongAutoTuneRun", "AggressivelyOverSpec", "0.08", null)]
+        [InlineData("MediumAutoTuneRun", "MediumVoltageAdjustment", "0.04", "de-DE")]
+        public void Preview_Lists_The_Stages_With_A_Time_Estimate_And_The_Voltage_Limit(string tuningTime, string voltageSpec, string offset, string culture)
         {
-            IAutoTunePreview preview = m_autoTuning.PreviewAutoTune(Script, new TuningTimeID(tuningTime), new VoltageSpecID(voltageSpec), null);
+            CultureInfo testCulture = Thread.CurrentThread.CurrentCulture;
+            CultureInfo previewCulture = culture == null ? testCulture : new CultureInfo(culture);
+            IAutoTunePreview preview;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = previewCulture;
+                preview = m_autoTuning.PreviewAutoTune(Script, new TuningTimeID(tuningTime), new VoltageSpecID(voltageSpec), null);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = testCulture;
+            }
 
             Assert.Equal(new[] { RestoreDefaults, TestGate }, preview.Stages.Take(2));
             Assert.Equal("Reboot the computer.", preview.Stages.Last());
@@ -125,7 +138,7 @@ namespace PerfTune.Tests
             else
             {
                 Assert.Equal(decimal.Parse(offset, CultureInfo.InvariantCulture), Assert.Single(preview.VoltageLimits, l => l.Key.Equals(offsetKnob)).Value.Operand);
-                Assert.Contains("Assign " + offset + " to the Dynamic CPU Voltage Offset setting.", preview.Stages);
+                Assert.Contains("Assign " + decimal.Parse(offset, CultureInfo.InvariantCulture).ToString(previewCulture) + " to the Dynamic CPU Voltage Offset setting.", preview.Stages);
             }
         }
 
@@ -317,6 +330,27 @@ namespace PerfTune.Tests
             Assert.Equal(38m, stage.LastStableValue);
             Assert.Equal(38m, machine.Settings[Ratio].Value);
             Assert.Equal(38m, state.WorkingValues[Ratio]);
+        }
+
+        /// <summary>
+        /// A step stage on a setting already at its highest supported value has no step to take: it ends, unsuccessful,
+        /// without a stress test and with the value unchanged.
+        /// </summary>
+        [Fact]
+        public void A_Step_Stage_On_A_Setting_At_Its_Highest_Value_Ends_Without_A_Stress_Test()
+        {
+            var machine = new Machine();
+            machine.Settings[Ratio].Value = 57m;
+            IAutoTuneState state = NewState(machine, 3);
+            var stage = (IAutoTuneStageSetting)AutoTuneTests.Create("TuningStageStep", false, Times, Ratio, machine, 2, 2, 0, null, null,
+                                                         new StressTest(machine, Ratio, 60), TimeSpan.Zero, false);
+
+            Run(stage, state, 1);
+
+            Assert.True(stage.IsStageDone);
+            Assert.False(stage.IsSuccessful);
+            Assert.Empty(machine.StressTested);
+            Assert.Equal(57m, machine.Settings[Ratio].Value);
         }
 
         /// <summary>
