@@ -328,9 +328,9 @@ namespace Intel.PerfTune.DeviceData.Thermals
                 if (fan_found_bool && (zone_array != null))
                 {
                     _EnableFanController(fan_index);
-                    Byte[] foo = new byte[zone_array.Length];
-                    zone_array.CopyTo(foo, 0);
-                    MappingFanControllerToFans.Add(fan_index, foo);
+                    Byte[] fans = new byte[zone_array.Length];
+                    zone_array.CopyTo(fans, 0);
+                    MappingFanControllerToFans.Add(fan_index, fans);
 
                     Byte fan_mode_register = (Byte)Constants.RegisterAddressPwmConfiguration;
                     Byte data;
@@ -349,22 +349,22 @@ namespace Intel.PerfTune.DeviceData.Thermals
                     MappingFanControllerToAutoModeSetting.Add(fan_index, fan_mode);
                     switch ((Constants)fan_mode)
                     {
-                        case Constants.VoltageMonitorOffset_2_5V:
+                        case Constants.PwmAutoControlledByZone1:
                             zone_ids.Add(1);
                             break;
-                        case Constants.RegisterAddressVoltage_2_5:
+                        case Constants.PwmAutoControlledByZone2:
                             zone_ids.Add(2);
                             break;
-                        case Constants.RegisterAddressConfiguration:
+                        case Constants.PwmAutoControlledByZone3:
                             zone_ids.Add(3);
                             break;
                         case Constants.PwmAutoControlledByZone4:
                             zone_ids.Add(4);
                             break;
-                        case Constants.VoltageByteNominal:
+                        case Constants.PwmAutoControlledByZones123:
                             zone_ids.Add(1); zone_ids.Add(2); zone_ids.Add(3);
                             break;
-                        case Constants.RegisterAddressFanTach1Lsb:
+                        case Constants.PwmAutoControlledByZones1234:
                             zone_ids.Add(1); zone_ids.Add(2); zone_ids.Add(3); zone_ids.Add(4);
                             break;
                         case Constants.PwmAutoControlledByZones23:
@@ -399,9 +399,9 @@ namespace Intel.PerfTune.DeviceData.Thermals
                         }
                     }
 
-                    byte[] foo2 = new byte[temp_usages.Count];
-                    temp_usages.CopyTo(foo2);
-                    MappingFanControllerToTempUsages.Add(fan_index, foo2);
+                    byte[] controller_temp_usages = new byte[temp_usages.Count];
+                    temp_usages.CopyTo(controller_temp_usages);
+                    MappingFanControllerToTempUsages.Add(fan_index, controller_temp_usages);
 
                     if (PeciSupportedAndEnabled && PeciReplaceMode && zone_ids.Contains((byte)Constants.LegacyCpuZone) || zone_ids.Contains((byte)Constants.CpuZone))
                     {
@@ -863,7 +863,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                         item = ItemId.ThermalAutoThresholdHighVccp;
                     }
                     break;
-                case (byte)Constants.MaxHecetaPwmCount:
+                case (byte)Constants.VoltageMonitorOffset_5_0V:
                     item = ItemId.ThermalAutoThresholdHighVccIO;
                     break;
                 case (byte)Constants.VoltageMonitorOffset_3_3V:
@@ -884,7 +884,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                         }
                     }
                     break;
-                case (byte)Constants.MaxHecetaZones:
+                case (byte)Constants.VoltageMonitorOffset_12_V:
                     item = ItemId.ThermalAutoThresholdHigh12V;
                     break;
                 case (byte)Constants.VoltageMonitorOffset_Uncore:
