@@ -448,7 +448,7 @@ namespace Intel.PerfTune.DeviceData
 
         public override List<IHardwareCommandMessage> GetApplyMessage(ThermalControlMode appliedSetting, HardwareCommandResponse hwResponse, Object exceptionContext)
         {
-            Byte fan_index;
+            Byte fan_mode;
             Byte mask;
             Byte cmd_code;
             List<IHardwareCommandMessage> messages = new List<IHardwareCommandMessage>();
@@ -462,13 +462,13 @@ namespace Intel.PerfTune.DeviceData
                     // Set selected mod to Manual mode
                     if (appliedSetting == ThermalControlMode.Manual)
                     {
-                        fan_index = 0xe0;
+                        fan_mode = 0xe0;
                     }
 
                     // Set selected mode to Auto mode
                     else if (appliedSetting == ThermalControlMode.Auto)
                     {
-                        fan_index = HecetaInfo.TheHeceta.MappingFanControllerToAutoModeSetting[(Byte)(i + 1)];
+                        fan_mode = HecetaInfo.TheHeceta.MappingFanControllerToAutoModeSetting[(Byte)(i + 1)];
                     }
                     else
                     {
@@ -478,15 +478,15 @@ namespace Intel.PerfTune.DeviceData
                     cmd_code = (Byte)(0x5c + i); // Command Code for Algorithm States
 
                     // SMBus Read-Modify-Write Byte Command
-                    messages.Add(new SmbusByteReadModifyWriteCommandMessage(HecetaInfo.TheHecetaSmbusAddress, cmd_code, mask, fan_index, hwResponse, exceptionContext));
+                    messages.Add(new SmbusByteReadModifyWriteCommandMessage(HecetaInfo.TheHecetaSmbusAddress, cmd_code, mask, fan_mode, hwResponse, exceptionContext));
 
                     // If Andigilog device make sure that the Smartfan controller (smartctl) is disabled too
                     if (HecetaInfo.TheHecetaVendor == HecetaInfo.HecetaVendor.ANDIGILOG)
                     {
                         mask = 0xff;
                         cmd_code = (Byte)(0x30 + i);
-                        fan_index = HecetaDataContinuousNumericSetting.m_OrMaskForAndigilog[i];
-                        messages.Add(new SmbusByteReadModifyWriteCommandMessage(HecetaInfo.TheHecetaSmbusAddress, cmd_code, mask, fan_index, hwResponse, exceptionContext));
+                        fan_mode = HecetaDataContinuousNumericSetting.m_OrMaskForAndigilog[i];
+                        messages.Add(new SmbusByteReadModifyWriteCommandMessage(HecetaInfo.TheHecetaSmbusAddress, cmd_code, mask, fan_mode, hwResponse, exceptionContext));
                     }
                 }
             }
@@ -501,7 +501,7 @@ namespace Intel.PerfTune.DeviceData
         public override ThermalControlMode GetValueFromData(Object hardwareData)
         {
             ThermalControlMode mode_of_operation;
-            Byte fan_index;
+            Byte fan_mode;
             Boolean manual_mode = false;
             Boolean auto_mode = false;
 
@@ -523,10 +523,10 @@ namespace Intel.PerfTune.DeviceData
             {
                 for (int i = 0; i < byte_array.Length; ++i)
                 {
-                    fan_index = (Byte)(byte_array[i] & 0xe8);
+                    fan_mode = (Byte)(byte_array[i] & 0xe8);
 
                     // Fan controller in manual mode
-                    if (fan_index == 0xe0)
+                    if (fan_mode == 0xe0)
                     {
                         manual_mode = true;
                         mode_of_operation = ThermalControlMode.Manual;
