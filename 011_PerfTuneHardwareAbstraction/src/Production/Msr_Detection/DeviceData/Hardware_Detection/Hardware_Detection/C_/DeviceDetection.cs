@@ -747,8 +747,7 @@ namespace Intel.PerfTune.DeviceData
                     //populate initData hw values - all of the possible hw values for the same BIOS value
                     foreach (float possibleVal in registersWithSameRoundedFrequency)
                     {
-                        float val = (float)possibleVal;
-                        initializationData.LoadPossibleHwValue(val);
+                        initializationData.LoadPossibleHwValue(possibleVal);
                     }
 
                     // the 'true' value should be floored to the BIOS value
@@ -790,8 +789,8 @@ namespace Intel.PerfTune.DeviceData
         private void _InitializeIccClockData(IccSettingItemData itemData, ItemId id)
         {
             ClockImplementationType iType;
-            bool kvp = m_FloatClockItems.TryGetValue(id, out iType);
-            Contract.Assert(kvp, "Provided clock type does not have a defined clock implementation type.");
+            bool found = m_FloatClockItems.TryGetValue(id, out iType);
+            Contract.Assert(found, "Provided clock type does not have a defined clock implementation type.");
 
             IClockControl clockControl = m_IccClockDevices[iType];
 
@@ -827,13 +826,12 @@ namespace Intel.PerfTune.DeviceData
                 // all settings would be provided by ICC
                 foreach (float iccVal in iccSupportedFrequencies)
                 {
-                    float val = (float)iccVal;
                     IccSettingsInitData initializationData = new IccSettingsInitData();
-                    initializationData.Value = val;
-                    initializationData.WriteValue = val;
-                    initializationData.LoadPossibleHwValue(val);
+                    initializationData.Value = iccVal;
+                    initializationData.WriteValue = iccVal;
+                    initializationData.LoadPossibleHwValue(iccVal);
                     //Add to item
-                    itemData.LoadNewSettingValuePair(initializationData, val);
+                    itemData.LoadNewSettingValuePair(initializationData, iccVal);
                 }
 
                 // Load the Precision
