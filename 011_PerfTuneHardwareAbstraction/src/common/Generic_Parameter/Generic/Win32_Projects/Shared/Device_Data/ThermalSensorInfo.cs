@@ -79,35 +79,35 @@ namespace Intel.PerfTune.DeviceData.Thermals
             {
                 switch (ItemId)
                 {
-                    case (ItemId)182:
+                    case ItemId.TSN_DIMM_0:
                         if (_IsDDR3Dimm((byte)(Constants.AddressDimm1)) && _IsThermalSensorPresent((byte)(Constants.AddressDimm1)))
                             dimmTabAddress = 0x18; // map to TS on SO-DIMM 1
                         break;
-                    case (ItemId)201:
+                    case ItemId.TSN_DIMM_1:
                         if (_IsDDR3Dimm((byte)(Constants.AddressDimm1 + 1)) && _IsThermalSensorPresent((byte)(Constants.AddressDimm1 + 1)))
                             dimmTabAddress = 0x19; // map to TS on SO-DIMM 2
                         break;
-                    case (ItemId)202:
+                    case ItemId.TSN_DIMM_2:
                         if (_IsDDR3Dimm((byte)(Constants.AddressDimm1 + 2)) && _IsThermalSensorPresent((byte)(Constants.AddressDimm1 + 2)))
                             dimmTabAddress = 0x1a; // map to TS on SO-DIMM 3
                         break;
-                    case (ItemId)203:
+                    case ItemId.TSN_DIMM_3:
                         if (_IsDDR3Dimm((byte)(Constants.AddressDimm1 + 3)) && _IsThermalSensorPresent((byte)(Constants.AddressDimm1 + 3)))
                             dimmTabAddress = 0x1b; // map to TS on SO-DIMM 4
                         break;
-                    case (ItemId)204:
+                    case ItemId.TSN_DIMM_4:
                         if (_IsDDR3Dimm((byte)(Constants.AddressDimm1 + 4)) && _IsThermalSensorPresent((byte)(Constants.AddressDimm1 + 4)))
                             dimmTabAddress = 0x1c; // map to TS on SO-DIMM 5
                         break;
-                    case (ItemId)205:
+                    case ItemId.TSN_DIMM_5:
                         if (_IsDDR3Dimm((byte)(Constants.AddressDimm1 + 5)) && _IsThermalSensorPresent((byte)(Constants.AddressDimm1 + 5)))
                             dimmTabAddress = 0x1d; // map to TS on SO-DIMM 6
                         break;
-                    case (ItemId)206:
+                    case ItemId.TSN_DIMM_6:
                         if (_IsDDR3Dimm((byte)(Constants.AddressDimm1 + 6)) && _IsThermalSensorPresent((byte)(Constants.AddressDimm1 + 6)))
                             dimmTabAddress = 0x1e; // map to TS on SO-DIMM 7
                         break;
-                    case (ItemId)207:
+                    case ItemId.TSN_DIMM_7:
                         if (_IsDDR3Dimm((byte)(Constants.AddressDimm1 + 7)) && _IsThermalSensorPresent((byte)(Constants.AddressDimm1 + 7)))
                             dimmTabAddress = 0x1f; // map to TS on SO-DIMM 8
                         break;
