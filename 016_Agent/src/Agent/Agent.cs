@@ -42,7 +42,7 @@ namespace Intel.PerfTune.Profiles
 
         private void OnManagedProfileChanged(object sender, ProfileChangedEventArgs e)
         {
-            if (e.NewProfileID != (BaseID) null)
+            if (e.NewProfileID != null)
             {
                 IProfile newProfile;
                 if (ProfileStore.Profiles.TryGetValue(e.NewProfileID, out newProfile))

@@ -126,7 +126,7 @@ namespace Intel.PerfTune.Knobs
             {
                 // The XMP knob has status errors; create an XMP knob dependency to inform the user, but don't use it to modify anything.
                 Logger.Trace("XMP knob will be disabled due to these status errors: {0}", 
-                    ((XmpStatus)(xmp.Status & FailureMask)).ToString());
+                    (xmp.Status & FailureMask).ToString());
 
                 this.InitDisabledXmpKnob(xmp.Status);
 

@@ -230,7 +230,7 @@ namespace Intel.PerfTune.Knobs
                     FanNameList.Clear();
                     foreach (var fanUsage in fanControllerKnob.FanUsages)
                     {
-                        ItemId monitorId = (ItemId)(ItemId.Fan0 + fanUsage);
+                        ItemId monitorId = ItemId.Fan0 + fanUsage;
                         if (monitors.ContainsKey(monitorId) && monitors[monitorId].Metadata.ContainsKey("Name"))
                         {
                             FanNameList.Add(monitors[monitorId].Metadata["Name"]);

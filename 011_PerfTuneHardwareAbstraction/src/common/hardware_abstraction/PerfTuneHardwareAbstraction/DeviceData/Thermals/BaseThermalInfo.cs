@@ -69,11 +69,11 @@ namespace Intel.PerfTune.DeviceData.Thermals
                         IDictionary<Config.HardwareConfiguration.Limits, float?> l = m_Config.FanControllerLimits[i];
 
                         dmin = l.ContainsKey(Config.HardwareConfiguration.Limits.LowerLimit) ?
-                                (float?)m_Config.FanControllerLimits[i][Config.HardwareConfiguration.Limits.LowerLimit] :
+                                m_Config.FanControllerLimits[i][Config.HardwareConfiguration.Limits.LowerLimit] :
                                 (float?)m_Config.DefaultFanControllerDutyCycleMin;
 
                         dmax = l.ContainsKey(Config.HardwareConfiguration.Limits.UpperLimit) ?
-                                (float?)m_Config.FanControllerLimits[i][Config.HardwareConfiguration.Limits.UpperLimit] :
+                                m_Config.FanControllerLimits[i][Config.HardwareConfiguration.Limits.UpperLimit] :
                                 (float?)m_Config.DefaultFanControllerDutyCycleMax;
                     }
 
@@ -101,7 +101,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
         protected void _GetTempDefaults(byte tempusage, out float noncrit, out float crit, out float nre)
         {
-            switch ((ItemId)ItemId.TempSensorInternalUsageSlot0 + tempusage)
+            switch (ItemId.TempSensorInternalUsageSlot0 + tempusage)
             {
                 case ItemId.TempSensorBoard:
                 case ItemId.TempSensorInternalUsageSlot21:
