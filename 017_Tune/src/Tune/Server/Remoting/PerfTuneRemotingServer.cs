@@ -798,16 +798,16 @@ namespace Intel.PerfTune.RemotingServer
 				}
 
 				Process aClientProc = Process.GetProcessById(processId);
-				bool ex = false;
+				bool mutexNotAcquired = false;
 
 				Logger.Trace("PerfTuneRemotingServer->RegisterProcess: Registering process ID {0}", processId);
 
 				// we do some locking to avoid exceptions trying to clear the list while the client is attempting to check it
 				lock (this.initErrors)
 				{
-					ex = this.initErrors.Contains("AppMutexNotAcquired");
+					mutexNotAcquired = this.initErrors.Contains("AppMutexNotAcquired");
 				}
-				if (ex)
+				if (mutexNotAcquired)
 				{
 					// we failed to acquire the mutex earlier; once this function exits the process will be
 					// terminated, but in a possibly non-standard manner

@@ -215,10 +215,10 @@ namespace Intel.PerfTune.Knobs
             
             if (proposedFrequency == null && proposedRatio == null) { return; }
 
-            var proposedState = proposedFrequency ?? state.Knobs[frequencyID].Active;
-            var activeState = proposedRatio ?? state.Knobs[ratioID].Active;
+            var frequency = proposedFrequency ?? state.Knobs[frequencyID].Active;
+            var ratio = proposedRatio ?? state.Knobs[ratioID].Active;
 
-            this.Data.Proposed = CalculateSpeed(proposedState, activeState);
+            this.Data.Proposed = CalculateSpeed(frequency, ratio);
         }
     }
 
