@@ -384,10 +384,10 @@ namespace Intel.PerfTune.AutoTune
             TimeSpan TimeDelayAlreadyUsedByCurrentStage = TimeSpan.Zero;
             if (LastLogEntryBeforeResume > 0)
             {
-                double Max7Minutes = 9*60; // 9 Minutes
+                double Max9Minutes = 9*60; // 9 Minutes
                 double Warning7Minutes = 7*60; // 7 Minutes;
                 TimeSpan time_since_last_action = (DateTime.Now - m_State.AutoTuningLog[LastLogEntryBeforeResume].TimeStamp);
-                if (time_since_last_action > TimeSpan.FromSeconds(Max7Minutes))
+                if (time_since_last_action > TimeSpan.FromSeconds(Max9Minutes))
                 {
                     TimeDelayAlreadyUsedByCurrentStage = (time_since_last_action - TimeSpan.FromSeconds(Warning7Minutes));
                     m_State.TotalElapsedDelays += TimeDelayAlreadyUsedByCurrentStage;
