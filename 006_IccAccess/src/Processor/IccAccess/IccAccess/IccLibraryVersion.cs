@@ -3,7 +3,7 @@ namespace IccAccess
     /// <summary>
     /// Versioning information of the ICC native lib.
     /// </summary>
-    internal struct IcciLbraryVersion
+    internal struct IccLibraryVersion
     {
         #region Fields
 
