@@ -42,7 +42,7 @@ namespace GraphicsStressTest
 
 					case "infinite":
 						LaunchGraphicsTest();
-						Thread.Sleep(-1);
+						Thread.Sleep(Timeout.Infinite);
 						break;
 				}
 			}

@@ -16,8 +16,8 @@ namespace Intel.PerfTune.AutoTune
     {
         protected const int ThermalThrottleCooldownTime = 120;
 
-        private const ProcessorType FirstUnsupportedProcessorType = (ProcessorType)6;
-        private const ProcessorType SecondUnsupportedProcessorType = (ProcessorType)5;
+        private const ProcessorType FirstUnsupportedProcessorType = ProcessorType.Unknown;
+        private const ProcessorType SecondUnsupportedProcessorType = ProcessorType.Other;
 
         #region IAutoTuneScriptGenerator Members
 
@@ -242,7 +242,7 @@ namespace Intel.PerfTune.AutoTune
 
         protected ItemId ConfigurableVoltageToItemId(ConfigurableVoltages setting)
         {
-            return (ItemId)(57 + (int)setting);
+            return (ItemId)((int)ItemId.RESERVED_ITEM_VOLTAGE_START + (int)setting);
         }
 
         public virtual bool Initialize(ITuningFunctions tuningFunctions, ProcessorType processorType)

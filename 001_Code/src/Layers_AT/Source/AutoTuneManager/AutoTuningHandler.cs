@@ -390,7 +390,7 @@ namespace Intel.PerfTune.AutoTune
                 // correct running thread
                 if (bResumingAutoTune)
                 {
-                    uint waitTimeSeconds = 180;
+                    uint waitTimeSeconds = AutoTuneConstants.AutoTuneResumeDelay;
                     m_AutoTuneEngine.State.AddLogEntry(TopLevelId, AutoTuneLogEntryTypes.EngineInterrupts, string.Format("Auto Tuning resume will be delayed for {0} seconds.", waitTimeSeconds));
                     m_AutoTuneEngine.ForceProgressUpdate(true);
                     lock (m_Lock)
@@ -575,7 +575,7 @@ namespace Intel.PerfTune.AutoTune
                     try
                     {
                         List<string> filenames = new List<string>(System.IO.Directory.GetFiles(AutoTuneConstants.AutoTuneStateFilePath));
-                        int numFilesToRemove = filenames.Count - 30;
+                        int numFilesToRemove = filenames.Count - AutoTuneConstants.StateFileCullLine;
                         if (numFilesToRemove > 0)
                         {
                             filenames.Sort();

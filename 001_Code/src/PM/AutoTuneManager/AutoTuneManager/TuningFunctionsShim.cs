@@ -24,7 +24,7 @@ namespace Intel.PerfTune.AutoTune
         /// <summary>
         /// The ItemId value at which the configurable voltage items start.
         /// </summary>
-        private const int VoltageItemIdBase = 57;
+        private const int VoltageItemIdBase = (int)ItemId.RESERVED_ITEM_VOLTAGE_START;
 
         #region Tuning interface handles
         private ITuningInternal tuningInterface;
