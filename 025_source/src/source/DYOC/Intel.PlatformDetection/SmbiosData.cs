@@ -65,7 +65,7 @@ namespace Intel.PlatformDetection
                     toFindMoreStructures = false;
                     int startIndex = structureStartIndex;
                     int lengthOfRemaining = m_SmbiosDataWholeLength - startIndex;
-                    byte lengthForThisStructure = (byte)m_smbiosValueArray[startIndex + 1];
+                    byte lengthForThisStructure = m_smbiosValueArray[startIndex + 1];
                     int stringTerminalIndex = startIndex + lengthForThisStructure;
 
                     // Case 1. string area is empty
@@ -73,14 +73,14 @@ namespace Intel.PlatformDetection
                     if (m_smbiosValueArray[startIndex + lengthForThisStructure] == 0
                         && m_smbiosValueArray[startIndex + lengthForThisStructure + 1] == 0)
                     {
-                        int soucePosition = 0;
-                        int destinationPosition = startIndex;
+                        int destinationPosition = 0;
+                        int sourcePosition = startIndex;
                         byte[] erStr = new byte[lengthForThisStructure + LENGTH_OF_TWO_ZEROS];
                         for (int j = 0;
                             j < lengthForThisStructure + LENGTH_OF_TWO_ZEROS;
                             j++)
                         {
-                            erStr[soucePosition++] = (byte)(m_smbiosValueArray[destinationPosition++]);
+                            erStr[destinationPosition++] = m_smbiosValueArray[sourcePosition++];
                         }
                         if (lengthForThisStructure + LENGTH_OF_TWO_ZEROS
                             != lengthOfRemaining)
@@ -105,16 +105,16 @@ namespace Intel.PlatformDetection
 
                         if (haveFinished)
                         {
-                            int soucePosition = 0;
+                            int destinationPosition = 0;
                             haveFinished = false;
                             byte[] typeStructureArray =
                                     new byte[stringTerminalIndex - startIndex + 2];
-                            int destinationPosition = structureStartIndex;
-                            while (destinationPosition < stringTerminalIndex + 2)
+                            int sourcePosition = structureStartIndex;
+                            while (sourcePosition < stringTerminalIndex + 2)
                             {
-                                typeStructureArray[soucePosition] = m_smbiosValueArray[destinationPosition];
+                                typeStructureArray[destinationPosition] = m_smbiosValueArray[sourcePosition];
+                                sourcePosition++;
                                 destinationPosition++;
-                                soucePosition++;
                             }
 
                             structureCollection.Add(typeStructureArray);
