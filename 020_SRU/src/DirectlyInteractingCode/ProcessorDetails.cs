@@ -354,7 +354,7 @@ namespace Intel.PerfTune.ServerUtilities.ProcessorDetails
 
                     msrWrapper.ReadMsr(MsrAddressCodeEnum.IA32TemperatureTarget, out msrValue);
                     temperatureSensorBase =
-                        (byte)(((UInt64)msrValue & tCCActivationTemperatureMask) >> tCCActivationTemperatureShift);  
+                        (byte)((msrValue & tCCActivationTemperatureMask) >> tCCActivationTemperatureShift);  
                 
                     msrWrapper.ReadMsr(MsrAddressCodeEnum.TurboModeEnable, out msrValue);
                     isEISTEnabled = (msrValue & eISTEnableMsrMask) == eISTEnableMsrMask;

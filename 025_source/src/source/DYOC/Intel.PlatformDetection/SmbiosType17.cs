@@ -509,9 +509,9 @@ namespace Intel.PlatformDetection
 			if(m_Size == 0xFFFF) m_Size = 0;
 			m_Speed =
 				BitConverter.ToUInt16(m_smbiosStructureInfo, (int)(Index.SPEED));
-			m_DeviceSet = (byte)(m_smbiosStructureInfo[(int)Index.DEVICE_SET]);
+			m_DeviceSet = m_smbiosStructureInfo[(int)Index.DEVICE_SET];
 			m_TypeDetail = _GetMemoryTypeDetail();
-			m_Attributes = (byte)(m_smbiosStructureInfo[(int)(Index.ATTRIBUTES)]);
+			m_Attributes = m_smbiosStructureInfo[(int)(Index.ATTRIBUTES)];
 			m_DeviceLocator = _GetDataString((int)(Index.DEVICE_LOCATOR));
 			m_BankLocator = _GetDataString((int)(Index.BANK_LOCATOR));
 			m_Manufacturer= _GetDataString((int)(Index.MANUFACTURER));
@@ -528,8 +528,8 @@ namespace Intel.PlatformDetection
 			MemoryTypeDetail tempMemTypeDetail;
             tempMemTypeDetail = new MemoryTypeDetail();
 			byte[] byteArr = new byte[] {
-								(byte)(m_smbiosStructureInfo[(int)Index.TYPE_DETAIL]), 
-								(byte)(m_smbiosStructureInfo[(int)Index.TYPE_DETAIL + 1]) };
+								m_smbiosStructureInfo[(int)Index.TYPE_DETAIL], 
+								m_smbiosStructureInfo[(int)Index.TYPE_DETAIL + 1] };
 			
 			BitArray bitArr = new BitArray(byteArr);
 			tempMemTypeDetail.Reserved = false;

@@ -67,7 +67,7 @@ namespace Intel.PlatformDetection
                 stringWeWanted = Array.IndexOf(m_smbiosStructureInfo, (byte)0, start);
                 if (stringWeWanted > start)
                 {
-                    return Encoding.ASCII.GetString((byte[])m_smbiosStructureInfo, start, stringWeWanted - start);
+                    return Encoding.ASCII.GetString(m_smbiosStructureInfo, start, stringWeWanted - start);
                 }
             }
             return string.Empty;

@@ -124,7 +124,7 @@ namespace Intel.PerfTune.Tuning
 
             AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
 
-            m_pluginManager = (IPluginManager)IoC.Resolve<IPluginManager>();
+            m_pluginManager = IoC.Resolve<IPluginManager>();
             m_autoTuneManager = IoC.Resolve<IAutoTuning>();
 
             state.Knobs = m_pluginManager.Knobs.ToDictionary(k => k.Key, v => v.Value.Data);
@@ -617,8 +617,7 @@ namespace Intel.PerfTune.Tuning
             // THIS HAPPENS ON THE SERVER SIDE
             Shutdown();
 
-            IVirtualDeviceCommandProcessor VritualDeviceProcessor = IoC.Resolve<IVirtualDeviceCommandProcessor>();
-            VritualDeviceProcessor.Shutdown();
+            IoC.Resolve<IVirtualDeviceCommandProcessor>().Shutdown();
 
             Utilities.Shutdown.ModifyAccessTokenForShutdown();
             Utilities.Shutdown.Reboot();
