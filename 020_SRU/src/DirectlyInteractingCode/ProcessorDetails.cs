@@ -108,9 +108,9 @@ namespace Intel.PerfTune.ServerUtilities.ProcessorDetails
             {
                 //  Query for the highest supported extended function to determine if we can get processor
                 //  brand string
-                msrWrapper.ReadCpuInfo(0x80000000, out cpuInfo);
+                msrWrapper.ReadCpuInfo((UInt32)ProcessorInfoType.PROCESSOR_EXTENDED_FUNCTION_COUNT, out cpuInfo);
                 cpuInfoValue = (UInt32)cpuInfo.GetValue(0);
-                if (cpuInfoValue >= 0x80000004)
+                if (cpuInfoValue >= (UInt32)ProcessorInfoType.PROCESSOR_BRAND_STRING_THREE)
                 {
                     foreach (ProcessorInfoType currentParameter in ProcessorInfoParameters)
                     {
@@ -255,7 +255,7 @@ namespace Intel.PerfTune.ServerUtilities.ProcessorDetails
                 }
 
                 Array cpuInfo;
-                msrWrapper.ReadCpuInfo(6, out cpuInfo);
+                msrWrapper.ReadCpuInfo((UInt32)ProcessorInfoType.PROCESSOR_TURBO_AVAILABLE, out cpuInfo);
                 UInt32 cpuInfoEax = (UInt32)cpuInfo.GetValue(0);
                 bool isModeSupported = ProcessorDataCompare.Compare(ProcessorDataType.PROCESSOR_TURBO_MODE_AVAILABLE, cpuInfoEax);
 
@@ -323,7 +323,7 @@ namespace Intel.PerfTune.ServerUtilities.ProcessorDetails
 
                     Array cpuInfo;
                     Logger.Trace("Getting CPU Info in processor detail initialization");
-                    msrWrapper.ReadCpuInfo(1, out cpuInfo);
+                    msrWrapper.ReadCpuInfo((UInt32)ProcessorInfoType.PROCESSOR_FAMILY_MODEL, out cpuInfo);
                     cachedCpuInfoValue = (UInt32)cpuInfo.GetValue((long)currentValue);
 
                     CpuIdWrapper.SetProcessorFeatureFlags(cpuInfo, out processorInstrFlags,
@@ -340,7 +340,7 @@ namespace Intel.PerfTune.ServerUtilities.ProcessorDetails
 
                     processorBrandString = ReadProcessorBrandString();
                
-                    msrWrapper.ReadCpuInfo(6, out cpuInfo);
+                    msrWrapper.ReadCpuInfo((UInt32)ProcessorInfoType.PROCESSOR_DIGITAL_THERMAL_SENSOR_AVAILABLE, out cpuInfo);
                     UInt32 cpuInfoEax = (UInt32)cpuInfo.GetValue(0);
                     isDigitalThermalSensorSupported = ProcessorDataCompare.Compare(ProcessorDataType.PROCESSOR_DIGITAL_THERMAL_SENSOR_AVAILABLE_BIT, cpuInfoEax);
 

@@ -18,7 +18,7 @@ namespace Intel.PerfTune.SysInfo
 		static BiosInfoLookup()
 		{
 			SmbiosData data = new SmbiosData();
-			smbiosDataList = data.GetStructureList((byte)0);
+			smbiosDataList = data.GetStructureList((byte)SmbiosType.BIOS_TYPE);
 			if (smbiosDataList.Count > 0)
 			{
 				ReleaseDateFunc = () => {return ((SmbiosType0)smbiosDataList[0]).BiosReleaseDate;};

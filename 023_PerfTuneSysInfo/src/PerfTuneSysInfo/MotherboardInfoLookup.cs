@@ -18,7 +18,7 @@ namespace Intel.PerfTune.SysInfo
 		static MotherboardInfoLookup()
 		{
 			SmbiosData data = new SmbiosData();
-			smbiosDataList = data.GetStructureList((byte)2);
+			smbiosDataList = data.GetStructureList((byte)SmbiosType.BASE_BOARD_TYPE);
 			if (smbiosDataList.Count > 0)
 			{
 				AssetTagFunc = () => {return ((SmbiosType2)smbiosDataList[0]).AssetTag;};

@@ -44,7 +44,7 @@ namespace Intel.PerfTune.ServerUtilities
         {
             Array data;
 
-            this.ReadCpuInfo(1, out data);
+            this.ReadCpuInfo((uint)ProcessorInfoType.PROCESSOR_FAMILY_MODEL, out data);
             var val = (uint)data.GetValue(0);
             var family = ProcessorFamilyResolver.DetermineFamily(val);
 

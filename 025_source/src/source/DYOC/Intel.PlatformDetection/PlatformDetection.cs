@@ -381,7 +381,7 @@ namespace Intel.PlatformDetection
             {
                 SmbiosData sData = new SmbiosData();
                 List<SmbiosTypeData> list = new List<SmbiosTypeData>();
-                list = sData.GetStructureList(2);
+                list = sData.GetStructureList((byte)SmbiosType.BASE_BOARD_TYPE);
                 if (list.Count > 0)
                 {
                     retVal = ((SmbiosType2)list[0]).Product;
