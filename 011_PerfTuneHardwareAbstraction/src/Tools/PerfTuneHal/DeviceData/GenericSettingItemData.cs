@@ -602,8 +602,7 @@ namespace Intel.PerfTune.DeviceData
                         {
                             if (tmp.Value.CompareTo(localValue) == 0)
                             {
-                                inst = tmp;
-                                return inst;
+                                return tmp;
                             }
                         }
                     }

@@ -156,11 +156,7 @@ namespace Intel.PerfTune.DeviceData
 
         public override object Clone()
         {
-            HecetaDataContinuousNumeric foo;
-
-            foo = new HecetaDataContinuousNumeric(this.Minimum, this.Maximum, this.IdOfItem, this.IsValueWritable, this.IsRebootRequired);
-
-            return foo;
+            return new HecetaDataContinuousNumeric(this.Minimum, this.Maximum, this.IdOfItem, this.IsValueWritable, this.IsRebootRequired);
         }
 
     }
@@ -315,11 +311,7 @@ namespace Intel.PerfTune.DeviceData
 
         public override object Clone()
         {
-            HecetaDataContinuousNumericSetting foo;
-
-            foo = new HecetaDataContinuousNumericSetting(this.Minimum, this.Maximum, this.IdOfItem, this.IsValueWritable, this.IsRebootRequired);
-
-            return foo;
+            return new HecetaDataContinuousNumericSetting(this.Minimum, this.Maximum, this.IdOfItem, this.IsValueWritable, this.IsRebootRequired);
         }
     }
     #endregion 
