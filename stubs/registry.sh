@@ -1,6 +1,6 @@
 #!/bin/sh
 # Stand-in for the Windows hardware registry keys HKLM\HARDWARE\DESCRIPTION\System\CentralProcessor\<n>, one per
-# logical processor, which 003 CpuInfo.GetNumCpus counts. Mono keeps HKEY_LOCAL_MACHINE as a folder tree:
+# logical processor, which CpuInfo.GetNumCpus counts. Mono keeps HKEY_LOCAL_MACHINE as a folder tree:
 # $MONO_REGISTRY_PATH/LocalMachine, by default /etc/mono/registry/LocalMachine, one folder per key (lower case),
 # a key's values in its values.xml. This writes the simulated processor of platform.xml (Win32_Processor) there.
 # Usage: sh stubs/registry.sh   (needs write access to the registry folder; run again after changing platform.xml)

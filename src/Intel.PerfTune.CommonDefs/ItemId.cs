@@ -296,7 +296,7 @@ namespace Intel.PerfTune.CommonDefs
         // Names the other parts use for the items above. Each is the same item as the one it equals;
         // ranges are given by their first and last item.
 
-        // Heceta/ACPI thermal tables (011 HecetaInfo, AcpiThermalInfo, BaseThermalInfo)
+        // Heceta/ACPI thermal tables (HecetaInfo, AcpiThermalInfo, BaseThermalInfo)
         ThermalControlModeActive = THERMAL_MODE,
         ThermalAutoThresholdCpuDie = RESERVED_ITEM_FANCONTROLLER_MANUAL_START,
         ThermalAutoThresholdChassis = RESERVED_ITEM_FANCONTROLLER_DC_MIN_START,
@@ -399,7 +399,7 @@ namespace Intel.PerfTune.CommonDefs
         VoltageVccioDdrCkWl = IOH_VOLTAGE_MONITOR,
         VoltageAtomCoreVcc = PCH_VOLTAGE_MONITOR,
 
-        // Heceta settings and monitors (011 HecetaDataSetting, HecetaData, Heceta*Monitor, HecetaDutyCycleOffSetting)
+        // Heceta settings and monitors (HecetaDataSetting, HecetaData, Heceta*Monitor, HecetaDutyCycleOffSetting)
         OPERATING_MODE = THERMAL_MODE,
         FAN_1_TEMP_USAGE = RESERVED_ITEM_FANCONTROLLER_MANUAL_START,
         FAN_3_TEMP_USAGE = RESERVED_ITEM_FANCONTROLLER_MANUAL_END,
@@ -440,7 +440,7 @@ namespace Intel.PerfTune.CommonDefs
         SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP = RESERVED_MONITOR_VOLT_START,
         SPEC_HECETA_POWER_GOOD_VDD_12 = RESERVED_MONITOR_VOLT_END,
 
-        // Thermal items of the device detection and the virtual thermal devices (011 DeviceDetection, AcpiThermalDataMonitor, DimmThermalDataMonitor; 024 VirtualTherm, VirtualDiskStoreDevice)
+        // Thermal items of the device detection and the virtual thermal devices (DeviceDetection, AcpiThermalDataMonitor, DimmThermalDataMonitor; VirtualTherm, VirtualDiskStoreDevice)
         OPM = THERMAL_MODE,
         FAN3_MANUAL_DUTY_CYCLE = RESERVED_ITEM_FANCONTROLLER_MANUAL_START,
         FAN6_MANUAL_DUTY_CYCLE = RESERVED_ITEM_FANCONTROLLER_MANUAL_END,
@@ -532,7 +532,7 @@ namespace Intel.PerfTune.CommonDefs
         GSA_GT_TARGET_GFX_RATIO_G0 = RESERVED_MONITOR_TEMPERATURE_START,
         GSA_POWER_BUDGET_MIN_CONFIG = RESERVED_MONITOR_TEMPERATURE_END,
 
-        // Clock items and derived clock monitors (011 DeviceDetection; 024 VirtualClockDevice)
+        // Clock items and derived clock monitors (DeviceDetection; VirtualClockDevice)
         FSB_CLOCK = HOST_CLOCK_FREQUENCY,
         MEM_PCI_CLOCK = PCIE_FREQUENCY,
         MEM_CLOCK = PCI_FREQUENCY,
@@ -560,7 +560,7 @@ namespace Intel.PerfTune.CommonDefs
         TRUE_MEM_PCI_FREQ = PCI_FREQUENCY_MONITOR,
         TRUE_VSA_FREQ = UNCORE_SPEED_MONITOR,
 
-        // Voltage items (011 DeviceDetection; 024 VirtualVoltageDevice)
+        // Voltage items (DeviceDetection; VirtualVoltageDevice)
         VCC_TRUE_VOLTAGE = CPU_VOLTAGE,
         VCCP_LLC_VOLTAGE = DYNAMIC_CPU_VOLTAGE_OFFSET,
         VCC_SA_VOLTAGE = FSB_VOLTAGE,
@@ -589,7 +589,7 @@ namespace Intel.PerfTune.CommonDefs
         PSYS_VOLTAGE = RESERVED_MONITOR_VOLT_START,
         SA_VOLTAGE_MAX = RESERVED_MONITOR_VOLT_END,
 
-        // Processor (MSR) items (011 ProcessorTypeDetection, DeviceDetection; 024 VirtualProcessorDevice, DefaultVirtualDeviceImpl)
+        // Processor (MSR) items (ProcessorTypeDetection, DeviceDetection; VirtualProcessorDevice, DefaultVirtualDeviceImpl)
         ProcessorModeRangePreference = MAX_NON_TURBO_RATIO,
         ProcessorModeActivate = TURBO_MODE_ENABLE,
         PreferredEnhancedProcessorMode = TURBO_MODE_CURRENT_MAX,
@@ -616,7 +616,7 @@ namespace Intel.PerfTune.CommonDefs
         MSR_DISABLE_GROUP1 = TURBO_MODE_ONE_CORE_MAX_RATIO,
         MSR_DISABLE_GROUP8 = TURBO_MODE_SIX_CORE_MAX_RATIO,
 
-        // BIOS setting items (011 DeviceDetection)
+        // BIOS setting items (DeviceDetection)
         BOOST_BIOS_BOOST_ENABLE = TURBO_MODE_ENABLE,
         EPERFBIAS = TURBO_MODE_CURRENT_LIMITER,
         BOOSTFREQ_BURST_MODE = TURBO_MODE_PACKAGE_SHORT_ENABLED,
@@ -667,7 +667,7 @@ namespace Intel.PerfTune.CommonDefs
         IMVP_RATIO = TREFI,
         DIE_TEMPERATURE_MAXIMUM = TCWL,
 
-        // BIOS setting items of the virtual BIOS device (024 VirtualBios, VirtualProcessorDevice)
+        // BIOS setting items of the virtual BIOS device (VirtualBios, VirtualProcessorDevice)
         MaxTurboRatio = MAX_NON_TURBO_RATIO,
         SerDbgReportedBclk = HOST_CLOCK_FREQUENCY,
         BIOSChipsetType = REFERENCE_FREQUENCY,
@@ -730,7 +730,7 @@ namespace Intel.PerfTune.CommonDefs
         PackageThermalStatus = QPI_VOLTAGE,
         ThermalThrottleFlags = PCH_VOLTAGE,
 
-        // Cooling knobs and monitors (012 VanillaKnobs; 008 MonitorsImp)
+        // Cooling knobs and monitors (CoolingKnobs; VdcpMonitorImpl)
         SystemCoolingMode = THERMAL_MODE,
         FanController1 = RESERVED_ITEM_FANCONTROLLER_MANUAL_START,
         FanController8 = RESERVED_ITEM_FANCONTROLLER_MANUAL_END,
@@ -752,7 +752,7 @@ namespace Intel.PerfTune.CommonDefs
         SouthBridgeTemparature = MCH_FAN_SPEED_MONITOR,
         ChipsetTemparature = MCH_VOLTAGE_MONITOR,
 
-        // Auto-tune script items (001 BloomfieldStandardScript, SandyBridgeScript, TuningFunctionsShim)
+        // Auto-tune script items (BloomfieldStandardScript, SandyBridgeScript, TuningFunctionsShim)
         CoreRatioLimit = MAX_NON_TURBO_RATIO,
         BlckFrequency = HOST_CLOCK_FREQUENCY,
         HostClockFrequency = HOST_CLOCK_FREQUENCY,

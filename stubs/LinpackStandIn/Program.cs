@@ -1,5 +1,5 @@
 // Stand-in for the Intel Optimized LINPACK Benchmark (linpack_xeon64.exe), the processor load program that the
-// server's CPU stress test (026 TestLinPac, "CpuStressTest") runs beside the server. Like LINPACK it solves dense
+// server's CPU stress test (TestLinPac, "CpuStressTest") runs beside the server. Like LINPACK it solves dense
 // random systems A x = b by LU factorisation with partial pivoting, on every logical processor, and checks each
 // solution's scaled residual ||A x - b|| / (n ||A|| ||x|| eps); it repeats until the time asked is up.
 // Usage: Linpack <seconds>. Prints one result line per thread (PASSED/FAILED, solves, largest residual).

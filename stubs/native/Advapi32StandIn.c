@@ -1,5 +1,5 @@
 /* Stand-in for the advapi32.dll calls the project makes, for Mono on Linux (a dllmap sends advapi32.dll here):
-   - the process's access token (018 Shutdown, 007 Privilege): OpenProcessToken, LookupPrivilegeValueW and
+   - the process's access token (Shutdown, Privilege): OpenProcessToken, LookupPrivilegeValueW and
      AdjustTokenPrivileges. The token holds every privilege when the process runs as root, else only
      SeShutdownPrivilege and SeChangeNotifyPrivilege; all start disabled but SeChangeNotifyPrivilege. An adjustment
      enables or disables the named privileges, reports their previous state, and leaves ERROR_NOT_ALL_ASSIGNED as

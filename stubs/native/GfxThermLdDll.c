@@ -1,4 +1,4 @@
-/* Stand-in for GfxThermLdDll.dll, the graphics thermal load generator 004 GraphicsStressTest drives. There is no
+/* Stand-in for GfxThermLdDll.dll, the graphics thermal load generator GraphicsStressTest drives. There is no
    GPU to load here, so the load goes on the CPU: StartLoad runs a worker thread that spins for the target power
    share of every 10 ms period (100% = all the time) until StopLoad. Returns 0 on success; 1 when not initialized,
    2 when the load is already running (StartLoad) or not running (StopLoad), 3 for an invalid argument or thread

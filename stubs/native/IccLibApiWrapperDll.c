@@ -1,8 +1,8 @@
-/* Stand-in for IccLibApiWrapperDll.dll, Intel's ICC (integrated clock controller) library wrapper that 006
+/* Stand-in for IccLibApiWrapperDll.dll, Intel's ICC (integrated clock controller) library wrapper that
    IccAccess calls through the ME firmware. The clocks come from the <icc> section of platform.xml; each keeps
    its current setting (starting at its boot setting) and ownership for the life of the process: a set changes
    what the next get returns, and needs ownership. At the process start (the boot) the BIOS sets a clock that names a
-   bootSetting to the value the board's non-volatile store keeps for it. Status codes are 006's IccLibStatus. */
+   bootSetting to the value the board's non-volatile store keeps for it. Status codes are IccLibStatus. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -15,7 +15,7 @@ enum {
 };
 enum { SscNone = 0, SscUp = 1, SscCenter = 2, SscDown = 4 };
 
-/* Layouts of 006's ClockRange and ClockSettings (default sequential layout). */
+/* Layouts of ClockRange and ClockSettings (default sequential layout). */
 typedef struct {
     uint64_t FrequencyMinimum;
     uint64_t FrequencyMaximum;

@@ -1,12 +1,12 @@
 /* Stand-in for the few kernel32.dll calls the project makes, for Mono on Linux (a dllmap sends kernel32.dll here):
-   - CreateFileW / DeviceIoControl on the ACPI device \\.\ICTDev that 007's DriverAccess opens: the device keeps
+   - CreateFileW / DeviceIoControl on the ACPI device \\.\ICTDev that DriverAccess opens: the device keeps
      the value of each ACPI device (deviceType, implementationType) from the <acpiDevices> section of platform.xml;
      a write replaces the value the next read returns. Any other path is not found. The driver answers only while
-     the process token (the advapi32 stand-in) has SeAuditPrivilege enabled, as 007's AcpiDriver elevates it.
+     the process token (the advapi32 stand-in) has SeAuditPrivilege enabled, as AcpiDriver elevates it.
    - CloseHandle: that device's handle and the process token's.
-   - GetSystemTimes (021 MonitoringModel's CPU utilisation): idle, kernel (idle included, as on Windows) and user
+   - GetSystemTimes (MonitoringModel's CPU utilisation): idle, kernel (idle included, as on Windows) and user
      time since boot, from /proc/stat, in 100 ns units.
-   - SetThreadExecutionState (018 SleepInterface, keeping the system awake while the server initializes or
+   - SetThreadExecutionState (SleepInterface, keeping the system awake while the server initializes or
      auto-tunes): keeps each thread's execution state and returns the previous one; this machine never sleeps.
    Failures return FALSE / INVALID_HANDLE_VALUE with the Windows error code in errno, which Mono hands to
    Marshal.GetLastWin32Error. */
@@ -32,7 +32,7 @@
 
 typedef struct { uint32_t type, implementation, value; } AcpiDevice;
 
-/* 007's PTM_ACPI_CDRD, PTM_ACPI_CDWR and PTM_ACPI_CDRD_RET. */
+/* PTM_ACPI_CDRD, PTM_ACPI_CDWR and PTM_ACPI_CDRD_RET. */
 typedef struct { uint32_t DeviceType, ImplementationType; } CdRead;
 typedef struct { uint32_t DeviceType, ImplementationType, Value; } CdWrite;
 typedef struct { uint32_t ErrorCode, CurrentValue; } CdReadRet;

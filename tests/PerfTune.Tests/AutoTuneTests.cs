@@ -21,8 +21,8 @@ using Xunit;
 namespace PerfTune.Tests
 {
     /// <summary>
-    /// Auto-tune (001 AutoTuneManager, as the server registered it and as clients reach it: the tuning service cast to
-    /// IAutoTuning, which 027 TransactionManager forwards): the Sandy Bridge script, its preview, and a session run stage
+    /// Auto-tune (AutoTuneManager, as the server registered it and as clients reach it: the tuning service cast to
+    /// IAutoTuning, which TransactionManager forwards): the Sandy Bridge script, its preview, and a session run stage
     /// by stage on the simulated machine and canceled early. The session never gets to a stage that needs a reboot:
     /// ITuningInternal.Reboot() would shut the shared server down.
     /// </summary>
@@ -245,9 +245,9 @@ namespace PerfTune.Tests
     }
 
     /// <summary>
-    /// The rules of 001's own stages and engine, run over a small machine of the tests' own (the ITuningFunctions the
-    /// stages take) and a stress test stage whose result the machine's value decides (the IAutoTuneStageTest they take):
-    /// no server is needed.
+    /// The rules of the auto-tune's own stages and engine, run over a small machine of the tests' own (the
+    /// ITuningFunctions the stages take) and a stress test stage whose result the machine's value decides (the
+    /// IAutoTuneStageTest they take): no server is needed.
     /// </summary>
     public class AutoTuneStageTests
     {
@@ -552,7 +552,7 @@ namespace PerfTune.Tests
 
         /// <summary>
         /// A stress test stage that passes while the machine's setting is at most a given value, and records the value
-        /// it ran at. It is saved with the session like 001's own stages.
+        /// it ran at. It is saved with the session like the auto-tune's own stages.
         /// </summary>
         [Serializable]
         private sealed class StressTest : IAutoTuneStageTest

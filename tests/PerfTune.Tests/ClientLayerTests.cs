@@ -14,10 +14,10 @@ using ClientLogger = Intel.PerfTune.Instrumentation.RemotingBoundry.Logger;
 namespace PerfTune.Tests
 {
     /// <summary>
-    /// The client service layer (021) as a user interface uses it: PerfTuneService connected over the IPC channel to the
-    /// in-process server, and the models built on it: tuning controls built from the server's knobs, proposals and the
-    /// profiles made of them, monitors with their ranges and values, system components. Every test puts back what it
-    /// changes; the connection is one per process, as in a client.
+    /// The client service layer (PerfTuneServiceLayer) as a user interface uses it: PerfTuneService connected over the
+    /// IPC channel to the in-process server, and the models built on it: tuning controls built from the server's knobs,
+    /// proposals and the profiles made of them, monitors with their ranges and values, system components. Every test
+    /// puts back what it changes; the connection is one per process, as in a client.
     /// </summary>
     [Collection("Server")]
     public class ClientLayerTests

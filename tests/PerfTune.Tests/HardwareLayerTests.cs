@@ -16,9 +16,9 @@ using Xunit;
 namespace PerfTune.Tests
 {
     /// <summary>
-    /// The hardware path on the simulated machine: the server's virtual device command processor (024) turns item
-    /// commands into hardware messages (011) that reach the stand-in devices through the driver wrappers (002/020);
-    /// the monitors (008) read through it, and the disk store (011) keeps values across a restart.
+    /// The hardware path on the simulated machine: the server's virtual device command processor turns item
+    /// commands into hardware messages that reach the stand-in devices through the driver wrappers;
+    /// the monitors read through it, and the disk store keeps values across a restart.
     /// </summary>
     [Collection("Server")]
     public class HardwareLayerTests

@@ -12,8 +12,8 @@ using Xunit;
 namespace PerfTune.Tests
 {
     /// <summary>
-    /// Saved profiles (016 ProfileStore) and the AC/DC rules of the profile manager and its agent (016 ProfileManager,
-    /// Agent), as the server registered them, over its registry power manager (015 PowerManagerReg, on AC power: see
+    /// Saved profiles (ProfileStore) and the AC/DC rules of the profile manager and its agent (ProfileManager,
+    /// Agent), as the server registered them, over its registry power manager (PowerManagerReg, on AC power: see
     /// ServerFixture). The profiles change the one-core turbo ratio, a knob applied live. Each test deletes the profiles
     /// and rules it adds, disables switching, and puts the ratio and the power mode back.
     /// </summary>

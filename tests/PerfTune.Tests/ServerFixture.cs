@@ -14,7 +14,7 @@ namespace PerfTune.Tests
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
-        // the registry power manager (015 PowerManagerReg), chosen at start: the simulated machine is on AC power
+        // the registry power manager (PowerManagerReg), chosen at start: the simulated machine is on AC power
         private const string PowerKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Intel\XTUservice";
 
         public ServerFixture()

@@ -53,7 +53,7 @@ namespace PerfTune.Tests
     }
 
     /// <summary>
-    /// The display rules of the system information values (023 Reformat), each through its own code.
+    /// The display rules of the system information values (Reformat), each through its own code.
     /// </summary>
     public class SysInfoReformatTests
     {

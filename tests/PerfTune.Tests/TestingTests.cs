@@ -12,7 +12,7 @@ using Xunit;
 namespace PerfTune.Tests
 {
     /// <summary>
-    /// Stress tests through the server's testing service (026 TestManager, as the server registered it): each test
+    /// Stress tests through the server's testing service (TestManager, as the server registered it): each test
     /// runs its stress program found beside the service, reports progress, and ends with the program's result.
     /// </summary>
     [Collection("Server")]

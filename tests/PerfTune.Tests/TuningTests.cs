@@ -15,7 +15,7 @@ using Xunit;
 namespace PerfTune.Tests
 {
     /// <summary>
-    /// Tuning (027 TransactionManager as ITuning, over the 012 knobs and 014 plug-in manager) on the simulated machine:
+    /// Tuning (TransactionManager as ITuning, over the knobs and the plug-in manager) on the simulated machine:
     /// the knobs and their values, a live change reaching the processor's MSR, discarding, a reboot-required change
     /// committed to the BIOS, the XMP profile of the DIMMs' SPD, the dependency rules, and the boot check
     /// (TransactionManager.Init: boot errors, last-known-good profile). Every test puts back the values it changes.
@@ -346,7 +346,7 @@ namespace PerfTune.Tests
             }
         }
 
-        /// <summary>The profile store's file of the profile (016 ProfileStore: one file a profile).</summary>
+        /// <summary>The profile store's file of the profile (ProfileStore: one file a profile).</summary>
         private static string FileOf(ProfileID id)
         {
             return Path.Combine(DirectoryLookup.ApplicationDirectory(), "Profiles", id + ".profile");

@@ -10,7 +10,7 @@ using WatchdogTimer = Intel.XTU.Common.Watchdog.IWatchdog;
 namespace PerfTune.Tests
 {
     /// <summary>
-    /// The server's watchdog (028), over the chipset watchdog timer the server detected: initialized at start,
+    /// The server's watchdog, over the chipset watchdog timer the server detected: initialized at start,
     /// running and pinged while an object registered for its coverage is stable, stopped when forced.
     /// The server's transaction manager keeps its coverage once it applied a live change: a test that stops the
     /// watchdog gives that coverage back as it was.
