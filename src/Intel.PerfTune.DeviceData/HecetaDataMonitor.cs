@@ -55,10 +55,10 @@ namespace Intel.PerfTune.DeviceData
             {
                 byte fan_index = (byte)(HecetaInfo.TheHeceta.MappingFanUsageToFanIndex[(byte)(IdOfItem - ItemId.SPEC_HECETA_FAN_1_STAT_BIT_5)] - 1);
                 rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                       (byte)(0x28 + (byte)(fan_index * 2)),
+                                                       (byte)((byte)HecetaInfo.Constants.RegisterAddressFanTach1Lsb + (byte)(fan_index * 2)),
                                                        hwResponse, exceptionContext));
                 rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                       (byte)(0x28 + (byte)((fan_index * 2) + 1)),
+                                                       (byte)((byte)HecetaInfo.Constants.RegisterAddressFanTach1Lsb + (byte)((fan_index * 2) + 1)),
                                                        hwResponse, exceptionContext));
             }
             else if (IdOfItem >= ItemId.SPEC_HECETA_Call_FOR_HE_TEMP && IdOfItem <= ItemId.SPEC_HECETA_TEMP_24)
@@ -68,13 +68,13 @@ namespace Intel.PerfTune.DeviceData
                 if (zone_index < 3)
                 {
                     rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                           (byte)(0x25 + zone_index), hwResponse,
+                                                           (byte)((byte)HecetaInfo.Constants.RegisterAddressZone1CurrentTemp + zone_index), hwResponse,
                                                            exceptionContext));
                 }
                 else
                 {
                     rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                           0x33, hwResponse, exceptionContext));
+                                                           (byte)HecetaInfo.Constants.RegisterAddressZone4CurrentTemp, hwResponse, exceptionContext));
                 }
             }
             else if (IdOfItem >= ItemId.SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP && IdOfItem <= ItemId.SPEC_HECETA_POWER_GOOD_VDD_12)
@@ -83,30 +83,30 @@ namespace Intel.PerfTune.DeviceData
                 {
                     case ItemId.SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP + 1:
                         rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                               0x24, hwResponse, exceptionContext));
+                                                               (byte)HecetaInfo.Constants.RegisterAddressVoltage_12, hwResponse, exceptionContext));
                         break;
                     case ItemId.SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP + 3:
                         rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                               0x23, hwResponse, exceptionContext));
+                                                               (byte)HecetaInfo.Constants.RegisterAddressVoltage_5_0, hwResponse, exceptionContext));
                         break;
                     case ItemId.SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP + 6:
                         rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                               0x22, hwResponse, exceptionContext));
+                                                               (byte)HecetaInfo.Constants.RegisterAddressVoltage_3_3, hwResponse, exceptionContext));
                         break;
                     case ItemId.SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP + 9:
                         rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                               0x21, hwResponse, exceptionContext));
+                                                               (byte)HecetaInfo.Constants.RegisterAddressVoltage_Vccp, hwResponse, exceptionContext));
                         break;
                     case ItemId.SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP + 14:
                     case ItemId.SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP + 18:
                         rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                               0x20, hwResponse, exceptionContext));
+                                                               (byte)HecetaInfo.Constants.RegisterAddressVoltage_2_5, hwResponse, exceptionContext));
                         break;
                     case ItemId.SPEC_HECETA_VDD_33_TRAY_BAY_1_5_TEMP + 17:
                         if (HecetaInfo.TheHecetaVendor == HecetaInfo.HecetaVendor.ONSEMI)
                         {
                             rv.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress,
-                                                                   0x1E, hwResponse,
+                                                                   (byte)HecetaInfo.Constants.RegisterAddressVoltage_Uncore, hwResponse,
                                                                    exceptionContext));
                         }
                         else

@@ -56,11 +56,11 @@ namespace Intel.PerfTune.DeviceData
 
                 if (HecetaInfo.TheHeceta.MappingTempUsageToZoneIndex[temp_usage_index] == 4)
                 {
-                    cmd_code = 0x3c;
+                    cmd_code = (Byte)HecetaInfo.Constants.RegisterAddressZone4TempRange;
                 }
                 else
                 {
-                    cmd_code = (Byte)(0x5f + index);
+                    cmd_code = (Byte)((Byte)HecetaInfo.Constants.RegisterAddressZone1TempRange + index);
                 }
 
                 // SMBus Read Byte Command
@@ -70,7 +70,7 @@ namespace Intel.PerfTune.DeviceData
             {
                 for (UInt16 i = 0; i < 3; ++i)
                 {
-                    cmd_code = (Byte)(0x5c + i); // Command Code for Algorithm States
+                    cmd_code = (Byte)((Byte)HecetaInfo.Constants.RegisterAddressPwmConfiguration + i); // Command Code for Algorithm States
                     read_messages.Add(new SmbusByteReadCommandMessage(HecetaInfo.TheHecetaSmbusAddress, cmd_code, hwResponse, exceptionContext));
                 }
             }
@@ -373,11 +373,11 @@ namespace Intel.PerfTune.DeviceData
                 // Check the zone_base_command for Virtual Zone
                 if (HecetaInfo.TheHeceta.MappingTempUsageToZoneIndex[temp_usage_index] == 4)
                 {
-                    zone_base_command = 0x3c;
+                    zone_base_command = (Byte)HecetaInfo.Constants.RegisterAddressZone4TempRange;
                 }
                 else
                 {
-                    zone_base_command = (Byte)(0x5f + zone_index); // Command Code for Zone Temp Range Values
+                    zone_base_command = (Byte)((Byte)HecetaInfo.Constants.RegisterAddressZone1TempRange + zone_index); // Command Code for Zone Temp Range Values
                 }
             }
             else
@@ -457,12 +457,12 @@ namespace Intel.PerfTune.DeviceData
             {
                 for (Byte i = 0; i < 3; ++i)
                 {
-                    mask = 0xe8;
+                    mask = (Byte)HecetaInfo.Constants.MaskPwmConfiguration;
 
                     // Set selected mod to Manual mode
                     if (appliedSetting == ThermalControlMode.Manual)
                     {
-                        fan_mode = 0xe0;
+                        fan_mode = (Byte)HecetaInfo.Constants.PwmManualControl;
                     }
 
                     // Set selected mode to Auto mode
@@ -475,7 +475,7 @@ namespace Intel.PerfTune.DeviceData
                         throw new HardwareException("Unsupported ThermalControlMode was requested to be applied!");
                     }
 
-                    cmd_code = (Byte)(0x5c + i); // Command Code for Algorithm States
+                    cmd_code = (Byte)((Byte)HecetaInfo.Constants.RegisterAddressPwmConfiguration + i); // Command Code for Algorithm States
 
                     // SMBus Read-Modify-Write Byte Command
                     messages.Add(new SmbusByteReadModifyWriteCommandMessage(HecetaInfo.TheHecetaSmbusAddress, cmd_code, mask, fan_mode, hwResponse, exceptionContext));
@@ -523,10 +523,10 @@ namespace Intel.PerfTune.DeviceData
             {
                 for (int i = 0; i < byte_array.Length; ++i)
                 {
-                    fan_mode = (Byte)(byte_array[i] & 0xe8);
+                    fan_mode = (Byte)(byte_array[i] & (Byte)HecetaInfo.Constants.MaskPwmConfiguration);
 
                     // Fan controller in manual mode
-                    if (fan_mode == 0xe0)
+                    if (fan_mode == (Byte)HecetaInfo.Constants.PwmManualControl)
                     {
                         manual_mode = true;
                         mode_of_operation = ThermalControlMode.Manual;

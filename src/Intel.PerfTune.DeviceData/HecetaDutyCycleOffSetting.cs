@@ -86,7 +86,7 @@ namespace Intel.PerfTune.DeviceData
                 byte push_pull_index = (byte)(IdOfItem - ItemId.SPEC_HECETA_FAN_1_DUTY_CYCLE);
                 if (3 < push_pull_index) throw new Exception("Invalid Fan Controller Index");
 
-                byte fan_ctrl_3to1_off_mode_reg = 0x62;
+                byte fan_ctrl_3to1_off_mode_reg = (byte)HecetaInfo.Constants.RegisterMinOffMode;
                 byte fan_controller_off_mode_force;
                 byte fan_controller_off_mode;
 
