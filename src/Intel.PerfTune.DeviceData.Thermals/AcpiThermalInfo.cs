@@ -177,7 +177,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                         usageMax = m_Config.DefaultFanSpeedMax;
                     }
 
-                    _AddRange((ItemId)(ItemId.FanSpeedUsageMin + usageid), new MonitorRange<UInt16>(0, usageMax),
+                    _AddRange(ItemId.FanSpeedUsageMin + usageid, new MonitorRange<UInt16>(0, usageMax),
                         ItemId.FanSpeedUsageMin, ItemId.FanSpeedUsageMax);
 
                 }
@@ -191,7 +191,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
             {
                 byte usageid = i;
                 byte deviceindex;
-                switch ((ItemId)(ItemId.TempUsageMin + i))
+                switch (ItemId.TempUsageMin + i)
                 {
                     case ItemId.TempZone1OnboardUsage:
                         usageid = (byte)TemperatureUsages.ZoneOneTemperatureUsage;
@@ -269,7 +269,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
 
                 if (isPresent)
                 {
-                    if (((ItemId)(ItemId.TempUsageMin + i)) <= ItemId.TempHeceta4AuxOut) //hardcoded fix to avoid potential exception
+                    if (ItemId.TempUsageMin + i <= ItemId.TempHeceta4AuxOut) //hardcoded fix to avoid potential exception
                     {
                         float rMin;
                         float rMax;
@@ -319,7 +319,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                                 ExceptionHandling.Log(EventLogEntryType.Error, logMessage, rangeException, ExceptionHandling.DefaultAppName, ExceptionHandling.DefaultFileName);
                             }
                         }
-                        _AddRange((ItemId)(ItemId.TempUsageMin + i), new MonitorRange<float>(rMin, rMax, nMin, nMax, rMin, wMax),
+                        _AddRange(ItemId.TempUsageMin + i, new MonitorRange<float>(rMin, rMax, nMin, nMax, rMin, wMax),
                             ItemId.TempUsageMin, ItemId.TempHeceta4AuxOut);
                     }
                 }
@@ -563,7 +563,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                     float nmin;
                     float nmax;
                     _GetVoltageRanges(i, out rmin, out rmax, out nmin, out nmax, out wlow, out whigh);
-                    _AddRange((ItemId)(ItemId.VoltageUsageMin + i), new MonitorRange<float>(rmin, rmax, nmin, nmax, wlow, whigh),
+                    _AddRange(ItemId.VoltageUsageMin + i, new MonitorRange<float>(rmin, rmax, nmin, nmax, wlow, whigh),
                         ItemId.VoltageUsageMin, ItemId.VoltageAtomCoreVcc);
                 }
 

@@ -299,7 +299,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                 Byte temp_usage;
                 Int32 found;
 
-                TheHecetaThermalDevice.GetTempUsage((Byte)i, out found, out temp_usage);
+                TheHecetaThermalDevice.GetTempUsage(i, out found, out temp_usage);
                 if (found != 0)
                 {
                     MappingTempUsageToZoneIndex.Add(temp_usage, i);
@@ -450,7 +450,7 @@ namespace Intel.PerfTune.DeviceData.Thermals
                 Boolean present = true;
                 try
                 {
-                    TheHecetaThermalDevice.GetFanTachUsage((Byte)i, out usage);
+                    TheHecetaThermalDevice.GetFanTachUsage(i, out usage);
                     present = _IsFanPresent(i);
                 }
                 catch

@@ -32,7 +32,7 @@ namespace Intel.PerfTune.Monitoring
                     {
                         var monitorData = new MonitorData();
                         monitorData.ID = new MonitorID(md.Attribute("id").Value);
-                        monitorData.Category = (ICategory)mm.GetMetadataCategory(md.Attribute("categoryPath").Value);
+                        monitorData.Category = mm.GetMetadataCategory(md.Attribute("categoryPath").Value);
                         monitorData.Metadata = mm.ReadXmlMetadata(md.Element(ns + "metadata"));
                         availableMonitorDescriptors.Add(monitorData.ID, monitorData);
                     }

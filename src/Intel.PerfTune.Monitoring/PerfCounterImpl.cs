@@ -141,7 +141,7 @@ namespace Intel.PerfTune.Monitoring
                             int? cpuNum = args as int?;
                             return new ValueID(this.perThreadCpuUtilCounters[cpuNum.Value].NextValue());
                         };
-                    this.initializedMonitors[perThreadMonitorData.ID].DelegateArgs = (object)(i);
+                    this.initializedMonitors[perThreadMonitorData.ID].DelegateArgs = i;
 
                     this.initializedMonitors[perThreadMonitorData.ID].CurrentValue
                         = this.initializedMonitors[perThreadMonitorData.ID].ReadDelegate(
