@@ -97,6 +97,23 @@ namespace PerfTune.Tests
             Assert.Throws<ApplicationException>(() => queue.RetrieveMessage());
         }
 
+        /// <summary>
+        /// A high message served when the others had run out does not leave the high count below zero: the next round
+        /// again serves four high messages before a normal one.
+        /// </summary>
+        [Fact]
+        public void The_Queue_Keeps_Four_High_To_One_Normal_After_The_Other_Queues_Ran_Out()
+        {
+            var queue = new PrioritizedQueue<string>();
+            foreach (var round in new[] { new[] { "H1", "H2", "H3", "H4", "H5", "N1" }, new[] { "H6", "H7", "H8", "H9", "H10", "N2" } })
+            {
+                foreach (var message in round)
+                    queue.SendMessage(message, message[0] == 'H' ? MessagePriority.High : MessagePriority.Normal);
+                var order = Enumerable.Range(0, 6).Select(i => queue.RetrieveMessage()).ToArray();
+                Assert.Equal(new[] { round[0], round[1], round[2], round[3], round[5], round[4] }, order);
+            }
+        }
+
         [Theory]
         [InlineData(0x23242526UL, ProcessorDataType.PROCESSOR_TURBO_MODE_ONE_CORE_MAX_RATIO, 38f)]
         [InlineData(0x23242526UL, ProcessorDataType.PROCESSOR_TURBO_MODE_FOUR_CORE_MAX_RATIO, 35f)]
