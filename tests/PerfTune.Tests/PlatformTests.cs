@@ -35,6 +35,11 @@ namespace PerfTune.Tests
             var memory = new Intel.PlatformDetection.SmbiosData().GetStructureList(17);
             Assert.Equal(2, memory.Count);
             Assert.All(memory, m => Assert.Equal(4096, (int)((SmbiosType17)m).Size));
+            var dimm = (SmbiosType17)memory[0];
+            Assert.Equal(MemoryDeviceType.DDR3, dimm.MemoryType);
+            Assert.Equal("Kingston", dimm.Manufacturer);
+            Assert.Equal("KHX1600C9D3/4G", dimm.PartNumber);
+            Assert.Equal(2, dimm.Attributes);
         }
 
         [Fact]
