@@ -106,7 +106,6 @@ namespace Intel.PerfTune.ServerUtilities
         HWP_REQUEST_MSR = TurboModeCurrentMaxValue,
         HWP_REQUEST_PERFORMANCE_MSR = TurboModePowerMaxValue,
         HWP_CAPABILITIES_MSR = MaxNonTurboRatio,
-        MSR_RAPL_POWER_UNIT = PkgExtWinTdpLimit,
         MSR_DRAM_POWER_LIMIT = PkgShortWinTdpLimit,
         MSR_PACKAGE_POWER_LIMIT = PkgShortWinTdpEnable,
         MSR_DRAM_POWER_LIMIT_LOCK = PkgExtWinTdpEnable,
