@@ -33,6 +33,7 @@ namespace Intel.PerfTune.AutoTune
             m_Tasks = (List<String>)info.GetValue("m_Tasks", typeof(List<String>));
             m_Mode = (TestingModes)info.GetValue("m_Mode", typeof(TestingModes));
             m_ThrottleCoolDownTime = info.GetInt32("m_ThrottleCoolDownTime");
+            StressTestInit();
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -42,7 +43,6 @@ namespace Intel.PerfTune.AutoTune
             info.AddValue("m_Tasks", m_Tasks);
             info.AddValue("m_Mode", m_Mode);
             info.AddValue("m_ThrottleCoolDownTime", m_ThrottleCoolDownTime);
-            StressTestInit();
         }
         #endregion
 

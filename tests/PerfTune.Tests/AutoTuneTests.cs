@@ -242,6 +242,32 @@ namespace PerfTune.Tests
                 DeleteSessionFiles(progress.TryPeek(out any) ? any.AutoTuneSessionId : null);
             }
         }
+
+        /// <summary>
+        /// A stress test stage saved with a session before it ran (as when an earlier stage asked for a reboot) runs its
+        /// stress test through the server's testing service once loaded again.
+        /// </summary>
+        [Fact]
+        public void A_Stress_Test_Stage_Saved_Before_It_Ran_Runs_Its_Test_Once_Loaded_Again()
+        {
+            var functions = (ITuningFunctions)Create("TuningFunctionsShim");
+            object cpu = Enum.Parse(typeof(AutoTuneManager).Assembly.GetType("Intel.PerfTune.AutoTune.TestingModes", true), "Cpu");
+            var stage = (IAutoTuneStageTest)Create("TuningStageStressTest", false, new NormativeTaskTimes(), functions, TimeSpan.FromSeconds(2), cpu, 0);
+            var formatter = new BinaryFormatter();
+            using (var saved = new MemoryStream())
+            {
+                formatter.Serialize(saved, stage);
+                saved.Position = 0;
+                stage = (IAutoTuneStageTest)formatter.Deserialize(saved);
+            }
+            stage.RestoreState(functions);
+            stage.AssignID(new List<uint> { 1 }, 1);
+
+            stage.Method((IAutoTuneState)Create("AbstractAutoTuneEngine+StateObject", null, functions, 1));
+
+            Assert.True(stage.IsStageDone);
+            Assert.True(stage.IsSuccessful);
+        }
     }
 
     /// <summary>
