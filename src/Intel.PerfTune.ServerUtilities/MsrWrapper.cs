@@ -226,10 +226,10 @@ namespace Intel.PerfTune.ServerUtilities
             this.AddToMap(MsrAddressCodeEnum.TCCOffsetProgrammable, 0xce, true);
             this.AddToMap(MsrAddressCodeEnum.OverclockingBinsSupported, 0x194, false);
             this.AddToMap(MsrAddressCodeEnum.TCCOffset, 0x1a2, true);
-            this.AddToMap(MsrAddressCodeEnum.IACoreCurrentLimitLock, 0x640, false);
-            this.AddToMap(MsrAddressCodeEnum.IACoreCurrentLimit, 0x640, false);
-            this.AddToMap(MsrAddressCodeEnum.GfxCoreCurrentLimitLock, 0x638, false);
-            this.AddToMap(MsrAddressCodeEnum.GfxCoreCurrentLimit, 0x638, false);
+            this.AddToMap(MsrAddressCodeEnum.IACoreCurrentLimitLock, 0x601, false);
+            this.AddToMap(MsrAddressCodeEnum.IACoreCurrentLimit, 0x601, false);
+            this.AddToMap(MsrAddressCodeEnum.GfxCoreCurrentLimitLock, 0x602, false);
+            this.AddToMap(MsrAddressCodeEnum.GfxCoreCurrentLimit, 0x602, false);
             this.AddToMap(MsrAddressCodeEnum.PackageTimeUnit, 0x606, false);
             this.AddToMap(MsrAddressCodeEnum.PackageEnergyUnit, 0x606, false);
             this.AddToMap(MsrAddressCodeEnum.PackagePowerUnit, 0x606, false);

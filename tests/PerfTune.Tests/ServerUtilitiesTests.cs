@@ -205,6 +205,8 @@ namespace PerfTune.Tests
             Assert.Equal(360f, tdp.PackagePowerMin);
             Assert.True(tdp.IsTdpProgrammable);
             Assert.False(tdp.IsTdpPackageLocked);
+            Assert.False(tdp.IsTdpIACoreLocked);
+            Assert.False(tdp.IsTdpGfxCoreLocked);
         }
 
         [Fact]
