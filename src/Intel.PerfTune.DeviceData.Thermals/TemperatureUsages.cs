@@ -8,8 +8,8 @@ namespace Intel.PerfTune.DeviceData.Thermals
     internal enum TemperatureUsages : byte
     {
         ZoneOneTemperatureUsage = (byte)TempUsagesSensors.Temp_CPU_CORE,
-        DualInlineMemoryModuleTemperatureUsage = (byte)TempUsagesSensors.Temp_SYS_AMBIENT,
-        Graphics = (byte)TempUsagesSensors.Temp_MEM,
+        DualInlineMemoryModuleTemperatureUsage = (byte)TempUsagesSensors.Temp_MEM,
+        Graphics = (byte)TempUsagesSensors.Temp_GPU,
         ExhaustFanSpeedUsage = (byte)TempUsagesSensors.Temp_SYS_OUTLET
     }
 }
